@@ -1,0 +1,4 @@
+using Google.Cloud.Firestore;
+using QuadeLia.Services.Firebase;
+
+namespace QuadeLia.Services.FullTestSession;

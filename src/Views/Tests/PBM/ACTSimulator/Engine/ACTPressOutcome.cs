@@ -1,0 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
+using QuadeLia.Models;
+
+namespace QuadeLia.Views.Tests.PBM.ACTSimulator.Engine;
+
+/// <summary>
+/// Result of a single press, handed back to the run loop.
+/// </summary>
+public sealed record ACTPressOutcome(
+    ACTSide Side, bool Correct, int ReactionMs, int ScoreDelta, bool OpensExplain);

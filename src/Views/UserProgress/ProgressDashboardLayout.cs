@@ -1,0 +1,3 @@
+namespace QuadeLia.Views.UserProgress
+{
+}
