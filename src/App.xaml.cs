@@ -11,7 +11,6 @@ using QuadeLia.Services.Analytics;
 using QuadeLia.Tests.Smoke;
 using QuadeLia.Views;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using FirebaseFirestorePkg = Google.Cloud.Firestore;
 using Microsoft.ApplicationInsights;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -840,8 +839,8 @@ namespace QuadeLia
                             AuthService.Instance.CurrentUid!, launchSession);
                         if (!settled)
                             await AuthService.Instance.SignOutAsync(
-                                publishGuestIdentity: false,
-                                expectedSession: launchSession);
+                                clearLocalProgress: false,
+                                departing: launchSession);
                     }
                 }
             }
@@ -997,7 +996,7 @@ namespace QuadeLia
 
                 if (result != null && result.IsUpdateAvailable)
                 {
-                    Debug.WriteLine($"[App.BackgroundAppUpdate] Update available: {result.AvailableVersion}");
+                    Debug.WriteLine($"[App.BackgroundAppUpdate] Update available: {result.LatestVersion}");
                 }
                 else if (result != null && string.IsNullOrEmpty(result.ErrorMessage))
                 {

@@ -124,14 +124,14 @@ namespace QuadeLia
             
             // Initialize LessonViewModel with navigation callbacks
             var lessonViewModel = new LessonViewModel(
-                onNavigateBackToLessonSelection: () => NavigateBackToLessonSelection()
+                onNavigateBack: () => NavigateBackToLessonSelection()
             );
             LessonView.SetViewModel(lessonViewModel);
             
             // Initialize FlashcardSelectionViewModel with MainViewModel reference for subject loading
             var flashcardSelectionViewModel = new FlashcardSelectionViewModel(
-                onNavigateToFlashcards: (selectedSubjectIndex) => NavigateToFlashcardView(selectedSubjectIndex),
-                onNavigationBarVisibilityRequested: () => ViewModel.HideNavigationBar()
+                onFlashcardSubjectSelected: (selectedSubjectIndex) => NavigateToFlashcardView(selectedSubjectIndex),
+                onNavigateToFlashcards: () => ViewModel.HideNavigationBar()
             );
             FlashcardSelection.SetViewModel(flashcardSelectionViewModel);
             
@@ -346,7 +346,7 @@ namespace QuadeLia
                 // Only signed-in, non-anonymous users trigger the forced reload from the server.
                 if (!_authService.IsAnonymous && refreshVerificationState)
                 {
-                    await _authService.RefreshEmailVerificationStatusAsync(forceReload: true);
+                    await _authService.RefreshEmailVerificationStatusAsync(forceTokenRefresh: true);
                 }
 
                 // Precedence when auth reports anonymous: a cached last-known email wins, then any
@@ -511,8 +511,8 @@ namespace QuadeLia
         public void NavigateToLesson(string lessonTitle, QuadeLia.Services.Subject subject)
         {
             // Load lesson content first
-            LessonView.LoadLesson(lessonTitle, subject, onNavigateBackToLessonSelection: () => NavigateBackToLessonSelection(),
-                onReviewPresentationRequest: (reviewView) =>
+            LessonView.LoadLesson(lessonTitle, subject, onBack: () => NavigateBackToLessonSelection(),
+                onNavigateToReview: (reviewView) =>
                 {
                     // Review views need this navigation callback so back returns to the lesson.
                     SetupReviewBackNavigation(reviewView);
@@ -554,7 +554,7 @@ namespace QuadeLia
         {
             // Create new view model with back navigation
             var newViewModel = new LessonReviewViewModel(
-                onNavigateBackToLesson: () => NavigateBackToLesson()
+                onNavigateBack: () => NavigateBackToLesson()
             );
             
             // Transfer the review data from the existing view model
@@ -1025,7 +1025,7 @@ namespace QuadeLia
             var flashcardViewModel = new FlashcardViewModel(
                 onNavigateBack: () => NavigateBackToFlashcardSelection(),
                 onNavigateToAddEdit: () => NavigateToFlashcardAddEdit(),
-                dbService: _databaseService // Use MainWindow-level database service
+                databaseService: _databaseService // Use MainWindow-level database service
             );
             
             // Set the selected subject so flashcards are immediately visible

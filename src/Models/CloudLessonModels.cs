@@ -17,7 +17,7 @@ namespace QuadeLia.Models
         /// The converter lets Version be read whether the stored value is a string or another JSON
         /// type.
         /// </summary>
-        [JsonConverter(typeof(FlexibleStringConverter))]
+        [JsonConverter(typeof(QuadeLia.Services.LenientStringJsonConverter))]
         public string? Version { get; set; }
         public CloudLessonContent? Content { get; set; }
         public List<CloudReviewQuestion>? ReviewQuestions { get; set; }
@@ -141,7 +141,7 @@ namespace QuadeLia.Models
         /// <summary>
         /// Same flexible read as the lesson Version, so history entries accept mixed value types.
         /// </summary>
-        [JsonConverter(typeof(FlexibleStringConverter))]
+        [JsonConverter(typeof(QuadeLia.Services.LenientStringJsonConverter))]
         public string? Version { get; set; }
         public string? Changes { get; set; }
     }

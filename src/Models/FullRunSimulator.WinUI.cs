@@ -1,5 +1,4 @@
 using System;
-using QuadeLia.WinUI.Shell;
 
 namespace QuadeLia.Models
 {

@@ -5,18 +5,6 @@ using System.Text.Json;
 
 namespace QuadeLia.Models
 {
-    /// <summary>
-    /// Failure reasons carried by MatrixV1NormalizationResult.Failure.
-    /// </summary>
-    public enum MatrixV1ErrorCategory
-    {
-        InvalidMarkup,
-        SupportedDimension,
-        NotInvertible,
-        InvertOwlLimit,
-        Ambiguous
-    }
-
     public sealed class MatrixV1Value
     {
         private readonly string[][] _rows;

@@ -42,3 +42,32 @@ public static class RunPlanPresetKeys
     /// </summary>
     public static readonly IReadOnlyList<string> FullAstbScopeOptions = new[] { All, Anit, Acad, Sims };
 }
+
+/// <summary>One component of the run plan: its code, kind (academic or simulator) and optional lock profile.</summary>
+public sealed class RunPlanComponentDef
+{
+    [JsonPropertyName("code")]
+    public string Code { get; set; } = string.Empty;
+
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = string.Empty;
+
+    [JsonPropertyName("lockProfile")]
+    public string? LockProfile { get; set; }
+
+    [JsonPropertyName("estimateMinutes")]
+    public int? EstimateMinutes { get; set; }
+}
+
+/// <summary>A preset of the run plan: its title, choice label and component order.</summary>
+public sealed class RunPlanPreset
+{
+    [JsonPropertyName("title")]
+    public string Title { get; set; } = string.Empty;
+
+    [JsonPropertyName("choice")]
+    public string Choice { get; set; } = string.Empty;
+
+    [JsonPropertyName("order")]
+    public List<string> Order { get; set; } = new();
+}

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using QuadeLia.Models.Analytics;
 
 namespace QuadeLia.Models;
 

@@ -23,7 +23,7 @@ namespace QuadeLia.SDL3
             uint flags = SDL3Native.SDL_WasInit(0);
             // Either joystick or gamepad being up counts as ready, so a host that already brought
             // SDL up is reused instead of initialized twice.
-            bool alreadyInitialized = (flags & (SDL3Constants.SDL_INIT_JOYSTICK | SDL3Constants.SDL_INIT_GAMEPAD)) != 0;
+            bool alreadyInitialized = (flags & (SDL3Native.SDL_INIT_JOYSTICK | SDL3Native.SDL_INIT_GAMEPAD)) != 0;
             
             if (alreadyInitialized)
             {
@@ -46,7 +46,7 @@ namespace QuadeLia.SDL3
             {
                 // Initialize minimal subsystems needed for gamepad detection
                 // Don't use SDL_INIT_EVERYTHING as it initializes all video drivers causing conflicts
-                if (!SDL3Native.SDL_Init(SDL3Constants.SDL_INIT_EVENTS | SDL3Constants.SDL_INIT_JOYSTICK | SDL3Constants.SDL_INIT_GAMEPAD))
+                if (!SDL3Native.SDL_Init(SDL3Native.SDL_INIT_EVENTS | SDL3Native.SDL_INIT_JOYSTICK | SDL3Native.SDL_INIT_GAMEPAD))
                 {
                     // The error text is read but dropped; callers only see false and can call
                     // GetError themselves.

@@ -994,7 +994,7 @@ namespace QuadeLia.Services
                 {
                     foreach (var quarantined in admission.QuarantinedFailures)
                     {
-                        AppLogger.Log("MatrixV1Cache", $"subject={subject};questionId={quarantined.RecordId};reason={quarantined.SafeDiagnostic}");
+                        AppLogger.Log("MatrixV1Cache", $"subject={subject};questionId={quarantined.QuestionId};reason={quarantined.SafeDiagnostic}");
                     }
 
                     await WriteJsonAtomicallyAsync(questionsFile, admission.FilteredJson, cancellationToken);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Linq;
-using Google.Cloud.Firestore;
 using Newtonsoft.Json;
 using MimeKit;
 using MailKit.Net.Smtp;
@@ -349,164 +348,6 @@ namespace QuadeLia.Services
             }
 
             return validationResults;
-        }
-
-        // ======================================================
-        // HELPER METHODS FOR ETAPA 6 SIMULATION
-        // CORE FUNCTIONALITY: Handles different email sending scenarios consistently
-        private async Task ApplyEmailSimulation(string emailId, string emailType, string to, string subject, string context)
-        {
-            // The scenario is read once, so a concurrent SetTestingConfiguration call during the
-            // delay below does not change the branch taken for this email.
-            var scenario = CurrentTestScenario;
-            
-            // Apply artificial delay if configured for crash testing
-            if (SimulationDelayMs > 0)
-            {
-                await Task.Delay(SimulationDelayMs);
-            }
-            
-            // Exceptions thrown by the error scenarios are not caught here and reach the caller of
-            // ApplyEmailSimulation.
-            await HandleSimulationScenario(emailId, emailType, to, subject, context, scenario);
-        }
-        
-        private async Task HandleSimulationScenario(string emailId, string emailType, string to, string subject, string context, EmailTestScenario scenario)
-        {
-            // CORE FUNCTIONALITY: Handle each simulation scenario with appropriate behavior
-
-            if (scenario == EmailTestScenario.Success)
-            {
-                // SUCCESS SCENARIO: Add success delay and complete normally
-                await Task.Delay(GetSuccessDelay());
-                
-                _telemetry?.TrackEvent("EmailService_SuccessSimulation", new Dictionary<string, string>
-                {
-                    ["EmailId"] = emailId,
-                    ["EmailType"] = emailType,
-                    ["Recipient"] = to,
-                    ["Subject"] = subject,
-                    ["Context"] = context,
-                    ["Platform"] = "Windows",
-                    ["Scenario"] = scenario.ToString(),
-                    ["DeliveryMethod"] = "SMTP_Simulated_Success"
-                });
-                return;
-            }
-            else if (scenario == EmailTestScenario.SmtpError)
-            {
-                // SMTP ERROR SCENARIO: Simulate SMTP authentication failure
-                await Task.Delay(GetErrorDelay());
-                // The message is reused for the log entry, the exception passed to the logger and
-                // the thrown exception, so all three carry the same text.
-                var smtpErrorMessage = "Simulated SMTP Authentication Error: Invalid username/password (ETAPA 6 Testing)";
-                
-                // Log error to Firestore
-                await LogSmtpErrorToFirestore(
-                    emailId, 
-                    emailType, 
-                    smtpErrorMessage,
-                    "SIMULATED_SMTP_AUTH_FAILURE",
-                    new Exception(smtpErrorMessage),
-                    to,
-                    subject
-                );
-                
-                _telemetry?.TrackEvent("EmailService_SmtpErrorSimulation", new Dictionary<string, string>
-                {
-                    ["EmailId"] = emailId,
-                    ["EmailType"] = emailType,
-                    ["Recipient"] = to,
-                    ["Subject"] = subject,
-                    ["Context"] = context,
-                    ["Platform"] = "Windows",
-                    ["Scenario"] = scenario.ToString(),
-                    ["DeliveryMethod"] = "SMTP_Simulated_Error",
-                    ["ErrorCategory"] = "SIMULATED_SMTP_AUTH_FAILURE"
-                });
-                // The error is logged and tracked before this throw, so both records exist even
-                // though the caller sees an exception.
-                throw new InvalidOperationException(smtpErrorMessage);
-            }
-            else if (scenario == EmailTestScenario.NetworkError)
-            {
-                // NETWORK ERROR SCENARIO: Simulate network connectivity failure
-                await Task.Delay(GetErrorDelay());
-                var networkErrorMessage = "Simulated Network Error: Unable to connect to SMTP server (ETAPA 6 Testing)";
-                
-                // Log error to Firestore
-                await LogSmtpErrorToFirestore(
-                    emailId, 
-                    emailType, 
-                    networkErrorMessage,
-                    "SIMULATED_NETWORK_FAILURE",
-                    new Exception(networkErrorMessage),
-                    to,
-                    subject
-                );
-                
-                _telemetry?.TrackEvent("EmailService_NetworkErrorSimulation", new Dictionary<string, string>
-                {
-                    ["EmailId"] = emailId,
-                    ["EmailType"] = emailType,
-                    ["Recipient"] = to,
-                    ["Subject"] = subject,
-                    ["Context"] = context,
-                    ["Platform"] = "Windows",
-                    ["Scenario"] = scenario.ToString(),
-                    ["DeliveryMethod"] = "SMTP_Simulated_Error",
-                    ["ErrorCategory"] = "SIMULATED_NETWORK_FAILURE"
-                });
-                throw new InvalidOperationException(networkErrorMessage);
-            }
-            else if (scenario == EmailTestScenario.TimeoutError)
-            {
-                // TIMEOUT ERROR SCENARIO: Simulate SMTP timeout
-                await Task.Delay(GetErrorDelay());
-                var timeoutErrorMessage = "Simulated Timeout Error: SMTP server response timeout (ETAPA 6 Testing)";
-                
-                // Log error to Firestore
-                await LogSmtpErrorToFirestore(
-                    emailId, 
-                    emailType, 
-                    timeoutErrorMessage,
-                    "SIMULATED_TIMEOUT_FAILURE",
-                    new Exception(timeoutErrorMessage),
-                    to,
-                    subject
-                );
-                
-                _telemetry?.TrackEvent("EmailService_TimeoutErrorSimulation", new Dictionary<string, string>
-                {
-                    ["EmailId"] = emailId,
-                    ["EmailType"] = emailType,
-                    ["Recipient"] = to,
-                    ["Subject"] = subject,
-                    ["Context"] = context,
-                    ["Platform"] = "Windows",
-                    ["Scenario"] = scenario.ToString(),
-                    ["DeliveryMethod"] = "SMTP_Simulated_Error",
-                    ["ErrorCategory"] = "SIMULATED_TIMEOUT_FAILURE"
-                });
-                throw new InvalidOperationException(timeoutErrorMessage);
-            }
-            else
-            {
-                // Fallback to Success scenario for unknown scenarios
-                await Task.Delay(GetSuccessDelay());
-                
-                _telemetry?.TrackEvent("EmailService_DefaultSimulation", new Dictionary<string, string>
-                {
-                    ["EmailId"] = emailId,
-                    ["EmailType"] = emailType,
-                    ["Recipient"] = to,
-                    ["Subject"] = subject,
-                    ["Context"] = context,
-                    ["Platform"] = "Windows",
-                    ["Scenario"] = scenario.ToString(),
-                    ["DeliveryMethod"] = "SMTP_Simulated_Default"
-                });
-            }
         }
 
         /// <summary>
@@ -950,99 +791,6 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 1 - CORE TEST EMAIL FUNCTIONALITY
-        // ======================================================
-        
-        /// <summary>
-        /// ETAPA 1: Core test email method using Gmail SMTP
-        /// This replaces Firebase mocking with real SMTP functionality
-        /// </summary>
-        public async Task<bool> SendCoreTestEmailAsync(string? testEmail = null)
-        {
-            try
-            {
-                // Use a default test email if none provided
-                testEmail = testEmail ?? "admin-test@example.com";
-                
-                // Check if email configuration is valid
-                if (!_config.IsEmailConfigurationValid)
-                {
-                    _telemetry?.TrackEvent("EmailService_ConfigurationInvalid", new Dictionary<string, string>
-                    {
-                        ["EmailType"] = "CoreTest",
-                        ["Reason"] = "Email configuration not valid",
-                        ["Platform"] = "Windows"
-                    });
-                    return false;
-                }
-                
-                // Create basic test email content
-                string subject = "ASTB Prep Core Email Test - ETAPA 1";
-                // The body is a verbatim interpolated string, so its line breaks and leading
-                // spaces are sent as written. It includes the SMTP server, port and sender
-                // address, but no password.
-                string body = $@"
-CORE EMAIL TEST - ETAPA 1
-
-This is a test email to validate the core Gmail SMTP functionality for the Windows WinUI 3 .NET application.
-
-Test Information:
-- Platform: Windows WinUI 3 .NET
-- Email Service: Gmail SMTP with MailKit
-- Generated: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss UTC}
-- Test Email: {testEmail}
-
-Configuration Details:
-- SMTP Server: {_config.GmailSmtpServer}
-- SMTP Port: {_config.GmailSmtpPort}
-- From Email: {_config.GmailUsername}
-- From Name: {_config.EmailFromName}
-
-ETAPA 1 completion status: Gmail SMTP integration test
-
-If you received this email, the core functionality is working correctly.
-        ";
-                
-                // Send the test email
-                bool success = await SendEmailAsync(testEmail, subject, body, "CoreTest", GenerateId("CORE_TEST"));
-                
-                if (success)
-                {
-                    _telemetry?.TrackEvent("EmailService_CoreTestSent", new Dictionary<string, string>
-                    {
-                        ["EmailType"] = "CoreTest",
-                        ["Recipient"] = testEmail,
-                        ["Platform"] = "Windows",
-                        ["ConfigurationValid"] = _config.IsEmailConfigurationValid.ToString()
-                    });
-                    
-                    return true;
-                }
-                else
-                {
-                    _telemetry?.TrackEvent("EmailService_CoreTestFailed", new Dictionary<string, string>
-                    {
-                        ["EmailType"] = "CoreTest",
-                        ["Recipient"] = testEmail,
-                        ["Reason"] = "SMTP send failed",
-                        ["Platform"] = "Windows"
-                    });
-                    
-                    return false;
-                }
-            }
-            catch (Exception ex)
-            {
-                _telemetry?.TrackException(ex, new Dictionary<string, string>
-                {
-                    ["EmailType"] = "CoreTest",
-                    ["Operation"] = "SendCoreTestEmailAsync"
-                });
-                return false;
-            }
-        }
-
-        // ======================================================
         // LORE: ETAPA 2 CONSULTATION & PAYMENT EMAIL METHODS
         // ======================================================
         
@@ -1131,7 +879,7 @@ If you received this email, the core functionality is working correctly.
                 // The connection is opened with StartTls, so it starts as plain text on the
                 // configured port and is upgraded before authentication. That sends the
                 // credentials only over TLS.
-                await client.ConnectAsync(_config.GmailSmtpServer, _config.GmailSmtpPort, SecureSocketOptions.StartTls);
+                await client.ConnectAsync(_config.SmtpHost, _config.SmtpPort, SecureSocketOptions.StartTls);
                 await client.AuthenticateAsync(_config.GmailUsername, _config.GmailAppPassword);
                 await client.SendAsync(message);
                 // Passing true sends QUIT for a clean close. This happens only after a successful
@@ -1161,8 +909,8 @@ If you received this email, the core functionality is working correctly.
                 
                 _telemetry?.TrackEmailEvent(emailType, emailId, message.To.ToString(), message.Subject, false, smtpErrorMessage, new Dictionary<string, string>
                 {
-                    ["SmtpHost"] = _config.GmailSmtpServer,
-                    ["SmtpPort"] = _config.GmailSmtpPort.ToString(),
+                    ["SmtpHost"] = _config.SmtpHost,
+                    ["SmtpPort"] = _config.SmtpPort.ToString(),
                     ["ConfigurationValid"] = _config.IsEmailConfigurationValid.ToString().ToLowerInvariant()
                 });
                 

@@ -10,7 +10,6 @@ using MailKit.Net.Smtp;
 using MailKit.Security;
 using System.Threading;
 using System.Linq;
-using Google.Cloud.Firestore;
 
 namespace QuadeLia.Services
 {

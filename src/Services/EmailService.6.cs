@@ -9,7 +9,6 @@ using System.Text.Json.Serialization;
 using QuadeLia.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Google.Cloud.Firestore;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -19,7 +18,6 @@ using Newtonsoft.Json.Linq;
 using MailKit.Net.Smtp;
 using MailKit;
 using Microsoft.UI.Xaml.Media;
-using QuadeLia.Services.Backend;
 
 namespace QuadeLia.Services;
 
@@ -368,7 +366,7 @@ public partial class EmailService
     /// <summary>
     /// ETAPA 5: Submit consultation request through Firestore and, optionally, the legacy email system
     /// </summary>
-    public async Task<bool> SubmitConsultationRequest(
+    internal async Task<bool> SubmitConsultationRequest(
         string clientName, 
         string clientEmail, 
         string clientPhone,

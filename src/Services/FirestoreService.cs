@@ -137,6 +137,13 @@ namespace QuadeLia.Services
         }
         
         /// <summary>
+        /// The consultation price at the moment of submission, read fresh rather than from the
+        /// cache, so the agreed price stored with the request is the one the client is quoted.
+        /// </summary>
+        public static Task<ConsultationPricing> GetLockedConsultationPricingAsync()
+            => PricingService.Instance.GetPricingAsync(forceRefresh: true);
+
+        /// <summary>
         /// Create a new consultation document in Firestore
         /// This replaces the JavaScript SDK call in consultation-modal.js that was causing
         /// Windows crashes. The Google Cloud Firestore .NET SDK handles this natively

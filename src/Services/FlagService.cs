@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Google.Cloud.Firestore;
 using QuadeLia.Services;
 
 namespace QuadeLia.Services

@@ -1329,7 +1329,7 @@ public sealed class FullRunHost
                     FullAstbQaOverrides.IsShortened, DateTime.UtcNow);
                 // Returning false drops the change, but outcome still carries the record's verdict
                 // back to the caller.
-                if (outcome != FullRunCompletionOutcome.Completed) return false;
+                if (outcome != FullRunCompletionOutcome.Applied) return false;
                 // An ACT completion resolves the result id named by the last part of its resultRef.
                 if (planCode == "ACT")
                 {
@@ -1348,7 +1348,7 @@ public sealed class FullRunHost
         if (committed is not null) FullRunMembership.Invalidate();
         // Triggers a resync after a durable completion. It is NOT an acknowledgement
         // that the cloud has the result.
-        if (outcome == FullRunCompletionOutcome.Completed && committed is not null)
+        if (outcome == FullRunCompletionOutcome.Applied && committed is not null)
             NotifyDurableCloudMutation(committed.RunId);
         return outcome;
     }

@@ -26,7 +26,7 @@ internal static class FullTestSessionRuntimeHost
         // again.
         _started = true;
         FullTestCloudRoute route = ResolveRoute();
-        if (route == FullTestCloudRoute.RuntimeStaysClosed) return null;
+        if (route == FullTestCloudRoute.Disabled) return null;
         string version = AppVersionService.Instance.GetCurrentAppVersion()
                          ?? string.Empty;
         // Activation needs a real app version; when it is missing or invalid, the runtime stays
@@ -87,9 +87,9 @@ internal static class FullTestSessionRuntimeHost
         // With every flag false, the route the policy gives for a plain production install is
         // used.
         return FullTestCloudRoutePolicy.Decide(
-            productionCanaryArtifact: false,
-            betaProgramAccount: false,
-            productionCanaryEligible: false);
+            emulatorRequested: false,
+            emulatorValid: false,
+            offSwitch: false);
     }
 }
 

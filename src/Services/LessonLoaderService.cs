@@ -1,5 +1,3 @@
-using ASTBV2.Models.Firestore;
-
 namespace QuadeLia.Services;
 
 /// <summary>

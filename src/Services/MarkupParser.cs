@@ -2861,7 +2861,7 @@ namespace QuadeLia.Services
             // construction produces the unavailable fallback instead.
             try
             {
-                var matrixControl = new MatrixControl(matrixValue, baseFontSize, textScaleFactor)
+                var matrixControl = new MatrixControl(matrixValue.ToArray(), baseFontSize, textScaleFactor)
                 {
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center

@@ -351,3 +351,29 @@ public sealed class NetworkConditionMonitor : INotifyPropertyChanged
 
     #endregion
 }
+
+/// <summary>
+/// The kind of the fastest active network interface.
+/// </summary>
+public enum NetworkConnectionType
+{
+    Unknown,
+    None,
+    Ethernet,
+    WiFi,
+    Mobile,
+    Other
+}
+
+/// <summary>
+/// Connection quality estimated from the interface type and its link speed.
+/// </summary>
+public enum NetworkQuality
+{
+    Unknown,
+    None,
+    Poor,
+    Fair,
+    Good,
+    Excellent
+}

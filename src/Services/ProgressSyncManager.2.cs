@@ -1,12 +1,8 @@
 using QuadeLia.Services.FullTestSession;
-using QuadeLia.Utilities;
 using QuadeLia.Views;
-using QuadeLia.Views.Badges.Services;
-using QuadeLia.Views.DailyActivity.Models;
 using QuadeLia.Views.Tests.PBM.DLTSimulator.Models;
 using QuadeLia.Views.Tests.PBM.DLTSimulator.Services;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Services;
-using QuadeLia.Views.Tests.PBM.TietaSimulator.Services;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Services;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using QuadeLia.Models;
 using QuadeLia.Services.FullTestSession;
-using Google.Cloud.Firestore;
 using Microsoft.UI.Dispatching;
 
 namespace QuadeLia.Services

@@ -1,16 +1,11 @@
 using QuadeLia.Models;
-using QuadeLia.Views.CSTA;
 using QuadeLia.Views.Tests;
 using QuadeLia.Views.Tests.PBM.ACTSimulator;
 using QuadeLia.Views.Tests.PBM.ACTSimulator.Engine;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Models;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Services;
-using QuadeLia.Views.Tests.PBM.RCSimulator.Targets;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Models;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Services;
-using QuadeLia.Views.Tests.PBM.UAVSimulator.UI;
-using QuadeLia.Views.Tests.PBM.UAVSimulator.ViewModels;
-using QuadeLia.Views.Tests.PBM.UnifiedHistory;
 using CommunityToolkit.Mvvm.Messaging;
 using SQLite;
 using System;
@@ -20,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using static QuadeLia.Views.Tests.PBM.ACTSimulator.Engine.ACTRawLogClassifier;
-using QuadeLia.Views.Tests.UnifiedHistory;
 
 namespace QuadeLia.Services
 {

@@ -514,10 +514,11 @@ namespace QuadeLia.Services
                             
                             // Create synthetic update info for testing database
                             var testingUpdateInfo = new CloudUpdateCheckResult(
-                                currentLocalVersion: currentVersion,
-                                latestAvailableVersion: testingVersion,
-                                updateAvailable: true,
-                                isTestingVersion: true
+                                currentVersion: currentVersion,
+                                latestVersion: testingVersion,
+                                isUpdateAvailable: true,
+                                isTestingVersion: true,
+                                errorMessage: string.Empty
                             );
                             
                             // The result is cached even outside the syllabus context. Only the

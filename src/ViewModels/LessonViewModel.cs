@@ -11,7 +11,7 @@ namespace QuadeLia.ViewModels;
 public partial class LessonViewModel : ObservableObject
 {
     private readonly Action onNavigateBack;
-    private readonly LessonContentService lessonContentService;
+    private readonly CloudLessonLoaderService lessonContentService;
 
     [ObservableProperty]
     private string lessonTitle = string.Empty;
@@ -46,7 +46,7 @@ public partial class LessonViewModel : ObservableObject
     public LessonViewModel(Action onNavigateBack)
     {
         this.onNavigateBack = onNavigateBack;
-        this.lessonContentService = new LessonContentService();
+        this.lessonContentService = CloudLessonLoaderService.Instance;
     }
 
     public void SetLesson(string lessonTitle, Subject subject)
@@ -224,7 +224,7 @@ public partial class LessonViewModel : ObservableObject
                 (Subject.MechanicalComprehension, "Forces")
             };
             
-            var contentService = new LessonContentService();
+            var contentService = CloudLessonLoaderService.Instance;
             int successCount = 0;
             
             foreach (var (subject, title) in testCases)
@@ -259,13 +259,13 @@ public partial class LessonViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Tests bulk and individual lesson loading through LessonContentService
+    /// Tests bulk and individual lesson loading through CloudLessonLoaderService
     /// </summary>
     public static async Task TestIOSStyleLoadingAsync()
     {
         try
         {
-            var contentService = new LessonContentService();
+            var contentService = CloudLessonLoaderService.Instance;
             
             // Test 1: Bulk loading
             var mathLessons = await contentService.LoadLessonsForSubjectAsync(Subject.MathSkills);

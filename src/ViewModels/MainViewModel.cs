@@ -80,4 +80,26 @@ namespace QuadeLia.ViewModels
             OnPropertyChanged(nameof(IsAccountActive));
         }
     }
+
+    /// <summary>
+    /// A navigation button: its title and the tab index it carries. Account (5) and HelpSupport (6)
+    /// open popups instead of tabs; MainWindow compares button tags with their indexes.
+    /// </summary>
+    public sealed class NavigationOption
+    {
+        public static readonly NavigationOption Account = new NavigationOption("Account", 5);
+        public static readonly NavigationOption HelpSupport = new NavigationOption("Help & Support", 6);
+
+        public NavigationOption(string title, int index)
+        {
+            Title = title;
+            Index = index;
+        }
+
+        public string Title { get; }
+
+        public int Index { get; }
+
+        public static explicit operator int(NavigationOption option) => option.Index;
+    }
 }

@@ -136,8 +136,8 @@ namespace QuadeLia.ViewModels
                 // property.
                 foreach (var option in SyllabusCellOptions)
                 {
-                    if (option.TotalLessons == 0)
-                        System.Diagnostics.Debug.WriteLine($"STARTUP: {option.Title} - {option.CompletedLessons}/{option.TotalLessons} (NO LESSONS DATA!)");
+                    if (option.NumberOfTotalLessons == 0)
+                        System.Diagnostics.Debug.WriteLine($"STARTUP: {option.Title} - {option.NumberOfLessonsComplete}/{option.NumberOfTotalLessons} (NO LESSONS DATA!)");
                 }
             }
             catch (Exception ex)

@@ -1,9 +1,9 @@
 using QuadeLia.Models;
 using QuadeLia.Services;
-using QuadeLia.ViewModels;
 using QuadeLia.Views.Tests;
 using QuadeLia.Views.Tests.PBM.RCSimulator;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Models;
+using RCTrainingMode = QuadeLia.Views.Tests.PBM.RCSimulator.Models.RCTrainingMode;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Services;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Services;
 using Microsoft.UI;
@@ -3015,7 +3015,7 @@ namespace QuadeLia.Views
         /// <summary>
         /// Handle window activation to ensure focus is maintained (fixes Bluetooth keyboard frozen input)
         /// </summary>
-        private void Window_Activated(object sender, WindowActivatedEventArgs e)
+        private void Window_Activated(object sender, Microsoft.UI.Xaml.WindowActivatedEventArgs e)
         {
             System.Diagnostics.Debug.WriteLine($"[WINDOW_FOCUS] Window activated with state: {e.WindowActivationState}");
             

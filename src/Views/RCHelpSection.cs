@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using System;
 using System.Threading.Tasks;
 using QuadeLia.Services;
-using QuadeLia.Theme;
 
 namespace QuadeLia.Views
 {

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuadeLia.Models;
 using QuadeLia.Services;
-using QuadeLia.Services.FeedbackManager;
+using static QuadeLia.Services.FeedbackManager;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

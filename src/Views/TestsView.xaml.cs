@@ -1024,7 +1024,7 @@ public sealed partial class TestsView : UserControl
                     var (payload, kind) = await FullRunResultEmbedding.CaptureSimulatorAsync(finishedCode!, attemptId!, outcome.ResultId, null, true);
                     var attempt = await FullRunHost.Shared.CompleteAsync(ctx!.SessionId, finishedCode!, attemptId!,
                         FullRunHost.ResultRefFor(finishedCode!, attemptId!, outcome.ResultId), payload, kind);
-                    if (attempt != FullRunLegAttemptResult.Saved)
+                    if (attempt != FullRunCompletionOutcome.Applied)
                     {
                         await ShowSaveFailureDialogAsync();
                         return;

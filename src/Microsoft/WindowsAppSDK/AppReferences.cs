@@ -99,7 +99,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         /// ModuleInitializer runs when the assembly loads, before App or any WinUI type is touched.
         /// The runtime deployment must be checked before the first XAML call.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
             WindowsAppRuntime.DeploymentManagerCS.AutoInitialize.AccessWindowsAppSDK();

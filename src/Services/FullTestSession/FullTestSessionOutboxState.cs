@@ -17,7 +17,7 @@ public static class FullTestSessionOutboxState
     {
         var hashes = new HashSet<string>(StringComparer.Ordinal);
         foreach (var type in new[] { "all", "anit", "acad", "sims", "oar" })
-            hashes.Add(FullRunCanonicalJson.BundledSnapshot(type).Hash);
+            hashes.Add(FullRunCanonicalJson.BundledSnapshot(type).LockHash);
         return hashes;
     }
 

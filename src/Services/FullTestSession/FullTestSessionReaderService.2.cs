@@ -126,7 +126,7 @@ public sealed class FullTestSessionReaderService
                 // Only follow-up results are held, and only one of them. A newer result replaces
                 // the held one when its FollowUp value is at least as high, and plain results with
                 // no subscriber are dropped.
-                if (result is { FollowUp: not FullTestSessionFollowUp.None } &&
+                if (result is { FollowUp: not FullTestSessionScanFollowUp.None } &&
                     (_unobservedScan is null || result.FollowUp >= _unobservedScan.FollowUp))
                 {
                     _unobservedScan = result;
@@ -920,7 +920,7 @@ public sealed class FullTestSessionReaderService
         IReadOnlyList<FullTestSessionSessionDoc> docs,
         FullTestSessionMirrorCommitResult commit)
         => docs.Where((doc, i) => commit.Committed && i < commit.Dispositions.Count &&
-                 (commit.Dispositions[i] == FullTestSessionMergeDisposition.Inserted ||
+                 (commit.Dispositions[i] == FullTestSessionMergeDisposition.Added ||
                   commit.Dispositions[i] == FullTestSessionMergeDisposition.Updated ||
                   commit.Dispositions[i] == FullTestSessionMergeDisposition.Identical))
             .ToList();

@@ -1,4 +1,2 @@
-using Google.Cloud.Firestore;
-using QuadeLia.Services.Firebase;
 
 namespace QuadeLia.Services.FullTestSession;

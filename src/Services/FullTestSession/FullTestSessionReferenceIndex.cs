@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Google.Cloud.Firestore;
-using QuadeLia.Services.Firebase;
 
 namespace QuadeLia.Services.FullTestSession;
 

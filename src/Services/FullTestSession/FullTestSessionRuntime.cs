@@ -550,7 +550,7 @@ namespace QuadeLia.Services.FullTestSession
             bool requested = plan is not null && plan.Requested;
             bool planValid = plan is not null && plan.IsValid;
             var route = FullTestCloudRoutePolicy.Decide(requested, planValid, offSwitch);
-            if (route == FullTestCloudRoute.Off)
+            if (route == FullTestCloudRoute.Disabled)
             {
                 // An Off route blocks activation; a requested emulator plan is reported as
                 // debug-only.

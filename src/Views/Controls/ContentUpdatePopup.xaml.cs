@@ -395,12 +395,11 @@ namespace QuadeLia.Views.Controls
                 
                 // A missing version is shown as "unknown" rather than left empty.
                 string version = _updateInfo?.LatestVersion ?? "unknown";
-                // autoDismissSeconds is 0, and the popup closes through onClose, which also
+                // autoDismissSeconds is 0, and the popup closes through onDismiss, which also
                 // invokes _onDownloadCompleted.
                 DownloadSuccess.Initialize(
                     version,
-                    onContinue: null,
-                    onClose: () => 
+                    onDismiss: () => 
                     {
                         _onDownloadCompleted?.Invoke();
                         _ = AnimateExitAndDismissAsync();
@@ -444,7 +443,7 @@ namespace QuadeLia.Views.Controls
                         // Restart download
                         DownloadButton_Click(null!, null!);
                     },
-                    onDismiss: () => 
+                    onCancel: () => 
                     {
                         // Dismissing after an error runs the same exit path, so _onSkipRequested
                         // is invoked.

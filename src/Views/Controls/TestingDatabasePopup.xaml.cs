@@ -362,8 +362,7 @@ namespace QuadeLia.Views.Controls
 
             // Initialize progress view
             DownloadProgress.Initialize(
-                downloadService: null, // Service passed separately via progress tracker
-                onInstallationCompleteCallback: () =>
+                onDownloadComplete: () =>
                 {
                     // Installation completed successfully!
                     _onDownloadCompleted?.Invoke();
@@ -397,15 +396,13 @@ namespace QuadeLia.Views.Controls
                 // versionId falls back to "unknown" when metadata is missing, so Initialize always
                 // receives a non-null string.
                 DownloadSuccess.Initialize(
-                    versionId: versionId,
-                    onCloseCallback: null, // No Close button - just show success message
-                    onCloseCompleteCallback: () =>
+                    version: versionId,
+                    onDismiss: () =>
                     {
                         // Success message shown, now close popup and continue
                         _onDownloadCompleted?.Invoke();
                         _ = AnimateExitAndDismissAsync();
-                    },
-                    attachmentsCount: 0 // No attachments count needed for testing databases
+                    }
                 );
             });
         }
@@ -438,13 +435,13 @@ namespace QuadeLia.Views.Controls
                 // Initialize error view with callbacks
                 DownloadError.Initialize(
                     errorMessage: friendlyMessage,
-                    errorDetails: errorMessage,
-                    onRetryCallback: () =>
+                    detailMessage: errorMessage,
+                    onRetry: () =>
                     {
                         // Hide error, show progress again
                         DownloadButton_Click(null, null);
                     },
-                    onCloseCallback: () =>
+                    onCancel: () =>
                     {
                         // Closing from the error view goes through the same exit path as Skip, so
                         // the owner sees it as _onSkipRequested, not as a completion.

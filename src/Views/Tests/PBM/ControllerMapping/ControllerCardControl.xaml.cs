@@ -391,8 +391,8 @@ public sealed partial class ControllerCardControl : UserControl, System.Componen
 
         // A missing list counts as zero. For example, three mapped buttons and no axes give "3
         // buttons, 0 axes mapped".
-        var buttonCount = _controller.Buttons?.Count(b => b.MappedAction != ControllerAction.None) ?? 0;
-        var axisCount = _controller.Axes?.Count(a => a.MappedAction != ControllerAction.None) ?? 0;
+        var buttonCount = _controller.Buttons?.Count(b => b.MappedAction != ControllerAction.Unassigned) ?? 0;
+        var axisCount = _controller.Axes?.Count(a => a.MappedAction != ControllerAction.Unassigned) ?? 0;
 
         return $"{buttonCount} buttons, {axisCount} axes mapped";
     }

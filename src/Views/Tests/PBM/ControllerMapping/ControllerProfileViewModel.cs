@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using QuadeLia.Common;
 using QuadeLia.Controllers.Models;
 
 namespace QuadeLia.Views.Tests.PBM.ControllerMapping

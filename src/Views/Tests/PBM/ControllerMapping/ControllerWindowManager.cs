@@ -1,6 +1,5 @@
 using System;
 using Microsoft.UI.Xaml;
-using QuadeLia.Common;
 
 namespace QuadeLia.Views.Tests.PBM.ControllerMapping
 {

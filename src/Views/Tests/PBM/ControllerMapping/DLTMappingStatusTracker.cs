@@ -1,4 +1,3 @@
-using QuadeLia.Common;
 using QuadeLia.Controllers.Models;
 using QuadeLia.Controllers.Services;
 

@@ -230,12 +230,12 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator.Services
             if (firstController == null || firstController.Buttons.Count < 2) return;
 
             // Map first two buttons for DLT if not already mapped
-            if (firstController.Buttons[0].MappedAction == ControllerAction.None)
+            if (firstController.Buttons[0].MappedAction == ControllerAction.Unassigned)
             {
                 firstController.Buttons[0].MappedAction = ControllerAction.DLTLeftButton;
             }
 
-            if (firstController.Buttons[1].MappedAction == ControllerAction.None)
+            if (firstController.Buttons[1].MappedAction == ControllerAction.Unassigned)
             {
                 firstController.Buttons[1].MappedAction = ControllerAction.DLTRightButton;
             }

@@ -357,18 +357,18 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Models
             if (axisMode == MovementAxisMode.VerticalOnly)
             {
                 double repulsionY = 0.0;
-                double distFromTop = currentPosition.Y - bounds.Top;
-                if (distFromTop < REPULSION_ZONE && distFromTop > 0)
+                double distTop = currentPosition.Y - bounds.Top;
+                if (distTop < REPULSION_ZONE && distTop > 0)
                 {
-                    double proximity = (REPULSION_ZONE - distFromTop) / REPULSION_ZONE;
+                    double proximity = (REPULSION_ZONE - distTop) / REPULSION_ZONE;
                     // Vertical-only mode pushes 20% harder when already moving toward that edge.
                     double movingToward = (currentVelocity.Y < 0) ? 1.2 : 1.0;
                     repulsionY += BOUNDARY_REPULSION_STRENGTH * proximity * proximity * movingToward;
                 }
-                double distFromBottom = bounds.Bottom - currentPosition.Y;
-                if (distFromBottom < REPULSION_ZONE && distFromBottom > 0)
+                double distBottom = bounds.Bottom - currentPosition.Y;
+                if (distBottom < REPULSION_ZONE && distBottom > 0)
                 {
-                    double proximity = (REPULSION_ZONE - distFromBottom) / REPULSION_ZONE;
+                    double proximity = (REPULSION_ZONE - distBottom) / REPULSION_ZONE;
                     double movingToward = (currentVelocity.Y > 0) ? 1.2 : 1.0;
                     repulsionY -= BOUNDARY_REPULSION_STRENGTH * proximity * proximity * movingToward;
                 }

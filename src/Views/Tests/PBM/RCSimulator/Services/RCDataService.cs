@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using SQLite;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Models;
 using QuadeLia.Models;
+using RCTrainingMode = QuadeLia.Views.Tests.PBM.RCSimulator.Models.RCTrainingMode;
 using QuadeLia.Services;
 using System.Diagnostics;
 
@@ -35,6 +36,15 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Services
             databasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvveRa.db3");
             database = new SQLiteAsyncConnection(databasePath, storeDateTimeAsTicks: true);
             
+        }
+
+        /// <summary>
+        /// Constructs an RCDataService using an explicit database file path. Intended for testing.
+        /// </summary>
+        internal RCDataService(string testDatabasePath)
+        {
+            databasePath = testDatabasePath;
+            database = new SQLiteAsyncConnection(databasePath, storeDateTimeAsTicks: true);
         }
 
         private async Task InitializeDatabaseAsync()

@@ -30,6 +30,15 @@ namespace QuadeLia.Views.Tests.PBM.TISimulator.Services
         }
 
         /// <summary>
+        /// Constructs a TIDataService using an explicit database file path. Intended for testing.
+        /// </summary>
+        internal TIDataService(string testDatabasePath)
+        {
+            databasePath = testDatabasePath;
+            database = new SQLiteAsyncConnection(databasePath, storeDateTimeAsTicks: true);
+        }
+
+        /// <summary>
         /// Initialize the database and create tables if needed
         /// </summary>
         private async Task InitializeAsync()
