@@ -16,6 +16,7 @@ using QuadeLia.Models;
 using QuadeLia.Services;
 using QuadeLia.Services.Analytics;
 using QuadeLia.Services.FullTestSession;
+using QuadeLia.WindowsAPI;
 
 namespace QuadeLia
 {

@@ -73,14 +73,14 @@ namespace QuadeLia.Extensions
 
             // Wheel up (positive delta) moves the view left; the result is clamped to the
             // scrollable range.
-            double newOffset = Math.Clamp(
+            double newOffset = System.Math.Clamp(
                 scrollViewer.HorizontalOffset - wheelDelta,
                 0,
                 scrollViewer.ScrollableWidth);
 
             // Under half a pixel of movement, at either edge, the event is left unhandled so
             // parent scrollers can take it.
-            if (Math.Abs(newOffset - scrollViewer.HorizontalOffset) < 0.5)
+            if (System.Math.Abs(newOffset - scrollViewer.HorizontalOffset) < 0.5)
                 return;
 
             scrollViewer.ChangeView(newOffset, null, null, disableAnimation: true);

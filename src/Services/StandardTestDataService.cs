@@ -401,8 +401,8 @@ public class StandardTestDataService : IDisposable
         try
         {
             // Not awaited. Only a synchronous throw while starting the upload is caught here, and
-            // faults inside the returned task are not seen by this method.
-            _ = completedTestData.UploadToFirebaseAsync();
+            // faults inside the upload are not seen by this method.
+            completedTestData.UploadToFirebaseAsync();
         }
         catch (Exception ex)
         {

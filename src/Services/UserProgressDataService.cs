@@ -244,7 +244,7 @@ namespace QuadeLia.Services
                         PassThresholdPercent = tiExamSubstance ? 80 : 80,
                         TotalQuestions = testEntity.QuestionsAsked,
                         CorrectIdentifications = testEntity.QuestionsAnsweredCorrectly,
-                        Questions = questionEntities.Select(question => new TerrainIdentificationQuestion
+                        Questions = questionEntities.Select(question => new QuadeLia.Models.TerrainIdentificationQuestion
                         {
                             QuestionUUID = Guid.NewGuid(),
                             CorrectTerrainType = question.CorrectAnswer,

@@ -394,9 +394,9 @@ namespace QuadeLia.Views
             GameHost?.StartGame(
                 targetEar,
                 TimeSpan.FromSeconds(activeSessionDurationSeconds),
-                isTwoSessionRun: isTwoSessionRun,
+                fullModeEarSwitching: isTwoSessionRun,
                 isFinalSession,
-                preAudioDelayMs: preAudioDelayMs);
+                preAudioStartupDelayMs: preAudioDelayMs);
         }
 
         private void HandleSessionComplete(List<DLTScoreData> sessionScores)
@@ -439,8 +439,8 @@ namespace QuadeLia.Views
             BreakHost.Children.Clear();
             ApplyBreakHostContentInset(useInset: false);
             activeBreakView = new DLTBreakView(
-                sessionNumber: 2,
-                onComplete: () => DispatcherQueue.TryEnqueue(OnBreakReadyForSession2));
+                nextSessionNumber: 2,
+                onBreakComplete: () => DispatcherQueue.TryEnqueue(OnBreakReadyForSession2));
 
             BreakHost.Children.Add(activeBreakView);
             BreakHost.Visibility = Visibility.Visible;
@@ -778,7 +778,7 @@ namespace QuadeLia.Views
             // left untouched.
             if (BreakHost.Visibility == Visibility.Visible && activeBreakView != null)
             {
-                activeBreakView.SetBreakTimersPaused(pause: true);
+                activeBreakView.SetBreakTimersPaused(paused: true);
                 return;
             }
 
@@ -799,7 +799,7 @@ namespace QuadeLia.Views
         {
             if (BreakHost.Visibility == Visibility.Visible && activeBreakView != null)
             {
-                activeBreakView.SetBreakTimersPaused(pause: false);
+                activeBreakView.SetBreakTimersPaused(paused: false);
                 return;
             }
 

@@ -20,7 +20,6 @@ using Windows.Storage.Streams;
 using Microsoft.UI;
 using QuadeLia.Extensions.Math;
 using QuadeLia.Views.Tests.PBM.UAVSimulator;
-using QuadeLia.Views.Components;
 
 namespace QuadeLia.Views;
 

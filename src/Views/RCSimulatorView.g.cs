@@ -61,7 +61,7 @@ namespace QuadeLia.Views
         {
             analyticsRun?.Cancel();
             menuScene = new RCMenuScene(
-                onNavigateBack: HandleBackNavigation,
+                onBackPressed: HandleBackNavigation,
                 onStartGame: HandleStartGame
             );
             ScenePresenter.Content = menuScene;
@@ -201,7 +201,7 @@ namespace QuadeLia.Views
             var run = analyticsRun;
             int sectionCompleted = 0;
             gameView = new RCGameView(
-                onNavigateBack: HandleGameBackNavigation,
+                onBackPressed: HandleGameBackNavigation,
                 onTestComplete: (data) =>
                 {
                     var firstCompletion = Interlocked.Exchange(ref sectionCompleted, 1) == 0;
@@ -209,9 +209,9 @@ namespace QuadeLia.Views
                     if (!owns) run?.Cancel();
                     HandleTestComplete(data, owns ? run : null);
                 },
-                selectedMode: modeToUse,
-                selectedEar: earToUse,
-                sessionOptions: sessionOptions
+                selectedTrainingMode: modeToUse,
+                selectedTargetEar: earToUse,
+                gameSessionOptions: sessionOptions
             );
             pendingSelectedMode = null;
             pendingSelectedEar = null;
@@ -368,7 +368,7 @@ namespace QuadeLia.Views
         {
             threeSectionsResultsView = new RCThreeSectionsResultsView(
                 threeSectionsData,
-                onBackToMenu: () => ShowMenuScene()
+                navigateBack: () => ShowMenuScene()
             );
             ScenePresenter.Content = threeSectionsResultsView;
         }
@@ -377,7 +377,7 @@ namespace QuadeLia.Views
         {
             fullModeResultsView = new RCFullResultsView(
                 fullModeData,
-                onBackToMenu: () => ShowMenuScene()
+                navigateBack: () => ShowMenuScene()
             );
             ScenePresenter.Content = fullModeResultsView;
         }
@@ -427,8 +427,8 @@ namespace QuadeLia.Views
                 : RCTrainingMode.TBDL;
             
             breakView = new RCBreakView(
-                completedSectionIndex: completedSectionIndex,
-                nextSectionMode: nextSectionMode,
+                completedSectionNumber: completedSectionIndex,
+                nextMode: nextSectionMode,
                 onBreakComplete: HandleThreeSectionsBreakComplete);
             ScenePresenter.Content = breakView;
         }
@@ -444,15 +444,15 @@ namespace QuadeLia.Views
             var afterEmergencyBreak = nextKind == RCFullBlockKind.EmergencyCombo;
             RCBreakView? breakScene = null;
             breakScene = new RCBreakView(
-                completedSectionIndex: completedSectionIndex,
-                nextSectionMode: RCTrainingMode.Combo,
+                completedSectionNumber: completedSectionIndex,
+                nextMode: RCTrainingMode.Combo,
                 onBreakComplete: HandleFullModeBreakComplete,
                 totalSections: blockCount,
-                isFullMode: true,
-                nextFullBlockKind: nextKind,
-                nextBlockNumber: blockNumber,
-                isListeningPreBreak: nextKind == RCFullBlockKind.ListeningCombo,
-                onProceduresReviewComplete: afterEmergencyBreak
+                useBlockLabel: true,
+                fullModeNextBlock: nextKind,
+                fullModeNextBlockNumber: blockNumber,
+                headphoneCheckBeforeCountdown: nextKind == RCFullBlockKind.ListeningCombo,
+                onBeforeFinalCountdown: afterEmergencyBreak
                     ? () => ShowFullModeEmergencyProceduresBeforeCombo(() =>
                     {
                         ScenePresenter.Content = breakScene!;
@@ -514,7 +514,7 @@ namespace QuadeLia.Views
         private void ShowFullModeEmergencyProceduresBeforeCombo(Action onContinue)
         {
             fullModeEmergencyProceduresView = new RCEmergencyProceduresView(
-                onContinueToNextSection: onContinue);
+                onContinuePressed: onContinue);
             ScenePresenter.Content = fullModeEmergencyProceduresView;
         }
 
@@ -522,8 +522,8 @@ namespace QuadeLia.Views
         {
             resultView = new QuadeLia.Views.Tests.PBM.RCSimulator.RCResultView(
                 results,
-                onBackToMenu: () => ShowMenuScene(),
-                onPlayAgain: HandlePlayAgain
+                navigateBack: () => ShowMenuScene(),
+                playAgain: HandlePlayAgain
             );
             ScenePresenter.Content = resultView;
         }

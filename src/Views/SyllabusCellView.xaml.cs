@@ -1,5 +1,4 @@
 using QuadeLia.Models;
-using QuadeLia.Utilities;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

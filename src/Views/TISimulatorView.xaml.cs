@@ -54,7 +54,7 @@ namespace QuadeLia.Views
             // replaces it, so only one run is ever live.
             analyticsRun?.Cancel();
             menuScene = new TIMenuScene(
-                onNavigateBack: HandleBackNavigation,
+                onBackPressed: HandleBackNavigation,
                 onStartGame: HandleStartGame
             );
             ScenePresenter.Content = menuScene;
@@ -127,7 +127,7 @@ namespace QuadeLia.Views
                     else
                         this.HandleTestComplete(data);
                 },
-                onPartialExit: stats =>
+                onFullRunLeft: stats =>
                 {
                     // A null stats object still produces an end event, with the reason defaulting
                     // to the menu-exit value.

@@ -137,7 +137,7 @@ namespace QuadeLia.Models.Analytics
                 { "eventId", EventId ?? "" },
                 { "eventType", (!string.IsNullOrWhiteSpace(SchemaEventTypeOverride)
                   ? SchemaEventTypeOverride
-                  : (EventType == SessionEventType.SessionStarted ? "session_started" : EventType.ToString().ToLower())) },
+                  : (EventType == SessionEventType.AppOpened ? "session_started" : EventType.ToString().ToLower())) },
                 { "timestamp", Timestamp },  // Firestore shows as readable date
                 { "dayKey", DayKey ?? Timestamp.ToString("yyyy-MM-dd") },
                 { "sessionId", SessionId ?? "" },
@@ -205,7 +205,7 @@ namespace QuadeLia.Models.Analytics
                 : "";
             // Matches the document's name for starts; other types keep the enum casing here, while
             // the document lowercases them.
-            string evtName = (EventType == SessionEventType.SessionStarted ? "session_started" : EventType.ToString());
+            string evtName = (EventType == SessionEventType.AppOpened ? "session_started" : EventType.ToString());
             return $"SessionEvent[{evtName}] @ {Timestamp:yyyy-MM-dd HH:mm:ss} | DayKey: {DayKey} | Session: {SessionId} | DB: {DatabaseVersionReadable} | App: {AppVersion} (Build {AppBuild}){duration}";
         }
     }

@@ -552,7 +552,7 @@ namespace QuadeLia.Services.FullTestSession
             var route = FullTestCloudRoutePolicy.Decide(requested, planValid, offSwitch);
             if (route == FullTestCloudRoute.Disabled)
             {
-                // An Off route blocks activation; a requested emulator plan is reported as
+                // A Disabled route blocks activation; a requested emulator plan is reported as
                 // debug-only.
                 reason = requested ? "emulator_route_is_debug_only" : "live_cloud_off";
                 return false;

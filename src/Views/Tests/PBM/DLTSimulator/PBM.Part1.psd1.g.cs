@@ -10,7 +10,6 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator {
     /// DLTResultView
     /// </summary>
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IUIElementOverrides")]
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.QuadeLiaVtableClasses.QuadeLia_Views_Tests_PBM_UAVSimulator_UAVResultViewWinRTTypeDetails))]
     public sealed class DLTResultView : global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector {
         
         private readonly global::Microsoft.UI.Xaml.Media.SolidColorBrush successBrush = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 75, 241, 0));

@@ -1,7 +1,7 @@
 using QuadeLia.Services;
 using Xunit;
 
-namespace QuadeLia.Tests;
+namespace QuadeLia.Tests.Shell;
 
 public class CrashLogTests
 {

@@ -1,0 +1,11 @@
+namespace QuadeLia.Views;
+
+/// <summary>
+/// How an answer cell is shown: untouched, marked right, or marked wrong.
+/// </summary>
+public enum AnswerUIVisualState
+{
+    Normal,
+    Correct,
+    Incorrect
+}
