@@ -77,9 +77,9 @@ public partial class EmailService
                         HardQuestionsIncorrect = 1,
                         VeryHardQuestionsCorrect = 1,
                         VeryHardQuestionsIncorrect = 1,
-                        Subject = suite.IsMath ? TestSubject.Math : 
-                                 suite.IsReading ? TestSubject.Reading :
-                                 suite.IsMechanical ? TestSubject.Mechanical : TestSubject.Aviation
+                        Subject = suite.IsMath ? TestSubject.MathKnowledgeSkills : 
+                                 suite.IsReading ? TestSubject.ReadingComprehension :
+                                 suite.IsMechanical ? TestSubject.MechanicalComprehension : TestSubject.AviationNauticalInformation
                     };
 
                     var testFeedback = $"ETAPA 3 TEST - {suite.Name} Test Feedback\r\n\r\n" +

@@ -102,7 +102,7 @@ public sealed class FullRunSessionSummary
         // treated as the "anit" preset; anything else falls back to "acad".
         if (rows.Any(r => r.Subject == TestSubject.AviationNauticalInformation))
         {
-            var astbSubjects = rows.Any(r => r.Subject is TestSubject.Arithmetic or TestSubject.ReadingComprehension or TestSubject.MechanicalComprehension);
+            var astbSubjects = rows.Any(r => r.Subject is TestSubject.MathKnowledgeSkills or TestSubject.ReadingComprehension or TestSubject.MechanicalComprehension);
             if (!astbSubjects)
                 return "anit";
         }

@@ -613,7 +613,7 @@ namespace QuadeLia.Services
             };
         }
 
-        private static string ToCanonicalRCTrainingModeValue(RCTrainingMode mode)
+        private static string ToCanonicalRCTrainingModeValue(QuadeLia.Views.Tests.PBM.RCSimulator.Models.RCTrainingMode mode)
         {
             return RCTrainingModePersistence.ToCanonicalCloudValue(mode);
         }

@@ -44,13 +44,22 @@ namespace QuadeLia.Services
         private static readonly object _settingsLock = new();
 
         // File-based progress storage
-        private static readonly string _progressDirectory =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvveRa");
+        private readonly string _progressDirectory;
 
-        private static readonly string _progressFilePath = Path.Combine(_progressDirectory, "user-progress.json");
+        private readonly string _progressFilePath;
 
         private UserProgressService()
+            : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvveRa"))
         {
+        }
+
+        /// <summary>
+        /// Keeps the progress file in the given folder (tests use a folder they own).
+        /// </summary>
+        internal UserProgressService(string progressDirectory)
+        {
+            _progressDirectory = progressDirectory;
+            _progressFilePath = Path.Combine(_progressDirectory, "user-progress.json");
             // Checked once and cached, so every later settings access is skipped when the app has
             // no package identity.
             _localSettingsAvailable = IsLocalSettingsAvailable();

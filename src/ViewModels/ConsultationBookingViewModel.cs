@@ -47,11 +47,11 @@ public partial class ConsultationBookingViewModel : ObservableObject
         Enum.GetValues(typeof(ServiceStatus)).Cast<ServiceStatus>();
     
     /// <summary>
-    /// Military branch options for Step 3 dropdowns (excludes NotApplicable).
+    /// Military branch options for Step 3 dropdowns (excludes None).
     /// </summary>
     public IEnumerable<MilitaryBranch> MilitaryBranchOptions => 
         Enum.GetValues(typeof(MilitaryBranch)).Cast<MilitaryBranch>()
-              .Where(b => b != MilitaryBranch.NotApplicable);
+              .Where(b => b != MilitaryBranch.None);
     
     /// <summary>
     /// Military branch options for desired branch (Navy/Marines/Coast Guard only).
@@ -262,13 +262,13 @@ public partial class ConsultationBookingViewModel : ObservableObject
                 // Optional fields - always valid
                 return true;
                 
-            // Anyone with a service status other than NoAffiliation must pick a current branch.
+            // Anyone with a service status other than Civilian must pick a current branch.
             // Choosing "Other" as the desired job requires a non-blank specification, which is
             // then appended to the situation text.
             case 2: // Step 3: Program Path
                 // Validate military status and branch requirements
-                if (ProgramInfo.ServiceStatus != ServiceStatus.NoAffiliation && 
-                    ProgramInfo.CurrentBranch == MilitaryBranch.NotApplicable)
+                if (ProgramInfo.ServiceStatus != ServiceStatus.Civilian && 
+                    ProgramInfo.CurrentBranch == MilitaryBranch.None)
                     return false;
                     
                 // If desired job is "Other", the specification field must be filled

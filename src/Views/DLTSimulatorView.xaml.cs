@@ -100,7 +100,7 @@ namespace QuadeLia.Views
             // Time limit and analytics session are captured per game, so the completion callback
             // reports against the run it started, not a later one.
             int configuredSeconds = DLTSettings.Instance.TimeForGame;
-            SimulatorAnalyticsRun run = SimulatorAnalyticsRun.Start("dlt");
+            SimulatorAnalyticsRun run = SimulatorAnalyticsRun.Start("dlt", DLTSettings.Instance.IsControllerConnectedDLT ? "controller" : "keyboard");
             analyticsRun = run;
             // A chosen ear is used once and then cleared, so a replay without a choice falls back
             // to a random ear.

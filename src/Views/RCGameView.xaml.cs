@@ -1365,7 +1365,8 @@ namespace QuadeLia.Views
                 
             try
             {
-                int finalScore = dltIntegration.StopDLT();
+                dltIntegration.StopDLT();
+                int finalScore = dltIntegration.GetScorePercentage();
                 System.Diagnostics.Debug.WriteLine($"DLT: Stopped with final score: {finalScore}%");
             }
             catch (Exception ex)

@@ -14,7 +14,6 @@ using Windows.UI;
 using Microsoft.UI.Dispatching;
 using QuadeLia.Models;
 using QuadeLia.Services;
-using QuadeLia.Services.Firebase;
 using QuadeLia.Extensions.Math;
 using QuadeLia.Services.Analytics;
 

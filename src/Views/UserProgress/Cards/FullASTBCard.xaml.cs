@@ -217,7 +217,7 @@ namespace QuadeLia.Views.UserProgress.Cards
             {
                 DateTaken = FullRunPlan.FormatUserProgressCardDate(testData.DateTaken);
 
-                FullRunKind runKind = testData.IsFullOAR ? FullRunKind.Oar : FullRunKind.FullAstb;
+                FullRunKind runKind = testData.IsFullOAR ? FullRunKind.AcademicOAR : FullRunKind.AcademicASTB;
                 // When no preset can be inferred, an OAR run falls back to the "oar" key so the
                 // title and layout still follow OAR rules. A Full ASTB run without a preset keeps
                 // an empty key.

@@ -270,7 +270,7 @@ namespace QuadeLia.Views.Tests.PBM.ACTSimulator {
 			while (HelpSectionsPanel.Children.Count > 1) {
 				HelpSectionsPanel.Children.RemoveAt(HelpSectionsPanel.Children.Count - 1);
 			}
-			foreach (ACTCopy.HelpSection section in ACTDesktopCopy.MenuHelp(displayProfile.Pass,
+			foreach (ACTCopy.HelpSection section in ACTCopy.MenuHelp(displayProfile.Pass,
 					displayProfile.FullAttemptSeconds, displayProfile.PracticeMinSeconds, displayProfile.PracticeMaxSeconds)) {
 				HelpSectionsPanel.Children.Add(new TIHelpSection {
 					Title = section.Title,

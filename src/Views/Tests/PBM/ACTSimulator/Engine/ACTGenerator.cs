@@ -90,7 +90,7 @@ public sealed class ACTItemGenerator
     {
         // A random number is drawn even when the side is forced, so the random stream advances the
         // same way in both cases.
-        var natural = Random.NextInt(2) == 0 ? ACTSide.UpLeft : ACTSide.UpRight;
+        var natural = Random.NextInt(2) == 0 ? ACTSide.Left : ACTSide.Right;
         var side = ForcedSide ?? natural;
         return type == ACTItemType.Color ? ColorItem(level, side) : ArrowItem(level, side);
     }
@@ -238,8 +238,8 @@ public sealed class ACTItemGenerator
     private static ACTItem Place(ACTItemType type, int level, ACTStimulus top,
         ACTStimulus correct, ACTStimulus wrong, ACTSide side)
         => new(type, level, top,
-            side == ACTSide.UpLeft ? correct : wrong,
-            side == ACTSide.UpLeft ? wrong : correct,
+            side == ACTSide.Left ? correct : wrong,
+            side == ACTSide.Left ? wrong : correct,
             side);
 }
 

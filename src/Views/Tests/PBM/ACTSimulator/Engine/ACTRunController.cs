@@ -47,7 +47,7 @@ public sealed class ACTRunController
             config.Profile.Values.ArrowCount);
         _sequencer = new ACTFullSequencer(random);
         // Only adaptive mode gets an engine. Elsewhere items come from the sequencer.
-        if (config.Mode == ACTMode.Adaptive)
+        if (config.Mode == ACTMode.Practice)
             _adaptive = new ACTAdaptiveEngine(
                 config.Profile.Values.Adaptive,
                 config.ItemTypes,
@@ -164,7 +164,7 @@ public sealed class ACTRunController
         else
         {
             var (type, level) = _sequencer.Next();
-            request = new ACTItemRequest(type, level, Required: true);
+            request = new ACTItemRequest(type, level, IsCurrentLevel: true);
         }
 
         var item = _generator.MakeItem(request.Type, request.Level);

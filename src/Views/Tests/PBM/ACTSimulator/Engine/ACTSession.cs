@@ -1,5 +1,4 @@
 using System;
-using QuadeLia.Models;
 
 namespace QuadeLia.Views.Tests.PBM.ACTSimulator.Engine;
 

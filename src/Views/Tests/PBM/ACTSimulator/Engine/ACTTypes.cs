@@ -109,7 +109,7 @@ namespace QuadeLia.Views.Tests.PBM.ACTSimulator.Engine
         private ACTStimulus(ACTDirection[] arrows) { _arrows = arrows; }
 
         public static ACTStimulus ColorWord(ACTColorName word, ACTColorName ink) => new(word, ink);
-        public static ACTStimulus Arrows(IEnumerable<ACTDirection> row) => new(row.ToArray());
+        public static ACTStimulus Arrows(params IEnumerable<ACTDirection> row) => new(row.ToArray());
 
         /// <summary>
         /// A stimulus is an arrow row exactly when it was built with an array; a colour word never

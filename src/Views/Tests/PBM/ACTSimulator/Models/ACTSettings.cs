@@ -1,7 +1,6 @@
 namespace QuadeLia.Views.Tests.PBM.ACTSimulator.Models;
 
 using System.Text.Json;
-using QuadeLia.Services;
 using QuadeLia.Views.Tests.PBM.ACTSimulator.Engine;
 
 /// <summary>
@@ -33,7 +32,7 @@ public sealed class ACTSettings
 
     /// <summary>The mode the next run will use.</summary>
     public ACTMode Mode { get; private set; }
-    public ACTItemTypesSetting ItemTypes { get; private set; }
+    public ACTItemTypesSetting ItemTypes { get; private set; } = ACTItemTypesSetting.Mixed;
     public bool ShowHints { get; private set; } = true;
     public bool ExplainAnswers { get; private set; } = true;
 
@@ -87,11 +86,11 @@ public sealed class ACTSettings
 
             // An unknown mode or item-type string keeps the current value instead of failing the
             // whole load.
-            if (ReadString(root, ModeKey) is { } rawMode && rawMode.ToMode() is { } mode)
+            if (ReadString(root, ModeKey) is { } rawMode && ACTRawValues.ToMode(rawMode) is { } mode)
                 Mode = mode;
 
             if (ReadString(root, ItemTypesKey) is { } rawItemTypes &&
-                rawItemTypes.ToItemTypesSetting() is { } itemTypes)
+                ACTRawValues.ToItemTypesSetting(rawItemTypes) is { } itemTypes)
                 ItemTypes = itemTypes;
 
             ShowHints = ReadBool(root, ShowHintsKey) ?? ShowHints;

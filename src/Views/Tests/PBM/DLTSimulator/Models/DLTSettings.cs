@@ -63,6 +63,15 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator.Models
             LoadSettings();
         }
 
+        /// <summary>
+        /// Tests point the settings at a file they own.
+        /// </summary>
+        internal DLTSettings(string settingsFilePath)
+        {
+            _settingsFilePath = settingsFilePath;
+            LoadSettings();
+        }
+
         public string TrainingMode
         {
             get { return _trainingMode; }

@@ -57,6 +57,15 @@ public class DLTDataService : IDisposable
     }
 
     /// <summary>
+    /// Tests use a database file they own.
+    /// </summary>
+    internal DLTDataService(string databasePath)
+    {
+        this.databasePath = databasePath;
+        database = new SQLiteAsyncConnection(databasePath);
+    }
+
+    /// <summary>
     /// Initializes the DLT database tables
     /// </summary>
     private async Task InitializeAsync()

@@ -446,7 +446,7 @@ public class RCDLTIntegration : IDisposable
             _ => PreferredTGTEar.Random
         };
 
-        return DLTEarSwitchScheduler.ResolveStartEar(dltEar, random) == TargetEar.Left
+        return DLTEarSwitchScheduler.ResolveStartEar(dltEar, random) == PreferredTGTEar.Left
             ? RCPreferredTargetEar.Left
             : RCPreferredTargetEar.Right;
     }

@@ -2680,6 +2680,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.GameScene
 
         public void HandleVirtualKeyDown(Windows.System.VirtualKey key)
         {
+            if (key == Windows.System.VirtualKey.Escape) HandleBackNavigationRequest();
         }
 
         /// <summary>
