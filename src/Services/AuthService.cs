@@ -1020,7 +1020,7 @@ namespace QuadeLia.Services
                     // This call still owns the fence and the suspension only when the server gave
                     // no usable response or explicitly rejected. Other outcomes leave the fence
                     // for later resolution.
-                    var owns = deletion.Outcome == ACTDeletionOutcome.NoResponse
+                    var owns = deletion.Outcome == ACTDeletionOutcome.NotAttempted
                         || deletion.Outcome == ACTDeletionOutcome.Rejected;
                     // Each cleanup step swallows its own errors, so one failure cannot skip the
                     // others or replace the result already chosen.

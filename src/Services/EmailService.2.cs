@@ -422,7 +422,8 @@ namespace QuadeLia.Services
                             test.SimulatorType,
                             userEmail,
                             test.UserName,
-                            $"ETAPA 2 TEST - {test.Description}\n\nGenerated: {FormatDate()} {FormatTime()}"
+                            $"ETAPA 2 TEST - {test.Description}\n\nGenerated: {FormatDate()} {FormatTime()}",
+                            true
                         );
                         testResults[test.SimulatorType] = success;
                         if (!success) allSuccess = false;
@@ -499,14 +500,10 @@ namespace QuadeLia.Services
                     try
                     {
                         bool success = await SubmitTestFeedback(
-                            test.TestType,
+                            new Models.CompletedTestData(),
                             userEmail,
-                            test.UserName,
-                            test.Category,
-                            $"ETAPA 3 TEST - {test.Description}\n\nGenerated: {FormatDate()} {FormatTime()}",
-                            true,
-                            test.ExpectedOutcome,
-                            test.ActualOutcome
+                            $"ETAPA 3 TEST - {test.TestType} / {test.Category} ({test.UserName}) - {test.Description}\n\nGenerated: {FormatDate()} {FormatTime()}",
+                            true
                         );
                         // Results are keyed by Category, and each category here is unique. A
                         // repeated category would replace the earlier result, not add to the
@@ -580,12 +577,15 @@ namespace QuadeLia.Services
                 {
                     try
                     {
-                        bool success = await SubmitQuestionFeedback(
+                        bool success = await SubmitTestQuestionFeedback(
                             test.TestType,
+                            test.Description,
+                            string.Empty,
+                            string.Empty,
+                            string.Empty,
                             userEmail,
                             test.UserName,
-                            test.Category,
-                            $"ETAPA 3 TEST - {test.Description}\n\nGenerated: {FormatDate()} {FormatTime()}",
+                            $"ETAPA 3 TEST - {test.Category}\n\nGenerated: {FormatDate()} {FormatTime()}",
                             true  // Enable full dual-email for Etapa 3
                         );
                         // Keyed by Category, so each category must be unique for every send to be
@@ -886,7 +886,7 @@ namespace QuadeLia.Services
                 // send, because any earlier failure jumps to the catch.
                 await client.DisconnectAsync(true);
                 
-                _telemetry?.TrackEmailEvent(emailType, emailId, message.To.ToString(), message.Subject, true, "SMTP_Success", new Dictionary<string, string>
+                _telemetry?.TrackEmailEvent(emailType, true, "SMTP_Success", new Dictionary<string, string>
                 {
                     ["Subject"] = message.Subject,
                     ["BodySize"] = message.Body?.ToString()?.Length.ToString() ?? "0",
@@ -907,7 +907,7 @@ namespace QuadeLia.Services
                 // Log error to Firestore using existing SMTPErrors collection
                 await LogSmtpErrorToFirestore(emailId, emailType, smtpErrorMessage, errorCategory, ex, message.To.ToString(), message.Subject);
                 
-                _telemetry?.TrackEmailEvent(emailType, emailId, message.To.ToString(), message.Subject, false, smtpErrorMessage, new Dictionary<string, string>
+                _telemetry?.TrackEmailEvent(emailType, false, smtpErrorMessage, new Dictionary<string, string>
                 {
                     ["SmtpHost"] = _config.SmtpHost,
                     ["SmtpPort"] = _config.SmtpPort.ToString(),

@@ -302,7 +302,7 @@ namespace QuadeLia.Services
             try
             {
                 // Generate a consistent ID for this feedback submission
-                string feedbackId = GenerateId("THEMIS", 12, true);
+                string feedbackId = GenerateId("THEMIS");
                 
                 // In simulation mode, treat all emails as valid to allow testing of both cases
                 // Normally we would use isEmailValid and only send user notifications if false,
@@ -417,7 +417,7 @@ namespace QuadeLia.Services
             try
             {
                 // Generate a consistent ID for this feedback submission
-                string feedbackId = GenerateId("ATHENA", 12, true);
+                string feedbackId = GenerateId("ATHENA");
                 
                 // In simulation mode, treat all emails as valid to allow testing
                 // Normally we would use isEmailValid and only send user notifications if false,
@@ -441,7 +441,7 @@ namespace QuadeLia.Services
                 {
                     ["feedback_id"] = feedbackId,
                     ["test_type"] = testData.TestTitle,
-                    ["score"] = testData.Score.ToString(),
+                    ["score"] = testData.CorrectAnswers.ToString(),
                     ["total_questions"] = testData.TotalQuestions.ToString(),
                     ["user_email"] = userEmail,
                     ["admin_sent"] = adminSent.ToString(),
@@ -482,7 +482,7 @@ namespace QuadeLia.Services
             try
             {
                 // Generate a consistent ID for this feedback submission
-                string feedbackId = GenerateId("THEMIS-Q", 12, true);
+                string feedbackId = GenerateId("THEMIS-Q");
                 
                 // In simulation mode, treat all emails as valid to allow testing
                 bool shouldSendUserNotification = true;
@@ -641,9 +641,9 @@ namespace QuadeLia.Services
         {
             try
             {
-                // These three paths call GenerateId with no prefix, unlike the simulator and test
-                // paths, which use explicit prefixes and a length of 12.
-                string feedbackId = GenerateId();
+                // This path calls GenerateId with an empty prefix, unlike the simulator and test
+                // paths, which use explicit prefixes.
+                string feedbackId = GenerateId(string.Empty);
                 _telemetry?.TrackEmailEvent("SyllabusFeedback_Submit", true, feedbackId, new Dictionary<string, string>
                 {
                     ["Subject"] = subject,
@@ -955,7 +955,9 @@ namespace QuadeLia.Services
             {
                 string subject = $"New ASTB Coaching Session Request Received (#{consultationId})";
                 string body = GenerateConsultantNotificationBody(consultationId, clientName, clientEmail, 
-                    clientPhone, timeZone, availabilityInfo, studyInfo, programInfo, lockedPricing);
+                    clientPhone, timeZone, availabilityInfo, studyInfo, programInfo,
+                    (decimal)lockedPricing.EffectivePrice, lockedPricing.HasActiveSale,
+                    lockedPricing.HasActiveSale ? (decimal?)lockedPricing.BasePrice : null);
                 
                 // Send notification to primary recipient
                 return await SendEmailAsync(_config.PrimaryRecipientEmail, subject, body, 

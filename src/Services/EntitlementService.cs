@@ -145,7 +145,7 @@ namespace QuadeLia.Services
         {
             return _fetchEntitlement != null
                 ? _fetchEntitlement(session)
-                : WindowsFunctionsGatewayService.Instance.GetEntitlementAsync(session.Uid);
+                : WindowsFunctionsGatewayService.Instance.GetEntitlementAsync(expectedUid: session.Uid);
         }
 
         private async Task CommitEntitlementAsync(

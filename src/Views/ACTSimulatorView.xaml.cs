@@ -201,11 +201,11 @@ public sealed partial class ACTSimulatorView : UserControl
     {
         var generation = runGeneration;
         Present(new ACTInstructionsView(
-            back: () =>
+            onBackPressed: () =>
             {
                 if (generation == runGeneration) ShowMenuScene();
             },
-            begin: () =>
+            onBegin: () =>
             {
                 if (generation == runGeneration) BeginFullAttempt();
             }));
@@ -224,7 +224,7 @@ public sealed partial class ACTSimulatorView : UserControl
         Present(new ACTGameView(
             run!,
             startsWithCountdown,
-            onPhaseChanged: phase =>
+            onAttemptOver: phase =>
             {
                 if (generation != runGeneration) return;
                 if (phase == ACTRunPhase.BetweenAttempts)

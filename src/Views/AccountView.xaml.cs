@@ -214,7 +214,7 @@ namespace QuadeLia.Views
         {
             if (!_authService.IsAnonymous && refreshVerificationState)
             {
-                await _authService.RefreshEmailVerificationStatusAsync(allowNetworkLookup: true);
+                await _authService.RefreshEmailVerificationStatusAsync(forceTokenRefresh: true);
             }
 
             var isAnonymous = _authService.IsAnonymous;
@@ -410,9 +410,9 @@ namespace QuadeLia.Views
             try
             {
                 _isEmailVerificationPollingInFlight = true;
-                // The periodic check runs with allowNetworkLookup false. Only explicit refreshes
+                // The periodic check runs with forceTokenRefresh false. Only explicit refreshes
                 // such as load, sign-in and sign-up pass true.
-                await _authService.RefreshEmailVerificationStatusAsync(allowNetworkLookup: false);
+                await _authService.RefreshEmailVerificationStatusAsync(forceTokenRefresh: false);
                 await RefreshAuthUiAsync(refreshVerificationState: false);
             }
             catch
@@ -487,7 +487,7 @@ namespace QuadeLia.Views
 
                 if (result.IsSuccess)
                 {
-                    await _authService.RefreshEmailVerificationStatusAsync(allowNetworkLookup: true);
+                    await _authService.RefreshEmailVerificationStatusAsync(forceTokenRefresh: true);
                     await RefreshAuthUiAsync(refreshVerificationState: false);
                 }
             }

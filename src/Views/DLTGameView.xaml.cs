@@ -865,10 +865,10 @@ namespace QuadeLia.Views
                 return await FullRunLeaveDialog.ShowSimulatorHudLeaveAsync(
                     XamlRoot,
                     title: title,
-                    message: message,
-                    dialogStyle: (Style)Resources["DLTHudContentDialogStyle"],
-                    primaryButtonStyle: (Style)Resources["HudDialogButtonStyle"],
-                    playNavigationSound: () => soundManager.PlayLSKToggle());
+                    body: message,
+                    hudDialogStyle: (Style)Resources["DLTHudContentDialogStyle"],
+                    hudButtonStyle: (Style)Resources["HudDialogButtonStyle"],
+                    onButtonPressed: () => soundManager.PlayLSKToggle());
             }
             catch (Exception)
             {

@@ -7,6 +7,7 @@ using Windows.Foundation;
 using QuadeLia.Models;
 using QuadeLia.Services;
 using QuadeLia.Services.Analytics;
+using QuadeLia.WindowsAPI;
 using QuadeLia.Views.Tests;
 using QuadeLia.Views.Tests.PBM.DLTSimulator;
 using QuadeLia.Views.Tests.PBM.DLTSimulator.Models;

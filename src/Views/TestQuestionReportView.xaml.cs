@@ -274,7 +274,9 @@ namespace QuadeLia.Views
                 return await FeedbackManager.Instance.SubmitTestQuestionFeedbackAsync(
                     _currentTestQuestion, 
                     issueType, 
-                    description);
+                    description,
+                    AuthService.Instance.CurrentEmail,
+                    null);
 
             }
             catch (Exception ex)

@@ -84,7 +84,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
         {
             // Image sources are applied here, once the control is in the tree, before the viewport
             // height is measured.
-            Services.PbmEncryptedImageService.ApplyEncryptedSources(this);
+            QuadeLia.Services.PbmEncryptedImageService.ApplyEncryptedSources(this);
             UpdateResultsScrollViewport();
             ApplyEqualTabWidths();
             ContentGrid.SizeChanged += (_, _) => UpdateResultsScrollViewport();
