@@ -348,6 +348,22 @@ namespace QuadeLia
         }
 
         /// <summary>
+        /// Runs the action on the UI thread: at once when already there or when no dispatcher is
+        /// set, otherwise queued on the dispatcher that Program set.
+        /// </summary>
+        internal static void RunOnUi(Action action)
+        {
+            var dispatcher = Volatile.Read(ref uiDispatcher);
+            if (dispatcher == null || dispatcher.HasThreadAccess)
+            {
+                action();
+                return;
+            }
+
+            dispatcher.TryEnqueue(() => action());
+        }
+
+        /// <summary>
         /// Can be called from a non-UI thread. The flag is set before the dispatcher is read, so a
         /// request made before the dispatcher exists is still drained later from OnLaunched.
         /// </summary>
@@ -867,7 +883,7 @@ namespace QuadeLia
             FullTestSessionRuntimeHost.OnForeground();
             if (!AuthService.Instance.IsAnonymous)
             {
-                _ = AuthService.Instance.RefreshEmailVerificationStatusAsync(force: true);
+                _ = AuthService.Instance.RefreshEmailVerificationStatusAsync(forceTokenRefresh: true);
                 _ = EntitlementService.Instance.RefreshEntitlementIfStaleAsync();
             }
         }
@@ -957,7 +973,7 @@ namespace QuadeLia
 
                 if (result != null && result.IsUpdateAvailable)
                 {
-                    Debug.WriteLine($"[App.BackgroundCloudSync] Update available: {result.UpdateCount} test(s)");
+                    Debug.WriteLine($"[App.BackgroundCloudSync] Update available: {result.LatestVersion}");
                 }
                 else if (result != null && string.IsNullOrEmpty(result.ErrorMessage))
                 {

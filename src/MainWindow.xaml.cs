@@ -1986,7 +1986,7 @@ namespace QuadeLia
                 if (DEBUG_MODE_DELETE_DATABASE)
                 {
                     // DEBUG: DELETE DATABASE ONLY IF NEW TABLES OR COLS ADDED
-                    await UserProgressService.Instance.ClearAllProgressData();
+                    UserProgressService.Instance.ClearAllProgressData();
                 }
             }
             catch (Exception ex)

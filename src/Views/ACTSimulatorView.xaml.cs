@@ -10,6 +10,7 @@ using QuadeLia.Views.Tests.PBM.ACTSimulator.Engine;
 using QuadeLia.Views.Tests.PBM.ACTSimulator.Models;
 using QuadeLia.Views.Tests.PBM.ACTSimulator.Services;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Services;
+using QuadeLia.WindowsAPI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -240,7 +241,7 @@ public sealed partial class ACTSimulatorView : UserControl
             {
                 if (generation == runGeneration) LeaveRun(result);
             },
-            onQuickExit: () =>
+            onInterrupted: () =>
             {
                 if (generation == runGeneration) ShowMenuScene();
             }));

@@ -168,8 +168,8 @@ public sealed partial class UAVReportErrorsSuggestionsView : UserControl
         {
             var success = await FeedbackManager.Instance.SubmitSimulatorFeedbackAsync(
                 simulatorType: SimulatorType.UAV,
-                issueCategory: IssueCategory.Suggestion,
-                issueDescription: description,
+                category: IssueCategory.Suggestion,
+                description: description,
                 userEmail: userEmail,
                 userName: userName
             );

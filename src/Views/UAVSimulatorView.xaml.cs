@@ -4,6 +4,7 @@ using QuadeLia.Views.Tests;
 using QuadeLia.Views.Tests.PBM.UAVSimulator;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Models;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Services;
+using QuadeLia.WindowsAPI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using System;
@@ -49,7 +50,7 @@ public sealed partial class UAVSimulatorView : UserControl
         // isn't recorded.
         analyticsRun?.Cancel();
         menuScene = new UAVMenuScene(
-            onBackToHome: HandleBackNavigation,
+            onBackPressed: HandleBackNavigation,
             onStartGame: HandleStartGame
         );
         ScenePresenter.Content = menuScene;

@@ -105,7 +105,7 @@ public sealed class SimulatorAnalyticsRun
         string simType,
         string inputMethod,
         string? mode,
-        AccountSessionTracker.Snapshot? owner)
+        AccountSessionTracker.Snapshot owner)
         => new(
             simType,
             inputMethod,

@@ -376,7 +376,7 @@ public class UserSessionAnalyticsReporter
             var response = await WindowsFunctionsGatewayService.Instance.SubmitSessionAnalyticsAsync(
                 sessionEvent.EventId,
                 documentData,
-                userId: ownership.Uid,
+                expectedUid: ownership.Uid,
                 expectedGeneration: ownership.Generation);
 
             // Only successes are tracked; a failed response is neither logged nor retried.

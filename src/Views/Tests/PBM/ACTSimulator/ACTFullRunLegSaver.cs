@@ -35,7 +35,7 @@ internal static class ACTFullRunLegSaver
         // frozen at launch.
         if (session.Config.Mode != ACTMode.Full
             || (launch.FrozenActSnapshot != null
-                && !FullTestSession.FrozenActRunProfile.IdentityMatches(session.Config.Profile, launch.FrozenActSnapshot)))
+                && !QuadeLia.Services.FullTestSession.FrozenActRunProfile.IdentityMatches(session.Config.Profile, launch.FrozenActSnapshot)))
         {
             analytics?.Cancel();
             fullRun?.ReportCompleted(string.Empty, false);

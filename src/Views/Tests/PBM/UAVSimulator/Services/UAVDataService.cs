@@ -84,9 +84,9 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
                     TimeUsed = result.TotalDuration,
                     AverageTimeToAnswerQuestions = result.AverageReactionTime
                 };
-                // The discarded task is not awaited, so an exception inside the upload is not
+                // The upload is not awaited, so an exception inside the upload is not
                 // observed here.
-                _ = completedTest.UploadToFirebaseAsync();
+                completedTest.UploadToFirebaseAsync();
             }
             catch (Exception)
             {
