@@ -603,7 +603,7 @@ namespace QuadeLia.Services
                         $"Image sync complete: {imageReport.ReferencedCount} referenced, 0 missing, 0 failed",
                         updateInfo.LatestVersion,
                         "images_ok",
-                        properties: new Dictionary<string, object> { { "images_referenced", imageReport.ReferencedCount } });
+                        additionalData: new Dictionary<string, object> { { "images_referenced", imageReport.ReferencedCount } });
                 }
                 else
                 {
@@ -1178,7 +1178,7 @@ namespace QuadeLia.Services
                         $"Image sync incomplete: {report.MissingCount} missing locally, {report.FailedDownloadCount} failed downloads (of {report.ReferencedCount} referenced)",
                         targetVersion,
                         "images_incomplete",
-                        properties: new Dictionary<string, object>
+                        additionalData: new Dictionary<string, object>
                         {
                             { "images_referenced", report.ReferencedCount },
                             { "images_failed_download", report.FailedDownloadCount },
@@ -2078,7 +2078,7 @@ namespace QuadeLia.Services
                         _ = ErrorReportingService.Instance.LogDownloadErrorAsync(
                             $"Self-heal recovered image set: {report.ReferencedCount} referenced, 0 missing, 0 failed",
                             localVersion, "images_ok",
-                            properties: new Dictionary<string, object>
+                            additionalData: new Dictionary<string, object>
                             {
                                 { "images_referenced", report.ReferencedCount },
                                 { "self_heal", true },
@@ -2099,7 +2099,7 @@ namespace QuadeLia.Services
                         _ = ErrorReportingService.Instance.LogDownloadErrorAsync(
                             $"Self-heal incomplete: {report.MissingCount} missing locally, {report.FailedDownloadCount} failed downloads (of {report.ReferencedCount} referenced)",
                             localVersion, "images_incomplete",
-                            properties: new Dictionary<string, object>
+                            additionalData: new Dictionary<string, object>
                             {
                                 { "images_referenced", report.ReferencedCount },
                                 { "images_failed_download", report.FailedDownloadCount },

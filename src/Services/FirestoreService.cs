@@ -197,7 +197,7 @@ namespace QuadeLia.Services
             // Checked before any work so a booking started under one account is never submitted
             // after the session has moved on.
             if (!IsBookingAccountCurrent(
-                    QuadeLia.AuthService.Instance.Sessions,
+                    AuthService.Instance.Sessions,
                     bookingAccount))
             {
                 return false;
@@ -223,8 +223,8 @@ namespace QuadeLia.Services
                 var gatewayResponse = await WindowsFunctionsGatewayService.Instance.SubmitConsultationAsync(
                     gatewayPayload,
                     cancellationToken: default,
-                    expectedAccountUid: bookingAccount?.Uid,
-                    expectedAccountGeneration: bookingAccount?.Generation);
+                    expectedUid: bookingAccount?.Uid,
+                    expectedGeneration: bookingAccount?.Generation);
 
                 bool gatewayClientEmailSent = false;
                 bool gatewayAdminEmailSent = false;

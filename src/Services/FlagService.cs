@@ -46,7 +46,7 @@ namespace QuadeLia.Services
             {
                 try
                 {
-                    string actualVersion = QuadeLia.AppVersionService.Instance.GetCurrentAppVersion();
+                    string actualVersion = AppVersionService.Instance.GetCurrentAppVersion();
                     // For example an app version of 3.2.1 produces "Windows: 3.2.1", which then
                     // forms names like "Flagged Test Questions: Windows: 3.2.1".
                     return $"Windows: {actualVersion}";

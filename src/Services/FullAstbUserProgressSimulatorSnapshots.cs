@@ -281,7 +281,7 @@ namespace QuadeLia.Services {
             // empty scope ends the review early.
             if (record != null) {
                 // The stored run row decides which simulator codes belong to this run.
-                simCodes = FullAstbSimulatorLegSelection.ScopeForRun(record).SimulatorCodes;
+                simCodes = FullAstbSimulatorLegSelection.ScopeForRun(record, presetKey, PresetCodesOrEmpty).SimulatorCodes;
                 if (simCodes.Count == 0) {
                     return (simCodes, Array.Empty<FullAstbSimulatorReviewLeg>());
                 }

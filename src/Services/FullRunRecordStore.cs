@@ -496,7 +496,7 @@ public sealed class FullRunRecordStore
         Func<Task<bool>> v1RowsExist,
         Func<Task<IReadOnlyDictionary<string, FullRunProgress>?>> loadV1Rows)
     {
-        static bool Started(string[]? codes) =>
+        static bool Started(IReadOnlyList<string>? codes) =>
             (codes ?? Array.Empty<string>()).Any(code => !string.IsNullOrWhiteSpace(code));
         if (!await v1RowsExist())
             return false;

@@ -125,7 +125,7 @@ namespace QuadeLia.Services
                     ErrorReportingService.Instance.ReportNetworkOperationFailure(
                         ex,
                         "ProgressSyncManager.SyncNowAsync",
-                        operationName: null);
+                        metadata: null);
                 }
             }
             finally
@@ -657,8 +657,8 @@ namespace QuadeLia.Services
                 var response = await WindowsFunctionsGatewayService.Instance.PushProgressBatchAsync(
                     categories,
                     UserDocumentService.Instance.GetOrCreateInstallDeviceId(),
-                    useCallbackTimeout: true,
-                    ownerUid: ownerUid);
+                    updateMetadata: true,
+                    expectedUid: ownerUid);
                 if (!Sessions.IsCurrent(session)) return false;
                 if (!response.IsSuccess)
                 {
@@ -730,7 +730,7 @@ namespace QuadeLia.Services
                     return;
                 }
 
-                var snapshotResponse = await FetchSnapshotAsync(session, preferMetadataOnly: true);
+                var snapshotResponse = await FetchSnapshotAsync(session, metadata: true);
                 if (!Sessions.IsCurrent(session)) return;
                 if (!snapshotResponse.IsSuccess)
                 {

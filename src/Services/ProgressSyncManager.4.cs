@@ -20,8 +20,13 @@ namespace QuadeLia.Services
             {
                 // The step stops acting as soon as the session changes or another ACT generation
                 // begins, including in the middle of RunAsync.
-                bool StillCurrent() => IsSessionCurrent(session)
-                    && _accountSessionTracker.Generation == actGeneration;
+                bool StillCurrent() => ACTStillOwner(session, actGeneration);
+                async Task<Views.Tests.PBM.ACTSimulator.Engine.ACTGatewayReply> PushFunction(
+                    Dictionary<string, object?> categories)
+                {
+                    var response = await TrackACTPushAsync(() => PushSnapshotAsync(session, categories));
+                    return new(response.IsSuccess, response.StatusCode, response.Payload);
+                }
                 if (!StillCurrent()) return;
 
                 // The pending flag and revision are read before the run. The acknowledgement below
@@ -124,7 +129,7 @@ namespace QuadeLia.Services
                 clear = response.IsSuccess || (response.StatusCode >= 400 && response.StatusCode < 500);
                 return response;
             }
-            finally { _actGate.EndWrite(settle: !clear, DateTime.UtcNow); }
+            finally { _actGate.EndWrite(unclearRemote: !clear, DateTime.UtcNow); }
         }
 
         /// <summary>Runs local-only ACT work away from Delete Account's local snapshot.</summary>
@@ -134,7 +139,7 @@ namespace QuadeLia.Services
             // uses the separate TryBeginLocalSave check.
             if (!_actGate.TryBeginWrite()) return false;
             try { await write(); return true; }
-            finally { _actGate.EndWrite(settle: false, DateTime.UtcNow); }
+            finally { _actGate.EndWrite(unclearRemote: false, DateTime.UtcNow); }
         }
 
         /// <summary>Runs a local ACT save when the gate admits local saves.</summary>
@@ -142,7 +147,7 @@ namespace QuadeLia.Services
         {
             if (!_actGate.TryBeginLocalSave()) return false;
             try { await write(); return true; }
-            finally { _actGate.EndWrite(settle: false, DateTime.UtcNow); }
+            finally { _actGate.EndWrite(unclearRemote: false, DateTime.UtcNow); }
         }
 
         internal void FinishFailedACTAccountDeletion(
@@ -178,22 +183,22 @@ namespace QuadeLia.Services
                 else
                 {
                     // Capture the session's run rows before merging.
-                    var runRows = PulledRunRows.Capture(session, () => IsSessionCurrent(session));
+                    var runRows = PulledRunRows.Capture(session, () => Sessions.IsCurrent(session));
 
                     // ----- Syllabus progress ------------------------------------------
                     // Remote wins when it says completed. Local completion is never
                     // cleared by a cloud gap, only a completed remote row is merged.
-                    if (IsSessionCurrent(session))
+                    if (Sessions.IsCurrent(session))
                     {
                         // Each category is checked for the session and wrapped on its own, so one
                         // failing merge does not stop the rest.
                         await MergeCategorySafelyAsync(
                             CATEGORY_SYLLABUS,
-                            () => MergeRemoteSyllabusAsync(ReadPayloadDocuments(payload, "syllabusLessons"), () => IsSessionCurrent(session)));
+                            () => MergeRemoteSyllabusAsync(ReadPayloadDocuments(payload, "syllabusLessons"), () => Sessions.IsCurrent(session)));
                     }
 
                     // ----- Math/Reading test results ----------------------------------
-                    if (IsSessionCurrent(session))
+                    if (Sessions.IsCurrent(session))
                     {
                         await MergeCategorySafelyAsync(
                             CATEGORY_ACADEMIC_TESTS,
@@ -201,15 +206,15 @@ namespace QuadeLia.Services
                     }
 
                     // ----- Dichotic Listening Test results ----------------------------
-                    if (IsSessionCurrent(session))
+                    if (Sessions.IsCurrent(session))
                     {
                         await MergeCategorySafelyAsync(
                             CATEGORY_DLT,
-                            () => MergeRemoteDLTAsync(ReadPayloadDocuments(payload, "dltTests")));
+                            () => SyncDLTResultsAsync(ReadPayloadDocuments(payload, "dltTests")));
                     }
 
                     // ----- TI test results --------------------------------------------
-                    if (IsSessionCurrent(session))
+                    if (Sessions.IsCurrent(session))
                     {
                         await MergeCategorySafelyAsync(
                             CATEGORY_TI,
@@ -217,7 +222,7 @@ namespace QuadeLia.Services
                     }
 
                     // ----- RC test results --------------------------------------------
-                    if (IsSessionCurrent(session))
+                    if (Sessions.IsCurrent(session))
                     {
                         await MergeCategorySafelyAsync(
                             CATEGORY_RC,
@@ -225,11 +230,11 @@ namespace QuadeLia.Services
                     }
 
                     // ----- UAV test results -------------------------------------------
-                    if (IsSessionCurrent(session))
+                    if (Sessions.IsCurrent(session))
                     {
                         await MergeCategorySafelyAsync(
                             CATEGORY_UAV,
-                            () => MergeRemoteUAVAsync(ReadPayloadDocuments(payload, "uavTests")));
+                            () => SyncUAVResultsAsync(runRows, payload));
                     }
                 }
             }
@@ -294,7 +299,7 @@ namespace QuadeLia.Services
                 if (UserProgressService.Instance.LoadSavedCompletionData(lessonTitle)) continue;
 
                 var subject = ProgressSyncModelHelpers.ParseCloudSubjectValue(ReadString(document, "subject"));
-                UserProgressService.Instance.SaveCompletionData(lessonTitle, subject, persistLocally: false);
+                UserProgressService.Instance.SaveCompletionData(lessonTitle, subject, queueForCloudSync: false);
             }
         }
 

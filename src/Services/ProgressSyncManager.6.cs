@@ -1,6 +1,7 @@
 using System.Text.Json;
 using QuadeLia.Models;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Models;
+using RCTrainingMode = QuadeLia.Views.Tests.PBM.RCSimulator.Models.RCTrainingMode;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Services;
 using SQLite;
 

@@ -23,13 +23,13 @@ public sealed partial class ProgressSyncManager
     /// Passes the UAV payload rows through runRows first, so the repository only receives documents
     /// selected for merging.
     /// </summary>
-    private async Task SyncUAVResultsAsync()
+    private async Task SyncUAVResultsAsync(PulledRunRows runRows, System.Text.Json.JsonElement payload)
     {
         var documents = await runRows.RowsToMergeAsync(
             CATEGORY_UAV,
             ReadPayloadDocumentArray(payload, CATEGORY_UAV));
 
-        await localProgressRepository.MergeRemoteUAVAsync(documents);
+        await MergeRemoteUAVAsync(documents);
     }
 
     // DLT remote merge

@@ -34,8 +34,8 @@ public sealed partial class ProgressSyncManager
     {
         return _dependencies == null
             ? (metadata
-                ? WindowsFunctionsGatewayService.Instance.GetProgressMetadataAsync(uid: session.Uid)
-                : WindowsFunctionsGatewayService.Instance.GetProgressSnapshotAsync(uid: session.Uid))
+                ? WindowsFunctionsGatewayService.Instance.GetProgressMetadataAsync(expectedUid: session.Uid)
+                : WindowsFunctionsGatewayService.Instance.GetProgressSnapshotAsync(expectedUid: session.Uid))
             : _dependencies.Fetch(session, metadata);
     }
 
@@ -48,7 +48,7 @@ public sealed partial class ProgressSyncManager
                 categories,
                 UserDocumentService.Instance.GetOrCreateInstallDeviceId(),
                 true,
-                uid: session.Uid)
+                expectedUid: session.Uid)
             : _dependencies.Push(session, categories);
     }
 

@@ -32,6 +32,18 @@ namespace QuadeLia.Services
         }
 
         /// <summary>
+        /// Tests use a database file they own.
+        /// </summary>
+        internal UserProgressDataService(string databasePath)
+        {
+            _dltService = new DLTDataService(databasePath);
+            _uavService = new UAVDataService(databasePath);
+            _tiService = new TIDataService(databasePath);
+            _rcService = new RCDataService(databasePath);
+            _standardTestService = new StandardTestDataService(databasePath);
+        }
+
+        /// <summary>
         /// Generic retry wrapper for SQLite operations with exponential backoff
         /// </summary>
         private async Task<SimulatorLoadResult<T>> ExecuteWithRetryAsync<T>(
@@ -310,19 +322,19 @@ namespace QuadeLia.Services
                     ThreeSectionsThrottleIsEmergencyDataAvailable = rcData.IsThreeSectionsData ? rcData.ThreeSectionsThrottleIsEmergencyDataAvailable : (bool?)null,
                     ThreeSectionsThrottleEmergencyReactionTime = rcData.IsThreeSectionsData ? rcData.ThreeSectionsThrottleEmergencyReactionTime : (double?)null,
                     ThreeSectionsThrottleWasEmergencyResponseCorrect = rcData.IsThreeSectionsData ? rcData.ThreeSectionsThrottleWasEmergencyResponseCorrect : (bool?)null,
-                    ThreeSectionsThrottleEmergencyPresented = rcData.IsThreeSectionsData ? rcData.ThreeSectionsThrottleEmergencyPresented : (bool?)null,
+                    ThreeSectionsThrottleEmergencyPresented = rcData.IsThreeSectionsData ? rcData.ThreeSectionsThrottleEmergencyPresented : (string?)null,
 
                     ThreeSectionsJoystickIsEmergencyDataAvailable = rcData.IsThreeSectionsData ? rcData.ThreeSectionsJoystickIsEmergencyDataAvailable : (bool?)null,
                     ThreeSectionsJoystickEmergencyReactionTime = rcData.IsThreeSectionsData ? rcData.ThreeSectionsJoystickEmergencyReactionTime : (double?)null,
                     ThreeSectionsJoystickWasEmergencyResponseCorrect = rcData.IsThreeSectionsData ? rcData.ThreeSectionsJoystickWasEmergencyResponseCorrect : (bool?)null,
-                    ThreeSectionsJoystickEmergencyPresented = rcData.IsThreeSectionsData ? rcData.ThreeSectionsJoystickEmergencyPresented : (bool?)null,
+                    ThreeSectionsJoystickEmergencyPresented = rcData.IsThreeSectionsData ? rcData.ThreeSectionsJoystickEmergencyPresented : (string?)null,
 
                     // DLT and emergency availability
                     IsDLTDataAvailable = rcData.IsDLTDataAvailable,
                     IsEmergencyDataAvailable = rcData.IsEmergencyDataAvailable,
                     EmergencyReactionTime = rcData.IsEmergencyDataAvailable ? rcData.EmergencyReactionTime : (double?)null,
                     WasEmergencyResponseCorrect = rcData.IsEmergencyDataAvailable ? rcData.WasEmergencyResponseCorrect : (bool?)null,
-                    EmergencyPresented = rcData.IsEmergencyDataAvailable ? rcData.EmergencyPresented : (bool?)null,
+                    EmergencyPresented = rcData.IsEmergencyDataAvailable ? rcData.EmergencyPresented : (string?)null,
 
                     // Additional Control Fields
                     ControllerType = rcData.ControllerType,

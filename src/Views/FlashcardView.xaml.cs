@@ -759,8 +759,8 @@ public sealed partial class FlashcardView : UserControl
 
             // Set navigation callbacks.
             FlashcardList.SetNavigationCallbacks(
-                onBack: () => ViewModel.NavigateBackFromFlashcardListCommand.Execute(null),
-                onAdd: () => ViewModel.NavigateToAddEditFromListCommand.Execute(null));
+                onNavigateBack: () => ViewModel.NavigateBackFromFlashcardListCommand.Execute(null),
+                onNavigateToAddEdit: () => ViewModel.NavigateToAddEditFromListCommand.Execute(null));
 
             // Get NavBarText
             FlashcardList.SetTitle(ViewModel.NavBarText);
@@ -777,8 +777,8 @@ public sealed partial class FlashcardView : UserControl
             // Set navigation callbacks
             // - Back command de-selects flashcard
             FlashcardAddEdit.SetNavigationCallbacks(
-                onBack: () => ViewModel.NavigateBackFromFlashcardAddEditCommand.Execute(null),
-                onSave: () =>
+                onNavigateBack: () => ViewModel.NavigateBackFromFlashcardAddEditCommand.Execute(null),
+                onSaveFlashcard: () =>
                 {
                 }
             );

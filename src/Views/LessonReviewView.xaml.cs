@@ -142,7 +142,7 @@ namespace QuadeLia.Views
                
                explanationView.SetupExplanationContext(
                    "LessonReviewExplanation",
-                   onReturnToQuestion: () =>
+                   onBack: () =>
                    {
                        HideExplanationView();
                    }
@@ -666,7 +666,7 @@ namespace QuadeLia.Views
                // Parse the question markup, limited to the measured pane width.
                var parsed = await MarkupParser.ParseToRichTextBlockAsync(
                    questionText, 21, "Times New Roman", currentTextScaleFactor,
-                   maxWidth: measureWidth > 0 ? measureWidth : null);
+                   availableImageWidth: measureWidth > 0 ? measureWidth : null);
 
                // Move parsed blocks into our RichTextBlock
                QuestionRichTextBlock.Blocks.Clear();

@@ -170,9 +170,9 @@ namespace QuadeLia.Views
                 // Use FeedbackManager to submit RC simulator feedback
                 var result = await FeedbackManager.Instance.SubmitSimulatorFeedbackAsync(
                     simulatorType: FeedbackManager.SimulatorType.RC,
-                    issueCategory: FeedbackManager.IssueCategory.Suggestion,
+                    category: FeedbackManager.IssueCategory.Suggestion,
                     description: description,
-                    email: userEmail,
+                    userEmail: userEmail,
                     userName: userName
                 );
 

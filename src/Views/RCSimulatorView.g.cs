@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml;
 using QuadeLia.Views.Tests.PBM.RCSimulator;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Models;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Services;
+using QuadeLia.WindowsAPI;
 
 namespace QuadeLia.Views
 {

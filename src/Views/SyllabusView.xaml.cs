@@ -203,7 +203,7 @@ public sealed partial class SyllabusView : UserControl
             var popup = new TestingDatabasePopup();
             popup.Initialize(
                 metadata,
-                downloadCallback: () => 
+                onDownloadRequested: () => 
                 {
                     // Use the UpdateManager's cached update info to avoid duplicate checks
                     var updateInfo = _updateManager.CachedUpdateInfo;
@@ -238,7 +238,7 @@ public sealed partial class SyllabusView : UserControl
                         });
                     }
                 },
-                dismissCallback: () => 
+                onSkipRequested: () => 
                 {
                     // Mark the update as acknowledged/dismissed
                     _updateManager.UserDismissedUpdate();
@@ -248,7 +248,7 @@ public sealed partial class SyllabusView : UserControl
                     mainWindow.HideGlobalPopup();
                     _ = mainWindow.CheckAndShowAppUpdateNotificationAsync(1000);
                 },
-                remindLaterCallback: () => 
+                onDownloadCompleted: () => 
                 {
                     mainWindow.HideGlobalPopup();
                     _ = mainWindow.CheckAndShowAppUpdateNotificationAsync(5000);
@@ -278,15 +278,15 @@ public sealed partial class SyllabusView : UserControl
             var popup = new ContentUpdatePopup();
             popup.Initialize(
                 updateInfo,
-                downloadCallback: () => _ = RunCloudUpdateDownloadAsync(updateInfo),
-                dismissCallback: () => 
+                onDownloadRequested: () => _ = RunCloudUpdateDownloadAsync(updateInfo),
+                onSkipRequested: () => 
                 {
                     // Mark the update as acknowledged/dismissed
                     _updateManager.UserDismissedUpdate();
                     mainWindow.HideGlobalPopup();
                     _ = mainWindow.CheckAndShowAppUpdateNotificationAsync(1000);
                 },
-                remindLaterCallback: () => 
+                onDownloadCompleted: () => 
                 {
                     mainWindow.HideGlobalPopup();
                     _ = mainWindow.CheckAndShowAppUpdateNotificationAsync(5000);

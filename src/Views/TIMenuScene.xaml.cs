@@ -494,8 +494,8 @@ public sealed partial class TIMenuScene : UserControl
     if (reportPopup == null)
     {
       reportPopup = new TIReportErrorsSuggestionsView(
-          onCancel: () => HideReportErrorsPopup(),
-          onPanelClick: () => soundManager.PlayLSKToggle(),
+          onClose: () => HideReportErrorsPopup(),
+          onSubmitSuccess: () => soundManager.PlayLSKToggle(),
           simulatorType: FeedbackManager.SimulatorType.TI
       );
     }

@@ -9,6 +9,7 @@ using QuadeLia.Services;
 using QuadeLia.Services.Analytics;
 using QuadeLia.Views.Tests;
 using QuadeLia.Models;
+using QuadeLia.WindowsAPI;
 
 namespace QuadeLia.Views
 {

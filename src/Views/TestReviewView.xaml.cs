@@ -695,8 +695,8 @@ namespace QuadeLia.Views
                 }
 
                 await ReportSheetPresenter.ShowWholeTestAsync(
-                    completedTestData: testData,
-                    hostXamlRoot: this.XamlRoot);
+                    completedTest: testData,
+                    xamlRoot: this.XamlRoot);
             }
             catch (Exception ex)
             {
@@ -1246,10 +1246,9 @@ namespace QuadeLia.Views
                 // session rows get persisted together.
                 var standardDataService = new StandardTestDataService();
                 var didPersist = await standardDataService.SaveTestResultAsync(
-                    testQuestionBankManager: _testQuestionBankManager,
+                    testManager: _testQuestionBankManager,
                     isFullASTB: isFullASTB,
-                    fullASTBSharedUUID: fullASTBSharedUUID,
-                    isTimeout: false);
+                    sharedUUID: fullASTBSharedUUID);
 
                 if (didPersist)
                 {
@@ -1353,7 +1352,7 @@ namespace QuadeLia.Views
                 }
                 
                 System.Diagnostics.Debug.WriteLine($"[Reconstruct] Reconstructed for {targetSubject.Value}: {correctQuestions.Count} correct, {incorrectQuestions.Count} incorrect");
-                System.Diagnostics.Debug.WriteLine($"[Reconstruct] Local DB verified positions → Correct: [{string.Join(", ", correctQuestions.Select(q => q.QuestionID))}], Incorrect: [{string.Join(", ", incorrectQuestions.Select(q => q.QuestionID))}]");
+                System.Diagnostics.Debug.WriteLine($"[Reconstruct] Local DB verified positions → Correct: [{string.Join(", ", correctQuestions.Select(q => q.TestQuestionID))}], Incorrect: [{string.Join(", ", incorrectQuestions.Select(q => q.TestQuestionID))}]");
 
                 return new SubjectQuestionData
                 {

@@ -12,6 +12,8 @@ using QuadeLia.Services;
 using QuadeLia.Services.Analytics;
 using QuadeLia.Models;
 using QuadeLia.ViewModels;
+using QuadeLia.WindowsAPI;
+using FullTestSession = QuadeLia.Services.FullTestSession;
 
 
 namespace QuadeLia.Views;
@@ -142,7 +144,7 @@ public sealed partial class TestsView : UserControl
 
         // Initialize the secondary test selection view model (Second Test grid)
         _secondaryTestSelectionViewModel = new SecondaryTestSelectionViewModel(
-            navigateToSimulator: (index) =>
+            onPbmTestSelected: (index) =>
             {
                 // Indices follow the secondary grid's order: DLT, UAV, TI, RC, ACT. Any other
                 // value is ignored.
@@ -165,7 +167,7 @@ public sealed partial class TestsView : UserControl
                         break;
                 }
             },
-            goBackAction: () =>
+            onBackRequested: () =>
             {
                 // Reset selection using the same logic as TestsViewModel
                 ViewModel.ClearSelectedTestCommand.Execute(null);

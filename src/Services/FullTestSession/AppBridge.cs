@@ -22,7 +22,7 @@ internal sealed class FullTestSessionRecordStoreAdapter : IFullTestSessionRunSto
         => _store.LoadAsync(ownerUid, runId);
 
     public Task<IReadOnlyList<FullRunRecord>> LoadOwnerAsync(string ownerUid, bool requireCompleteMembership)
-        => _store.LoadOwnerAsync(ownerUid, requireCompleteMembership, includeHidden: true);
+        => _store.LoadOwnerAsync(ownerUid, requireCompleteMembership);
 
     public Task<FullRunRecord?> UpdateAsync(
         string ownerUid,

@@ -296,9 +296,9 @@ namespace QuadeLia.Views.Controls
                 // Missing statistics fall back to 500 questions and 50 lessons. The image count is
                 // always a fixed 200, so the result is only an estimate.
                 long estimatedSize = validator.EstimateDatabaseSize(
-                    totalQuestions: _metadata?.Statistics?.TotalQuestions ?? 500,
-                    totalLessons: _metadata?.Statistics?.TotalLessons ?? 50,
-                    totalImages: 200 // Estimate images count
+                    questionCount: _metadata?.Statistics?.TotalQuestions ?? 500,
+                    lessonCount: _metadata?.Statistics?.TotalLessons ?? 50,
+                    imageCount: 200 // Estimate images count
                 );
 
                 // Format size

@@ -220,7 +220,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Services
                 };
                 // Fire-and-forget: the save does not wait for the upload, and the catch only sees
                 // exceptions thrown before the task is returned.
-                _ = completedTest.UploadToFirebaseAsync();
+                completedTest.UploadToFirebaseAsync();
                 
             }
             catch (Exception ex)
@@ -336,7 +336,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Services
                     TimeUsed = entity.TimeUsed,
                     AverageTimeToAnswerQuestions = entity.TimeUsed
                 };
-                _ = completedTest.UploadToFirebaseAsync();
+                completedTest.UploadToFirebaseAsync();
             }
             catch (Exception ex)
             {
@@ -449,7 +449,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Services
                     TimeUsed = entity.TimeUsed,
                     AverageTimeToAnswerQuestions = entity.TimeUsed
                 };
-                _ = completedTest.UploadToFirebaseAsync();
+                completedTest.UploadToFirebaseAsync();
             }
             catch (Exception)
             {

@@ -174,7 +174,7 @@ namespace QuadeLia.Views.Tests.PBM.TISimulator.Services
                 };
                 // Fire-and-forget. The catch below sees only exceptions thrown before the upload
                 // task is returned.
-                _ = completedData.UploadToFirebaseAsync();
+                completedData.UploadToFirebaseAsync();
             }
             catch (Exception)
             {
