@@ -1446,7 +1446,7 @@ namespace QuadeLia.Services
             return ConvertVersionFieldIfNeeded(key, value);
         }
 
-        private static Dictionary<string, object?> ConvertJsonElementObjectToDictionary(JsonElement element)
+        internal static Dictionary<string, object?> ConvertJsonElementObjectToDictionary(JsonElement element)
         {
             var result = new Dictionary<string, object?>();
             if (element.ValueKind != JsonValueKind.Object)
@@ -1462,7 +1462,7 @@ namespace QuadeLia.Services
             return result;
         }
 
-        private static object? ConvertJsonElementValue(JsonElement element)
+        internal static object? ConvertJsonElementValue(JsonElement element)
         {
             switch (element.ValueKind)
             {
