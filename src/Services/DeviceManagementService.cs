@@ -46,17 +46,32 @@ namespace QuadeLia.Services
         private bool? _lastKnownCurrentDeviceIsActive;
         private int _isHandlingCurrentDeviceDeactivation;
 
+        private readonly AuthService? _auth;
+        private readonly string? _deviceId;
+        private readonly Func<string, Dictionary<string, object?>, Task<DeviceOperationResult>>? _invokeCloudFunction;
+
         private DeviceManagementService()
         {
         }
 
+        /// <summary>
+        /// Test seam: the account, the install id and the cloud-function call come from the caller.
+        /// </summary>
+        internal DeviceManagementService(AuthService auth, string deviceId,
+            Func<string, Dictionary<string, object?>, Task<DeviceOperationResult>> invokeCloudFunction)
+        {
+            _auth = auth;
+            _deviceId = deviceId;
+            _invokeCloudFunction = invokeCloudFunction;
+        }
+
         public event Action? DeviceDeactivated;
 
-        public string CurrentDeviceId => UserDocumentService.Instance.GetOrCreateInstallDeviceId();
+        public string CurrentDeviceId => _deviceId ?? UserDocumentService.Instance.GetOrCreateInstallDeviceId();
 
         public async Task<DeviceOperationResult> RegisterDeviceAsync()
         {
-            if (AuthService.Instance.IsAnonymous)
+            if ((_auth ?? AuthService.Instance).IsAnonymous)
             {
                 return DeviceOperationResult.Fail(
                     "Sign in with an account before registering a device.",
@@ -64,7 +79,7 @@ namespace QuadeLia.Services
             }
 
             var payload = BuildCurrentDevicePayload();
-            var result = await InvokeCloudFunctionAsync(CLOUD_FUNCTION_REGISTER_DEVICE, payload);
+            var result = await (_invokeCloudFunction ?? InvokeCloudFunctionAsync)(CLOUD_FUNCTION_REGISTER_DEVICE, payload);
             if (!result.IsSuccess)
             {
                 return result;

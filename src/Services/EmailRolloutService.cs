@@ -50,7 +50,7 @@ namespace QuadeLia.Services
         }
 
         // Current rollout phase - can be changed at runtime for emergency controls
-        public static EmailRolloutPhase CurrentRolloutPhase { get; private set; } = EmailRolloutPhase.Disabled;
+        public static EmailRolloutPhase CurrentRolloutPhase { get; internal set; } = EmailRolloutPhase.Disabled;
         /// <summary>
         /// Static, so a change from any caller or from the cool-down task in EmergencyRollback is
         /// seen by every user of the service.

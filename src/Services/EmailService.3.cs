@@ -481,7 +481,7 @@ The ASTB Prep Coaching Team";
         /// Generate consultation notification message body (Admin template)
         /// Complete contact information with pricing details for manual processing
         /// </summary>
-        private string GenerateConsultantNotificationBody(string confirmationId, string clientName,
+        internal string GenerateConsultantNotificationBody(string confirmationId, string clientName,
             string clientEmail, string clientPhone, string timeZone, string availabilityInfo, string studyInfo,
             string programInfo, decimal agreedPrice, bool isOnSale = false, decimal? originalPrice = null)
         {

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using static QuadeLia.Views.Tests.PBM.ACTSimulator.Engine.ACTRawLogClassifier;
 
 namespace QuadeLia.Services
 {

@@ -1,11 +1,14 @@
 using QuadeLia.Models;
+using QuadeLia.Services;
+using QuadeLia.Views;
 using Xunit;
 
 namespace QuadeLia.Tests.Coaching;
 
 /// <summary>
 /// The booking form's models as ConsultationBookingView validates and sends them
-/// (ContactInfo, ProgramInfo → ConsultationBookingData.FromModels → PrepareForFirebase).
+/// (ContactInfo, ProgramInfo → ConsultationBookingData.FromModels → PrepareForFirebase), and the
+/// consultant's e-mail built from the submission (BuildSubmission → EmailService); nothing is sent.
 /// </summary>
 public class ConsultationBookingTests
 {
@@ -43,5 +46,31 @@ public class ConsultationBookingTests
         // Turning civilian clears the branch the form had picked.
         Assert.Equal(("Civilian", "None"), (programSection["serviceStatus"], programSection["currentBranch"]));
         Assert.Equal(("Other (Please Specify)", "Meteorology"), (goals["desiredJob"], goals["otherJobSpecification"]));
+    }
+
+    [Fact]
+    public void ConsultantEmailShowsEachFormAnswerOnItsLineAndTheLockedSalePrice()
+    {
+        var contact = new ContactInfo { Name = "Sam Lee", Email = "sam@example.com" };
+        contact.Availability.TimePreferences = new List<string> { "Mornings", "Evenings" };
+        contact.Availability.AdditionalInfo = "After 6 pm";
+        var study = new StudyInfo { CurrentMaterials = "Flash cards", PreviousAttempts = 2 };
+        var program = new ProgramInfo { ServiceStatus = ServiceStatus.Civilian, AdditionalNotes = "Prefers calls" };
+        var submission = ConsultationBookingView.BuildSubmission(ConsultationBookingData.FromModels(contact, study, program),
+            contact, study, program, new AccountSessionTracker().Capture());
+        var pricing = new ConsultationPricing(150, 99, DateTime.UtcNow.AddDays(1), true);
+
+        var body = EmailService.Instance.GenerateConsultantNotificationBody("C-1", submission.ClientName, submission.ClientEmail,
+            submission.ClientPhone, submission.TimeZone, submission.AvailabilityInfo, submission.StudyInfo, submission.ProgramInfo,
+            pricing.EffectivePrice, pricing.HasActiveSale, pricing.BasePrice);
+
+        var lines = body.Split('\n').Select(line => line.TrimEnd('\r')).ToList();
+        Assert.Contains("Session Price: $99 (Regular price: $150)", lines);
+        Assert.Contains("Time Preferences: Mornings, Evenings", lines);
+        Assert.Contains("Scheduling Notes: After 6 pm", lines);
+        Assert.Contains("Current Materials: Flash cards", lines);
+        Assert.Contains("Previous Attempts: 2", lines);
+        Assert.Contains("Service Status: Civilian", lines);
+        Assert.Contains("Additional Notes: Prefers calls", lines);
     }
 }
