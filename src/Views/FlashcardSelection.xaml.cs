@@ -17,6 +17,26 @@ public sealed partial class FlashcardSelection : UserControl
     public FlashcardSelection()
     {
         this.InitializeComponent();
+        EntitlementService.Instance.EntitlementChanged += EntitlementService_EntitlementChanged;
+        this.Unloaded += FlashcardSelection_Unloaded;
+    }
+
+    private void FlashcardSelection_Unloaded(object sender, RoutedEventArgs e)
+    {
+        EntitlementService.Instance.EntitlementChanged -= EntitlementService_EntitlementChanged;
+    }
+
+    private void EntitlementService_EntitlementChanged()
+    {
+        // The event may be raised off the UI thread, so the refresh goes through this view's dispatcher.
+        if (DispatcherQueue != null)
+        {
+            DispatcherQueue.TryEnqueue(() => ViewModel?.RefreshLockState());
+        }
+        else
+        {
+            ViewModel?.RefreshLockState();
+        }
     }
 
     public void SetViewModel(FlashcardSelectionViewModel viewModel)

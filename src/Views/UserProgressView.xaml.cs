@@ -46,6 +46,7 @@ public sealed partial class UserProgressView : UserControl
 		// All other members read the view model from DataContext, so this is the single place that
 		// connects it.
 		DataContext = viewModel;
+		Bindings.Update();
 	}
 	
 	private void OnViewLoaded(object sender, RoutedEventArgs e)

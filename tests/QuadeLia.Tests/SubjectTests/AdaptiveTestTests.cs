@@ -30,6 +30,25 @@ public class AdaptiveTestTests
         Assert.Equal(1, manager.GetAnsweredQuestionNumber(manager.QuestionsAnsweredCorrectly[0]));
     }
 
+    [Theory]
+    [InlineData(TestSubject.MathKnowledgeSkills)]
+    [InlineData(TestSubject.ReadingComprehension)]
+    [InlineData(TestSubject.MechanicalComprehension)]
+    [InlineData(TestSubject.AviationNauticalInformation)]
+    public async Task AWholeRunAllRightOrAllWrongNeverServesTheFallback(TestSubject subject)
+    {
+        foreach (var correct in new[] { true, false })
+        {
+            var manager = new TestQuestionBankManager(subject);
+            await manager.LoadQuestionBanksAsync(30);
+            while (manager.TestQuestionIndex < QuestionLoaderService.Instance.GetMaxQuestions(subject))
+            {
+                Assert.NotEqual("No questions available", manager.GetCurrentQuestion()!.QuestionText);
+                manager.ProcessAnswerAndAdvance(correct);
+            }
+        }
+    }
+
     [Fact]
     public async Task ReadingWalksItsPassagesInOrderThenServesTheFallback()
     {

@@ -31,7 +31,7 @@ public class QuestionLoadingTests
         Assert.Equal(new[] { 1, 1, 1, 1 }, (await loader.LoadQuestionBanksAsync(TestSubject.MathKnowledgeSkills, 1)).Select(b => b.Count));
 
         var reading = await loader.LoadQuestionBanksAsync(TestSubject.ReadingComprehension, 30);
-        Assert.Equal(new[] { "q_rct_0001", "q_rct_0002", "q_rct_0003" }, reading[0].Select(q => q.TestQuestionID));
+        Assert.Equal(Enumerable.Range(1, 20).Select(i => $"q_rct_{i:D4}"), reading[0].Select(q => q.TestQuestionID));
         Assert.All(reading.Skip(1), b => Assert.Empty(b));
 
         var moderateMechanical = loader.GetMetadata(TestSubject.MechanicalComprehension, QuestionDifficulty.Moderate);
@@ -49,12 +49,12 @@ public class QuestionLoadingTests
 
         var aviation = await loader.LoadQuestionBanksAsync(TestSubject.AviationNauticalInformation, 30);
         Assert.Equal("q_anit_new", aviation[2].Single().TestQuestionID);
-        Assert.Equal(4, (await loader.LoadQuestionBanksAsync(TestSubject.MechanicalComprehension, 30)).Sum(b => b.Count));
+        Assert.Equal(5, (await loader.LoadQuestionBanksAsync(TestSubject.MechanicalComprehension, 30)).Sum(b => b.Count));
 
         // After a cleared cache the next load reads the files again.
         File.Delete(Path.Combine(downloaded, "testQuestions", "anit", "questions.json"));
         await loader.ClearCacheAsync();
-        Assert.Equal(5, (await loader.LoadQuestionBanksAsync(TestSubject.AviationNauticalInformation, 30)).Sum(b => b.Count));
+        Assert.Equal(6, (await loader.LoadQuestionBanksAsync(TestSubject.AviationNauticalInformation, 30)).Sum(b => b.Count));
     }
 
     [Fact]
