@@ -1605,7 +1605,7 @@ namespace QuadeLia.Services
         /// keys DPAPI-protected, then the in-memory copy of the encrypted file. Reads and writes
         /// must go through the same branch, or values vanish.
         /// </summary>
-        private string? ReadSettingAsString(string key)
+        internal string? ReadSettingAsString(string key)
         {
             // Injected store first (test seam).
             if (_injectedSettings != null)
@@ -1668,7 +1668,7 @@ namespace QuadeLia.Services
             }
         }
 
-        private void SetSetting(string key, string value)
+        internal void SetSetting(string key, string value)
         {
             if (_injectedSettings != null)
             {
@@ -1697,7 +1697,7 @@ namespace QuadeLia.Services
             }
         }
 
-        private void RemoveSetting(string key)
+        internal void RemoveSetting(string key)
         {
             if (_injectedSettings != null)
             {
@@ -1931,7 +1931,7 @@ namespace QuadeLia.Services
             try { AuthStateChanged?.Invoke(); } catch (Exception) { /* intentionally ignored */ }
         }
 
-        private bool ReadBooleanSetting(string key, bool defaultValue)
+        internal bool ReadBooleanSetting(string key, bool defaultValue)
         {
             var value = ReadSettingAsString(key);
             if (string.IsNullOrWhiteSpace(value))

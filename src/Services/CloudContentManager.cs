@@ -455,18 +455,26 @@ namespace QuadeLia.Services
             IProgress<CloudSyncProgress>? progress,
             CancellationToken cancellationToken = default)
         {
+            // The early returns start and fail a tracker session too: the content popup waits on
+            // the tracker and shows its error view only when the session fails.
             if (updateInfo == null || string.IsNullOrWhiteSpace(updateInfo.LatestVersion))
             {
+                DownloadProgressTracker.Instance.StartSession(string.Empty, 1);
+                DownloadProgressTracker.Instance.FailSession("No version to download");
                 return new CloudSyncResult(false, string.Empty, "No version to download");
             }
 
             if (!CloudSyncSettings.EnableCloudSync)
             {
+                DownloadProgressTracker.Instance.StartSession(updateInfo.LatestVersion, 1);
+                DownloadProgressTracker.Instance.FailSession("Cloud sync disabled");
                 return new CloudSyncResult(false, updateInfo.LatestVersion, "Cloud sync disabled");
             }
 
             if (!IsNetworkAvailable())
             {
+                DownloadProgressTracker.Instance.StartSession(updateInfo.LatestVersion, 1);
+                DownloadProgressTracker.Instance.FailSession("Offline");
                 return new CloudSyncResult(false, updateInfo.LatestVersion, "Offline");
             }
 

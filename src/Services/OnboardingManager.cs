@@ -70,11 +70,11 @@ namespace QuadeLia.Services
         public bool IsOnboardingActive => _isOnboardingActive;
         public bool IsAuthenticationGateActive => _isAuthenticationGateActive;
         /// <summary>
-        /// Read from storage on every access rather than cached, so a reason written elsewhere
-        /// under the same key takes effect at once.
+        /// Read from AuthService's store on every access rather than cached, so a reason that
+        /// AuthService writes (device removal, account deletion) takes effect at once.
         /// </summary>
         public AuthenticationGateReason CurrentAuthenticationGateReason =>
-            ParseAuthenticationGateReason(ReadSettingAsString(AUTH_GATE_REASON_KEY));
+            ParseAuthenticationGateReason(_authService.ReadSettingAsString(AUTH_GATE_REASON_KEY));
         public int CurrentFeatureTourPage => _currentFeatureTourPage;
 
         private OnboardingManager()
@@ -448,13 +448,13 @@ namespace QuadeLia.Services
                 // by the completion and prior-sign-in flags.
                 if (CurrentAuthenticationGateReason != AuthenticationGateReason.None)
                 {
-                    RemoveSetting(AUTH_GATE_REASON_KEY);
+                    _authService.RemoveSetting(AUTH_GATE_REASON_KEY);
                 }
                 return;
             }
 
             var completedOnboarding = ReadBooleanSetting(HAS_COMPLETED_ONBOARDING_KEY, false);
-            var authenticatedBefore = ReadBooleanSetting(HAS_AUTH_WITH_ACCOUNT_BEFORE_KEY, false);
+            var authenticatedBefore = _authService.ReadBooleanSetting(HAS_AUTH_WITH_ACCOUNT_BEFORE_KEY, false);
             var hasReason = CurrentAuthenticationGateReason != AuthenticationGateReason.None;
             // A fresh install that never finished onboarding or signed in is not gated, unless a
             // reason is stored.
@@ -473,7 +473,7 @@ namespace QuadeLia.Services
             {
                 // Recorded here so the gate still applies after a later sign-out, even if the
                 // completion flag is lost.
-                SetSetting(HAS_AUTH_WITH_ACCOUNT_BEFORE_KEY, bool.TrueString);
+                _authService.SetSetting(HAS_AUTH_WITH_ACCOUNT_BEFORE_KEY, bool.TrueString);
                 return OnboardingUserType.AuthenticatedReturning;
             }
 

@@ -103,6 +103,9 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         internal static void InitializeWindowsAppSDK()
         {
             WindowsAppRuntime.DeploymentManagerCS.AutoInitialize.AccessWindowsAppSDK();
+#if MICROSOFT_WINDOWSAPPSDK_AUTOINITIALIZE_UNDOCKEDREGFREEWINRT
+            Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
+#endif
         }
     }
 }

@@ -52,4 +52,27 @@ public class OnboardingManagerTests
             Directory.Delete(configHome, true);
         }
     }
+
+    [Fact]
+    public void GateReadsTheReasonAuthServiceWrote()
+    {
+        // A device removal or an account deletion writes the reason through AuthService; the sign-in gate
+        // (OnboardingAccountPromptView) reads it from the manager, here with no LocalSettings (unpackaged).
+        var configHome = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "onboarding-" + Guid.NewGuid())).FullName;
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        try
+        {
+            // A manager of its own: the singleton keeps the settings folder of whichever test built it first.
+            var onboarding = (OnboardingManager)Activator.CreateInstance(typeof(OnboardingManager), nonPublic: true)!;
+            AuthService.Instance.SetAuthenticationGateReason("deviceDeactivated");
+            Assert.Equal(AuthenticationGateReason.DeviceDeactivated, onboarding.CurrentAuthenticationGateReason);
+        }
+        finally
+        {
+            AuthService.Instance.SetAuthenticationGateReason(null);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+            Directory.Delete(configHome, true);
+        }
+    }
 }

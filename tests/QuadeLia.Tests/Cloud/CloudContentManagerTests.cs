@@ -72,6 +72,27 @@ public class CloudContentManagerTests : IDisposable
         Assert.Equal(AcademicAssetNaming.MapImageName("lesson_b"), Assert.Single(report.MissingSample));
     }
 
+    [Fact]
+    public async Task DownloadTurnedBackBeforeItStartsFailsTheTrackerSession()
+    {
+        // Offline or with sync off the manager returns before downloading; ContentUpdatePopup, already on its
+        // progress view, leaves it only when the tracker's session fails.
+        CloudSyncSettings.EnableCloudSync = false;
+        try
+        {
+            var result = await CloudContentManager.Instance.DownloadLatestContentAsync(
+                new CloudUpdateCheckResult("v2026_07_17_001", "v2027_01_01_001", true, false, string.Empty), null);
+
+            var session = DownloadProgressTracker.Instance.CurrentSession;
+            Assert.False(result.Success);
+            Assert.Equal((DownloadSessionStatus.Failed, result.ErrorMessage), (session?.Status, session?.ErrorMessage));
+        }
+        finally
+        {
+            CloudSyncSettings.EnableCloudSync = true;
+        }
+    }
+
     private string WriteTree(byte[]? manifest)
     {
         var tree = Path.Combine(_root, "CloudSchemaData");

@@ -30,6 +30,7 @@ public QuadeLia.ViewModels.PostConsultationBookingViewModel ViewModel { get; set
             ViewModel.ReturnToCoachingCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(HandleReturnToCoaching);
 
             this.DataContext = ViewModel;
+            Bindings.Update();
         }
 
         private void HandleReturnToCoaching()
@@ -48,6 +49,7 @@ public QuadeLia.ViewModels.PostConsultationBookingViewModel ViewModel { get; set
             ViewModel.ReturnToCoachingCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(HandleReturnToCoaching);
 
             this.DataContext = ViewModel;
+            Bindings.Update();
         }
 
         public string GetPhoneNumber(QuadeLia.Models.PhoneNumber phone)
