@@ -61,22 +61,13 @@ def class_sources(src_dir):
     return texts
 
 
-def generate(path, src_dir, sources, declared_events):
+def generate(path, src_dir, declared_events):
     tree = ET.parse(path)
     root = tree.getroot()
     cls = root.get("{%s}Class" % XAML)
     if not cls:
         return None
     ns, _, name = cls.rpartition(".")
-    # A class written whole by hand (not partial), or whose code-behind already holds InitializeComponent,
-    # is left alone: generating its half again would define it twice.
-    decl = re.compile(r"\bclass\s+%s\b" % re.escape(name))
-    for text in sources:
-        if decl.search(text) and re.search(r"namespace\s+%s\s*[;{]" % re.escape(ns), text):
-            if not re.search(r"\bpartial\s+class\s+%s\b" % re.escape(name), text):
-                return None
-            if "void InitializeComponent(" in text and re.search(r"\bpartial\s+class\s+%s\b" % re.escape(name), text):
-                return None
     fields, cases = [], []
     counter = [0]
 
@@ -188,7 +179,7 @@ def main():
         declared_events.update(re.findall(r"\bevent\s+[\w<>.,?\s]+?\s+(\w+)\s*[;{]", text))
     keep = set()
     for path in files:
-        code = generate(path, src_dir, sources, declared_events)
+        code = generate(path, src_dir, declared_events)
         if code is None:
             continue
         out = os.path.join(out_dir, os.path.relpath(path, src_dir).replace(os.sep, "_").replace(" ", "_") + ".g.cs")

@@ -179,7 +179,7 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
         /// </summary>
         public Action<PreferredTGTEar> OnEarSwitchAnnouncement { get; set; }
 
-        public DLTGameScene(GraphicsDevice device, ContentManager contentManager, SpriteBatch batch, DLTControllerIntegration controllerIntegration = null)
+        public DLTGameScene(GraphicsDevice device, ContentManager contentManager, SpriteBatch batch, DLTControllerIntegration controllerIntegration = null, DLTAudioService audio = null)
         {
             graphicsDevice = device;
             content = contentManager;
@@ -193,8 +193,8 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
             // Initialize AssetLoader
             AssetLoader.Initialize(graphicsDevice);
             
-            // Initialize audio service
-            audioService = new DLTAudioService();
+            // Initialize audio service (a test passes its own)
+            audioService = audio ?? new DLTAudioService();
             SetupAudioService();
             
             // Store controller integration

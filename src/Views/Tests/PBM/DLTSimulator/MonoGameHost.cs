@@ -305,7 +305,7 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
         {
             try
             {
-                // Create graphics device - use HiDef profile instead of Reach for better compatibility
+                // Back buffer of the shared graphics device (MonoGameDevice, HiDef profile)
                 PresentationParameters parameters = new PresentationParameters
                 {
                     BackBufferWidth = renderWidth,
@@ -318,13 +318,7 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
                     DeviceWindowHandle = IntPtr.Zero
                 };
                 
-                // Create graphics device using the proper method
-                GraphicsAdapter adapter = GraphicsAdapter.DefaultAdapter;
-                
-                graphicsDevice = new GraphicsDevice(
-                    adapter, 
-                    GraphicsProfile.HiDef,
-                    parameters);
+                graphicsDevice = MonoGameDevice.Get(parameters);
                 
                 // Create content manager with dummy service provider
                 DummyServiceProvider serviceProvider = new DummyServiceProvider();
@@ -782,9 +776,7 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
                 contentManager?.Dispose();
                 contentManager = null;
                 
-                // The device goes last because the target, sprite batch and scene all depend on
-                // it.
-                graphicsDevice?.Dispose();
+                // The device is shared (MonoGameDevice): dropped here, not disposed.
                 graphicsDevice = null;
                 
                 // Reset state variables

@@ -10,7 +10,7 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator {
     /// DLTResultView
     /// </summary>
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IUIElementOverrides")]
-    public sealed class DLTResultView : global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector {
+    public sealed partial class DLTResultView : global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector {
         
         private readonly global::Microsoft.UI.Xaml.Media.SolidColorBrush successBrush = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 75, 241, 0));
         
@@ -23,69 +23,6 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator {
         private readonly global::System.Action onPlayAgain;
         
         private bool isHelpPageVisible = false;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.Grid RootGrid;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.Grid HelpOverlay;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.Button DoneButton;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.Border CorrectResponseBorder;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.Border SoundIntervalBorder;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.Border VoiceAudioBorder;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock VoiceTitle1;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock VoiceTitle2;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock VoiceTitle3;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock VoiceAudioValue;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock SoundTitle1;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock SoundTitle2;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock SoundTitle3;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock SoundIntervalValue;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock CorrectTitle1;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock CorrectTitle2;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock CorrectTitle3;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock CorrectRateValue;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.Button HelpBackButton;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private global::Microsoft.UI.Xaml.Controls.TextBlock HelpContentText;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        private bool _contentLoaded;
 
         public DLTResultView(global::System.Collections.Generic.List<QuadeLia.Views.Tests.PBM.DLTSimulator.Models.DLTScoreData> testData, global::System.Action navigateBack, global::System.Action playAgain)
         {
@@ -303,114 +240,6 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator {
         private void HandlePlayAgain()
         {
             onPlayAgain?.Invoke();
-        }
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-            _contentLoaded = true;
-            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///Views/Tests/PBM/DLTSimulator/DLT Result Scene/DLTResultView.xaml");
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator, global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
-
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        public void Connect(int connectionId, object target)
-        {
-            switch(connectionId)
-            {
-            case 9:
-                this.RootGrid = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                break;
-            case 10:
-                this.HelpOverlay = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                break;
-            case 11:
-                this.DoneButton = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-
-                this.DoneButton.Click += this.OnDoneButtonClick;
-                break;
-            case 12:
-                this.CorrectResponseBorder = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
-                break;
-            case 13:
-                this.SoundIntervalBorder = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
-                break;
-            case 14:
-                this.VoiceAudioBorder = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
-                break;
-            case 15:
-                this.VoiceTitle1 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 16:
-                this.VoiceTitle2 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 17:
-                this.VoiceTitle3 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 18:
-                this.VoiceAudioValue = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 19:
-                this.SoundTitle1 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 20:
-                this.SoundTitle2 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 21:
-                this.SoundTitle3 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 22:
-                this.SoundIntervalValue = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 23:
-                this.CorrectTitle1 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 24:
-                this.CorrectTitle2 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 25:
-                this.CorrectTitle3 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 26:
-                this.CorrectRateValue = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            case 27:
-                global::Microsoft.UI.Xaml.Controls.Button element27 = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-
-                element27.Click += this.OnHelpButtonClick;
-                break;
-            case 28:
-                this.HelpBackButton = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-
-                this.HelpBackButton.Click += this.OnHelpBackClick;
-                break;
-            case 29:
-                this.HelpContentText = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                break;
-            default:
-                break;
-            }
-            this._contentLoaded = true;
-        }
-
-        /// <summary>
-        /// GetBindingConnector(int connectionId, object target)
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
-        {
-            return null;
         }
     }
 }

@@ -20,8 +20,8 @@ namespace QuadeLia.Views.Tests.PBM.TISimulator;
 public class TIMonoGameHost : Grid
 {
     /// <summary>
-    /// Created in InitializeGraphicsAsync. Cleanup disposes it last, after every resource made from
-    /// it.
+    /// Taken from MonoGameDevice in InitializeGraphicsAsync. It is shared, so Cleanup drops it without
+    /// disposing it.
     /// </summary>
     private GraphicsDevice graphicsDevice = null!;
     private Microsoft.Xna.Framework.Content.ContentManager contentManager = null!;
@@ -217,7 +217,7 @@ public class TIMonoGameHost : Grid
 
     private async Task InitializeGraphicsAsync()
     {
-        // Create graphics device
+        // Back buffer of the shared graphics device
         var presentationParameters = new PresentationParameters
         {
             BackBufferWidth = renderWidth,
@@ -230,12 +230,7 @@ public class TIMonoGameHost : Grid
             DeviceWindowHandle = IntPtr.Zero // No window handle needed for render targets
         };
 
-        var adapter = GraphicsAdapter.DefaultAdapter;
-        graphicsDevice = new GraphicsDevice(
-            adapter,
-            GraphicsProfile.Reach,
-            presentationParameters
-        );
+        graphicsDevice = MonoGameDevice.Get(presentationParameters);
 
         // Create content manager
         contentManager = new Microsoft.Xna.Framework.Content.ContentManager(
@@ -570,8 +565,8 @@ public class TIMonoGameHost : Grid
             {
                 try
                 {
-                    // The scene goes first because it was built on contentManager and
-                    // graphicsDevice. Those two are disposed after it.
+                    // The scene goes first because it was built on contentManager, which is
+                    // disposed after it.
                     gameScene.Dispose();
                 }
                 catch (Exception)
@@ -604,19 +599,8 @@ public class TIMonoGameHost : Grid
                 contentManager = null!;
             }
 
-            if (graphicsDevice != null)
-            {
-                try
-                {
-                    // The device goes last because the target and the scene resources were created
-                    // from it.
-                    graphicsDevice.Dispose();
-                }
-                catch (Exception)
-                {
-                }
-                graphicsDevice = null!;
-            }
+            // The device is shared (MonoGameDevice): dropped here, not disposed.
+            graphicsDevice = null!;
         }
     }
 

@@ -62,7 +62,8 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator
             Unloaded += OnUnloaded;
             PointerPressed += OnPointerPressed;
             PointerMoved += OnPointerMoved;
-            KeyDown += OnKeyDown;
+            // Handled keys too: UAVGameView marks Escape handled in its PreviewKeyDown.
+            AddHandler(KeyDownEvent, new KeyEventHandler(OnKeyDown), true);
 
             gameTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16.67) };
             gameTimer.Tick += GameTimer_Tick;
@@ -110,7 +111,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator
                 IsFullScreen = false,
                 DeviceWindowHandle = IntPtr.Zero
             };
-            graphicsDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, GraphicsProfile.HiDef, parameters);
+            graphicsDevice = MonoGameDevice.Get(parameters);
             spriteBatch = new SpriteBatch(graphicsDevice);
             renderTarget = new RenderTarget2D(graphicsDevice, SceneWidth, SceneHeight, false,
                 SurfaceFormat.Color, DepthFormat.None);
@@ -255,8 +256,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator
             renderTarget = null;
             spriteBatch?.Dispose();
             spriteBatch = null;
-            // The device goes last: the target, the batch and the scene's textures came from it.
-            graphicsDevice?.Dispose();
+            // The device is shared (MonoGameDevice): dropped here, not disposed.
             graphicsDevice = null;
             isInitialized = false;
         }

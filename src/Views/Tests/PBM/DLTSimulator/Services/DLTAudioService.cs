@@ -103,9 +103,17 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator.Services
         /// <summary>
         /// Initializes a new instance of the DLTAudioService class.
         /// </summary>
-        public DLTAudioService()
+        public DLTAudioService() : this(withPlayers: true)
         {
-            InitializeAudioPlayers();
+        }
+
+        /// <summary>
+        /// Test seam: without players (MediaPlayer is a WinRT object, which cannot be made off Windows)
+        /// the service plays nothing; every player call already allows for a missing player.
+        /// </summary>
+        internal DLTAudioService(bool withPlayers)
+        {
+            if (withPlayers) InitializeAudioPlayers();
         }
         
         /// <summary>

@@ -1873,7 +1873,8 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.GameScene
                 CorrectIndex = correctTargetIndex,
                 IsCorrect = wasCorrect,
                 ReactionTime = reactionTime,
-                Timestamp = DateTime.UtcNow
+                Timestamp = DateTime.UtcNow,
+                DifficultyIsHard = UAVSettings.Instance.DifficultyIsHard
             };
             targetDataCollection.Add(targetData);
 

@@ -27,7 +27,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Models
 
         private static string FilePath => FilePathOverride ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "EvveRa",
+            "QuadeLia",
             "uav_settings.json");
 
         /// <summary>While set (a full-run leg), changes stay in memory and are not saved.</summary>
