@@ -43,6 +43,7 @@ namespace QuadeLia.Views
             this.DataContext = ViewModel;
 
             ViewModel.PropertyChanged += ViewModel_PropertyChanged;
+            Bindings.Update();
         }
 
         #endregion

@@ -163,10 +163,12 @@ public sealed class SplitLayoutController
         {
             var onLeft = questionPane == Preferences.IsQuestionOnLeft;
             Grid.SetColumn(element, onLeft ? 0 : 2);
+            Grid.SetColumnSpan(element, 1);
         }
         else
         {
             Grid.SetRow(element, questionPane ? 0 : 2);
+            Grid.SetRowSpan(element, 1);
         }
     }
 
