@@ -799,6 +799,9 @@ namespace QuadeLia.ViewModels
                             UpdateSimulatorEmptyStates();
                             SyllabusProgress = updatedSyllabusProgress;
                             OnPropertyChanged(nameof(SyllabusProgress));
+                            HasDataLoadErrors = !loadResult.AllSuccessful;
+                            DataLoadErrorMessage = loadResult.GetErrorSummary();
+                            FailedSimulators = string.Join(", ", loadResult.FailedSimulators);
                             UpdateCurrentContent();
                         }
                         catch (Exception)
