@@ -48,7 +48,7 @@ namespace QuadeLia.Views
         private const double TOP_BORDER_HEIGHT = 50.0;
         private const double RIGHT_BORDER_WIDTH = 47.0;
 
-        private bool EffectiveDLTEnabled => sessionOptions?.DLTEnabled ?? settings.DLTEnabled;
+        internal bool EffectiveDLTEnabled => sessionOptions?.DLTEnabled ?? settings.DLTEnabled;
         private bool EffectiveEmergencyProceduresEnabled => sessionOptions?.EmergencyProceduresEnabled ?? settings.EmergencyProceduresEnabled;
         private bool EffectiveFlightDirectorEnabled => sessionOptions?.FlightDirectorEnabled ?? settings.FlightDirectorEnabled;
         private bool EffectiveDisplayScoreDuringTest => sessionOptions?.DisplayScoreDuringTest ?? settings.DisplayScoreDuringTest;

@@ -951,8 +951,8 @@ namespace QuadeLia.Views
             }
 
             // Toggle DLT state
-            isDLTSelected = !isDLTSelected;
-            settings.DLTEnabled = isDLTSelected;
+            settings.ToggleDLT();
+            isDLTSelected = settings.DLTEnabled;
 
             UpdateToggleImages();
             UpdateDLTVisibility();

@@ -424,7 +424,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
         {
             // DLT input is skipped without integration or when disabled. The edge states are not
             // updated then, so a key held while enabling may register as a fresh press.
-            if (gameView.DLTIntegration == null || !gameView.Settings.DLTEnabled) return;
+            if (gameView.DLTIntegration == null || !gameView.EffectiveDLTEnabled) return;
             
             // Handle DLT Left button (Z key) - complete press cycle on new press
             bool currentDLTLeftState = IsDLTLeftPressed;
