@@ -50,7 +50,7 @@ public sealed partial class ControllerCardControl : UserControl, System.Componen
 
     /// <summary>
     /// Starts the 20 ms refresh timer immediately, before any controller is assigned. Each tick
-    /// returns early until Controller is set, and the timer keeps running until Cleanup stops it.
+    /// returns early until Controller is set, and the timer keeps running until Cleanup (on Unloaded) stops it.
     /// </summary>
     public ControllerCardControl()
     {
@@ -70,6 +70,7 @@ public sealed partial class ControllerCardControl : UserControl, System.Componen
         _updateTimer.Start();
 
         this.Loaded += OnLoaded;
+        this.Unloaded += (s, e) => Cleanup();
         this.SizeChanged += OnSizeChanged;
 
         _isExpanded = true; // Start with card expanded
