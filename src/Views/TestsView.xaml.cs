@@ -1029,6 +1029,7 @@ public sealed partial class TestsView : UserControl
                     if (attempt != FullRunCompletionOutcome.Applied)
                     {
                         await ShowSaveFailureDialogAsync();
+                        OpenFullRunSimulatorLeg(finishedCode!);
                         return;
                     }
                 }
@@ -1036,6 +1037,7 @@ public sealed partial class TestsView : UserControl
                 {
                     _ = ex;
                     await ShowSaveFailureDialogAsync();
+                    OpenFullRunSimulatorLeg(finishedCode!);
                     return;
                 }
             }
