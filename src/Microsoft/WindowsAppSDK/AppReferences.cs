@@ -102,7 +102,10 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
-            WindowsAppRuntime.DeploymentManagerCS.AutoInitialize.AccessWindowsAppSDK();
+            // DeploymentManager reads the runtime referenced by the app's package; without package identity
+            // (the unpackaged build) Initialize throws APPMODEL_ERROR_NO_PACKAGE before Main.
+            if (global::QuadeLia.Services.AppEnvironmentService.IsPackaged)
+                WindowsAppRuntime.DeploymentManagerCS.AutoInitialize.AccessWindowsAppSDK();
 #if MICROSOFT_WINDOWSAPPSDK_AUTOINITIALIZE_UNDOCKEDREGFREEWINRT
             Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
 #endif
