@@ -531,8 +531,16 @@ public sealed partial class ProgressSyncManager
     }
 
     // Account deletion uses the broad database wipe under the same sync lock as every other reset.
-    internal Task<bool> ClearLocalProgressForDeletedAccountAsync(string deletedUid)
-        => WipeLocalProgressAsync(deleteWholeDatabase: true, deletedOwnerUid: deletedUid);
+    internal async Task<bool> ClearLocalProgressForDeletedAccountAsync(string deletedUid)
+    {
+        if (!await WipeLocalProgressAsync(deleteWholeDatabase: true, deletedOwnerUid: deletedUid)) return false;
+
+        if (_dependencies != null)
+            _dependencies.Notify();
+        else
+            App.NotifyUserProgressDataChanged();
+        return true;
+    }
 
     // Keeps local rows owned by the departing account, but only while no local owner is recorded yet.
     internal void KeepLocalProgressOwnedBy(string departingUid)

@@ -54,6 +54,18 @@ public class ProgressSyncRulesTests
         Assert.Equal("uid-a", manager.LocalOwnerUid);
     }
 
+    [Fact]
+    public async Task DeletedAccountsWipeRefreshesTheProgressScreens()
+    {
+        var (manager, deps) = Create(Gateway.Success(200, Json("{}")), new());
+        var notified = 0;
+        deps.Notify = () => notified++;
+
+        Assert.True(await manager.ClearLocalProgressForDeletedAccountAsync("uid-a"));
+
+        Assert.Equal(1, notified);
+    }
+
     private static (ProgressSyncManager, ProgressSyncDependencies) Create(Gateway pushReply, List<string> steps)
     {
         var deps = new ProgressSyncDependencies { Scheduler = new HeldScheduler() };
