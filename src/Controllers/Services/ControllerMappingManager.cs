@@ -81,6 +81,9 @@ namespace QuadeLia.Controllers.Services
             // state changes.
             string controlId = GetControlId(control);
             if (string.IsNullOrEmpty(controlId)) return false;
+            if (control is ControllerAxis
+                ? !action.IsAxisAction() && action != ControllerAction.Unassigned
+                : !action.IsCombinedAction() && action.IsAxisAction()) return false;
 
             // Remove any existing assignment for this control first
             if (controlToActionMap.TryGetValue(controlId, out var existingAction))
