@@ -49,9 +49,9 @@ namespace QuadeLia.Extensions
 
         private static void OnPointerWheelChanged(object sender, PointerRoutedEventArgs e)
         {
-            // Events that are already handled are ignored anyway, so the handler itself never runs
-            // twice on the same event.
-            if (e.Handled || sender is not ScrollViewer scrollViewer)
+            // The handler is attached only once, so it never runs twice on the same event, even
+            // when the event is already handled.
+            if (sender is not ScrollViewer scrollViewer)
                 return;
 
             PointerPointProperties properties = e.GetCurrentPoint(scrollViewer).Properties;
