@@ -392,7 +392,7 @@ namespace QuadeLia.Models
         /// <summary>
         /// Ratio of the configured time limit to the completion time, capped at 1.0.
         /// </summary>
-        public double TimeEfficiency => TimeLimit == 0 ? 0 : Math.Min(1.0, TimeLimit / TimeToComplete);
+        public double TimeEfficiency => TimeLimit == 0 || !IsCompleted ? 0 : Math.Min(1.0, TimeLimit / TimeToComplete);
 
         /// <summary>
         /// Plain-language objective status for compact result displays.
