@@ -132,12 +132,23 @@ namespace QuadeLia.Models
                     // Check for matrix format (object with "matrix" property)
                     if (root.TryGetProperty("matrix", out var matrixElement))
                     {
-                        // Only the admin shape {"matrix":{"rows":[{"cells":[...]}]}} is accepted
-                        // here. A "matrix" whose value is a direct array of arrays fails
-                        // TryReadAdminMatrix and becomes InvalidMatrixText.
+                        // The admin shape {"matrix":{"rows":[{"cells":[...]}]}} is accepted here,
+                        // as is the older shape where "matrix" is a direct array of string arrays.
+                        // Anything else becomes InvalidMatrixText.
                         if (TryReadAdminMatrix(matrixElement, out var adminMatrix))
                         {
                             return new ReviewQuestionAnswer(adminMatrix);
+                        }
+                        if (matrixElement.ValueKind == JsonValueKind.Array)
+                        {
+                            var legacyAnswer = new ReviewQuestionAnswer
+                            {
+                                Matrix = JsonSerializer.Deserialize<List<List<string>>>(matrixElement.GetRawText())
+                            };
+                            if (legacyAnswer.IsMatrix)
+                            {
+                                return legacyAnswer;
+                            }
                         }
                         return new ReviewQuestionAnswer(ReviewQuestionAnswer.InvalidMatrixText);
                     }
