@@ -228,9 +228,9 @@ namespace QuadeLia.Models
         /// </summary>
         public static List<SyllabusProgressData> GenerateDefaultSyllabusData()
         {
-            // Dates are computed relative to DateTime.Now on each call, so every call returns
-            // fresh rows with new GUIDs and shifted dates. The lesson counts here are prefilled
-            // sample progress, not zeros.
+            // Every call returns fresh rows with new GUIDs. Each section starts with no
+            // completed lessons and no start or activity dates, so a user with no saved
+            // history begins at zero progress.
             return new List<SyllabusProgressData>
             {
                 new SyllabusProgressData
@@ -240,9 +240,9 @@ namespace QuadeLia.Models
                     BackgroundColorHex = "#E5E5E5",
                     IconImageName = "OverviewIcon",
                     NumberOfTotalLessons = 3,
-                    NumberOfLessonsComplete = 2,
-                    DateStarted = DateTime.Now.AddDays(-15),
-                    LastActivityDate = DateTime.Now.AddDays(-2)
+                    NumberOfLessonsComplete = 0,
+                    DateStarted = null,
+                    LastActivityDate = null
                 },
                 new SyllabusProgressData
                 {
@@ -251,9 +251,9 @@ namespace QuadeLia.Models
                     BackgroundColorHex = "#4DA6FF",
                     IconImageName = "MathSkillsIcon",
                     NumberOfTotalLessons = 8,
-                    NumberOfLessonsComplete = 5,
-                    DateStarted = DateTime.Now.AddDays(-12),
-                    LastActivityDate = DateTime.Now.AddDays(-1)
+                    NumberOfLessonsComplete = 0,
+                    DateStarted = null,
+                    LastActivityDate = null
                 },
                 new SyllabusProgressData
                 {
@@ -262,9 +262,9 @@ namespace QuadeLia.Models
                     BackgroundColorHex = "#FFCC00",
                     IconImageName = "ReadingIcon",
                     NumberOfTotalLessons = 6,
-                    NumberOfLessonsComplete = 3,
-                    DateStarted = DateTime.Now.AddDays(-10),
-                    LastActivityDate = DateTime.Now.AddDays(-3)
+                    NumberOfLessonsComplete = 0,
+                    DateStarted = null,
+                    LastActivityDate = null
                 },
                 new SyllabusProgressData
                 {
@@ -284,9 +284,9 @@ namespace QuadeLia.Models
                     BackgroundColorHex = "#4DA6FF",
                     IconImageName = "Aviation&NauticalIcon",
                     NumberOfTotalLessons = 12,
-                    NumberOfLessonsComplete = 1,
-                    DateStarted = DateTime.Now.AddDays(-5),
-                    LastActivityDate = DateTime.Now.AddDays(-5)
+                    NumberOfLessonsComplete = 0,
+                    DateStarted = null,
+                    LastActivityDate = null
                 },
                 new SyllabusProgressData
                 {
@@ -306,9 +306,9 @@ namespace QuadeLia.Models
                     BackgroundColorHex = "#E5E5E5",
                     IconImageName = "JoystickIcon",
                     NumberOfTotalLessons = 5,
-                    NumberOfLessonsComplete = 2,
-                    DateStarted = DateTime.Now.AddDays(-8),
-                    LastActivityDate = DateTime.Now.AddDays(-4)
+                    NumberOfLessonsComplete = 0,
+                    DateStarted = null,
+                    LastActivityDate = null
                 },
                 new SyllabusProgressData
                 {
