@@ -52,7 +52,7 @@ public static class TimeZoneDatabase
         // Latin America
         new TimeZoneOption { Identifier = "Central America Standard Time", Label = "Mexico City (GMT-6)", Region = "International" },
         new TimeZoneOption { Identifier = "SA Pacific Standard Time", Label = "Bogota (GMT-5)", Region = "International" },
-        new TimeZoneOption { Identifier = "SA Western Standard Time", Label = "Santiago (GMT-4)", Region = "International" },
+        new TimeZoneOption { Identifier = "Pacific SA Standard Time", Label = "Santiago (GMT-4)", Region = "International" },
         new TimeZoneOption { Identifier = "E. South America Standard Time", Label = "São Paulo (GMT-3)", Region = "International" }
     };
 
