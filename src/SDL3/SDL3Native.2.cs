@@ -79,7 +79,7 @@ public static partial class SDL3Native
     /// Takes an instance ID, so it can be checked before the device is opened.
     /// </summary>
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
-    [return: MarshalAs(UnmanagedType.Bool)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_IsGamepad(int instance_id);
 
     /// <summary>
