@@ -24,6 +24,7 @@ public static partial class SDL3Native
 
     // Initialization
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_Init(uint flags);
 
     /// <summary>
