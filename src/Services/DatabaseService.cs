@@ -11,6 +11,7 @@ public class DatabaseService
 {
     private SQLiteAsyncConnection? _database;
     private bool _isInitialized = false;
+    private readonly SemaphoreSlim _initLock = new(1, 1);
     private readonly string _dbPath;
 
     /// <summary>
@@ -45,13 +46,24 @@ public class DatabaseService
         if (_isInitialized)
             return;
 
-        // Create tables
-        await _database.CreateTableAsync<Flashcard>();
+        await _initLock.WaitAsync();
+        try
+        {
+            if (_isInitialized)
+                return;
 
-        // Seed database with default data
-        await SeedDatabaseAsync();
+            // Create tables
+            await _database.CreateTableAsync<Flashcard>();
 
-        _isInitialized = true;
+            // Seed database with default data
+            await SeedDatabaseAsync();
+
+            _isInitialized = true;
+        }
+        finally
+        {
+            _initLock.Release();
+        }
     }
 
     /// <summary>
