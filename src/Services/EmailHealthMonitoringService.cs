@@ -358,7 +358,7 @@ namespace QuadeLia.Services
                 }
 
                 // Check if success rate has dropped significantly from baseline
-                var isBaselineCheck = metrics.ErrorRate >= 20 && metrics.TotalEmails >= 20;
+                var isBaselineCheck = metrics.ErrorRate >= ErrorRateRollbackThreshold && metrics.TotalEmails >= 20;
                 if (isBaselineCheck)
                 {
                     System.Diagnostics.Debug.WriteLine($"ðŸ”¥ CRITICAL: High error rate with sufficient sample: {metrics.ErrorRate:F1}% with {metrics.TotalEmails} emails");
