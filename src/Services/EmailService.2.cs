@@ -806,7 +806,7 @@ namespace QuadeLia.Services
             try
             {
                 // A missing ConsultantEmail is treated the same as an invalid config. The method
-                // then returns the result of the simulated delivery, not false.
+                // then records a simulated delivery and returns false.
                 if (!_config.IsEmailConfigurationValid || string.IsNullOrEmpty(_config.ConsultantEmail))
                 {
                     var reason = "Consultation email configuration not set up";
@@ -817,7 +817,8 @@ namespace QuadeLia.Services
                     });
                     
                     // Firebase simulation fallback
-                    return await SimulateFirebaseEmail(emailType, reason, emailId);
+                    await SimulateFirebaseEmail(emailType, reason, emailId);
+                    return false;
                 }
                 
                 var message = new MimeMessage();
@@ -861,7 +862,8 @@ namespace QuadeLia.Services
                 });
                 
                 // Firebase simulation fallback
-                return await SimulateFirebaseEmail(emailType, errorReason, emailId);
+                await SimulateFirebaseEmail(emailType, errorReason, emailId);
+                return false;
             }
         }
 
