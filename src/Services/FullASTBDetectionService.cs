@@ -175,6 +175,7 @@ namespace QuadeLia.Services
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -201,12 +202,11 @@ namespace QuadeLia.Services
         {
             try
             {
-                // Expiry is measured from StartTime, not LastActivity. A run whose first subtest
-                // finished more than 45 minutes ago is dropped even if it's still active, and its
-                // progress starts over.
+                // Expiry is measured from LastActivity, not StartTime. A run is dropped only after
+                // 45 minutes without a completed subtest, and its progress then starts over.
                 var cutoff = DateTime.Now - _sessionTimeout;
                 var expiredKeys = _activeSessions
-                    .Where(kv => kv.Value.StartTime < cutoff)
+                    .Where(kv => kv.Value.LastActivity < cutoff)
                     .Select(kv => kv.Key)
                     .ToList();
 
