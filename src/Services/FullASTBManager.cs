@@ -207,13 +207,12 @@ namespace QuadeLia.Services
             // Generate shared UUID for this Full run session
             SharedUUID = Guid.NewGuid().ToString().ToUpperInvariant();
             CurrentComponentNumber = 1;
-            // This runs before the completed sets are cleared, so PlanCursor still sees codes left
-            // from an earlier run unless Exit or Reset cleared them. It also overwrites
-            // CurrentComponentNumber set just above.
-            CurrentComponent = ResolveCurrentAcademicComponent();
             CompletedComponents.Clear();
             _completedPlanCodes.Clear();
             TempTestResults.Clear();
+            // This runs after the completed sets are cleared, so PlanCursor starts from the first
+            // leg of the new run. It also overwrites CurrentComponentNumber set just above.
+            CurrentComponent = ResolveCurrentAcademicComponent();
             SessionStartTime = DateTime.Now;
 
             return SharedUUID;
@@ -374,7 +373,11 @@ namespace QuadeLia.Services
         {
             var next = GetNextAcademicAfter(fromComponent);
             if (next == null)
+            {
+                if (GetPlanIndexForAcademic(fromComponent) == TotalComponents - 1)
+                    CurrentComponentNumber = TotalComponents + 1;
                 return;
+            }
             var oldComponent = CurrentComponent;
             var oldNumber = CurrentComponentNumber;
             // CurrentComponentNumber skips over any non-academic legs in between, so it can jump
