@@ -141,6 +141,7 @@ public sealed class FullRunExcludingACTRows : IACTSessionRows
             }
         }
         catch (Exception) { MembershipUnavailable = true; return new(); } // never a stale list
+        MembershipUnavailable = false;
         // The live window is read after membership, so a leg that started during the awaits is
         // still excluded.
         return FullRunLeakGuard.WithoutRunLegs(rows, ids, _liveActLegStartedUtc());
