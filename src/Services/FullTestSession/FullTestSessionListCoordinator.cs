@@ -251,7 +251,6 @@ public sealed class FullTestSessionListCoordinator
             if (reply.Results.Count != 1 || !string.Equals(reply.Results[0].OpId, opId, StringComparison.Ordinal) ||
                 !string.Equals(reply.Results[0].Outcome, "applied", StringComparison.Ordinal))
                 return Failed("page_result_invalid");
-            if (reply.Paused) return Failed("page_paused");
             FullTestSessionResult result = reply.Results[0];
             // Null More or Count means the reply was cut short; neither may be taken as its
             // default.
