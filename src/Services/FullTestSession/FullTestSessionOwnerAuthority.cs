@@ -48,7 +48,17 @@ namespace QuadeLia.Services.FullTestSession
             // The gate is held from the check until the lease is disposed, so Invalidate cannot
             // bump the epoch between a passing check and the end of the admitted work.
             Monitor.Enter(_transitionGate);
-            if (!IsCurrent(token))
+            bool current;
+            try
+            {
+                current = IsCurrent(token);
+            }
+            catch
+            {
+                Monitor.Exit(_transitionGate);
+                throw;
+            }
+            if (!current)
             {
                 // A rejected token releases the gate here; the caller gets null and has nothing to
                 // dispose.
