@@ -55,6 +55,7 @@ public sealed class FullTestSessionRuntimeScheduler : IDisposable
                 _requested = true;
                 _generation++;
                 _lifetime = new CancellationTokenSource();
+                _running = false;
                 EnsureLoopLocked();
                 return;
             }
@@ -143,7 +144,7 @@ public sealed class FullTestSessionRuntimeScheduler : IDisposable
                 {
                     if (_generation != generation || _stopped || _paused)
                     {
-                        _running = false;
+                        if (_generation == generation) _running = false;
                         return;
                     }
                     if (!_requested)
