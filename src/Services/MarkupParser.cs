@@ -267,7 +267,7 @@ namespace QuadeLia.Services
         {
             try
             {
-                var decryptedBytes = await SecureContentManager.DecryptBytesAsync(logicalPath).ConfigureAwait(false);
+                var decryptedBytes = await SecureContentManager.DecryptBytesAsync(logicalPath).ConfigureAwait(true);
                 if (decryptedBytes == null || decryptedBytes.Length == 0)
                 {
                     return null;
@@ -1075,8 +1075,8 @@ namespace QuadeLia.Services
                     
                     // Parse hex color
                     var parsedColor = ParseHexColor(hexColor);
-                    // Colour is applied to the nested runs only. Images inside the colour block
-                    // are kept, and inline elements are dropped, as the existing note below says.
+                    // Colour is applied to the nested runs only. Images and inline elements
+                    // inside the colour block are kept without colour.
                     var (coloredRuns, coloredImages, coloredInline) = ParseTextRunsImagesAndMath(coloredText, baseFontSize, textScaleFactor, alignment, matrixPreparation);
                     
                     // Apply color to all runs
@@ -1090,7 +1090,7 @@ namespace QuadeLia.Services
                     }
                     
                     images.AddRange(coloredImages);
-                    // Note: inlineElements from colored content are not added to avoid nested containers
+                    inlineElements.AddRange(coloredInline);
                 }
                 
                 lastIndex = match.Index + match.Length;
