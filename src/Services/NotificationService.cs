@@ -14,6 +14,8 @@ public class NotificationService
 
     private InfoBar? _infoBar;
 
+    private int _hideVersion;
+
     private NotificationService() { }
 
     /// <summary>
@@ -88,7 +90,11 @@ public class NotificationService
     {
         // The closing action is queued back to the dispatcher because the delay may resume off the
         // UI thread.
+        int version = ++_hideVersion;
         await System.Threading.Tasks.Task.Delay(milliseconds);
-        _infoBar.DispatcherQueue.TryEnqueue(() => _infoBar.IsOpen = false);
+        _infoBar.DispatcherQueue.TryEnqueue(() =>
+        {
+            if (version == _hideVersion) _infoBar.IsOpen = false;
+        });
     }
 }
