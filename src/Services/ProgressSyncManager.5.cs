@@ -45,7 +45,7 @@ namespace QuadeLia.Services
                 {
                     // Only a strictly newer remote DateTaken overwrites; equal timestamps leave
                     // the row alone unless the time-used refill below applies.
-                    var remoteNewer = remote.DateTaken > existing.DateTaken;
+                    var remoteNewer = remote.DateTaken.ToUniversalTime() > existing.DateTaken.ToUniversalTime();
                     // A row whose stored time is 0 or less is still refilled when the remote copy
                     // has a positive time and the same DateTaken within one second. Both sides go
                     // to UTC first so a local-kind and a UTC-kind value of the same instant
