@@ -543,7 +543,8 @@ public class StandardTestDataService : IDisposable
                         // Subjects are saved as the enum name, so a filter matches only rows
                         // written that way. Rows with other spellings are still read correctly by
                         // ParseStoredTestSubject but are not picked by this filter.
-                        query = query.Where(t => t.Subject == filterSubject.Value.ToString());
+                        var subjectName = filterSubject.Value.ToString();
+                        query = query.Where(t => t.Subject == subjectName);
                     }
 
                     if (isFullASTB.HasValue)
@@ -746,10 +747,10 @@ public class StandardTestDataService : IDisposable
                 TotalTests = allResults.Count,
                 TotalFullASTBTests = allResults.Count(t => t.IsFullASTB),
                 AverageScore = allResults.Count > 0 
-                    ? allResults.Average(t => (double)t.QuestionsCorrect / t.QuestionsAnswered * 100)
+                    ? allResults.Average(t => t.QuestionsAnswered > 0 ? (double)t.QuestionsCorrect / t.QuestionsAnswered * 100 : 0)
                     : 0,
                 BestScore = allResults.Count > 0 
-                    ? allResults.Max(t => (double)t.QuestionsCorrect / t.QuestionsAnswered * 100)
+                    ? allResults.Max(t => t.QuestionsAnswered > 0 ? (double)t.QuestionsCorrect / t.QuestionsAnswered * 100 : 0)
                     : 0,
                 TotalQuestionsAnswered = allResults.Sum(t => t.QuestionsAnswered),
                 TotalCorrectAnswers = allResults.Sum(t => t.QuestionsCorrect)
