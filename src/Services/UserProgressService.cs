@@ -529,9 +529,9 @@ namespace QuadeLia.Services
                             foreach (var pair in localSettings.Values)
                             {
                                 // Any string value that parses as LessonComplete JSON is removed,
-                                // whatever its key. A non-string value is removed only when its
-                                // key has the "LessonComplete_" prefix.
-                                if (pair.Value is string json)
+                                // whatever its key. Any value whose key has the "LessonComplete_"
+                                // prefix is removed.
+                                if (pair.Value is string json && !pair.Key.StartsWith("LessonComplete_"))
                                 {
                                     try
                                     {
