@@ -131,7 +131,10 @@ public partial class ConsultationBookingViewModel : ObservableObject
         }
         
         // Submit consultation data to Firestore
-        await SubmitConsultationToFirestoreAsync();
+        if (!await SubmitConsultationToFirestoreAsync())
+        {
+            return;
+        }
         
         // Show success screen
         _coachingViewModel.ShowPostConsultationBooking(
@@ -142,8 +145,8 @@ public partial class ConsultationBookingViewModel : ObservableObject
     }
     
     /// <summary>
-    /// Returns false instead of throwing: any exception is reported to telemetry and swallowed, so
-    /// the caller's flow to the success screen continues.
+    /// Returns false instead of throwing: any exception is reported to telemetry and swallowed, and
+    /// the caller shows the success screen only when this returns true.
     /// </summary>
     private async Task<bool> SubmitConsultationToFirestoreAsync()
     {
