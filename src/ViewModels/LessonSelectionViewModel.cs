@@ -27,6 +27,9 @@ namespace QuadeLia.ViewModels
         [ObservableProperty]
         private bool isLoading;
 
+        // Incremented for every load so that an older, still running load stops touching Lessons.
+        private int loadVersion;
+
         /// <summary>
         /// The position in this list matches the Subject enum values. The page passes an index that
         /// LoadLessonsAsync casts straight to Subject.
@@ -71,6 +74,8 @@ namespace QuadeLia.ViewModels
             if (SelectedSubjectIndex < 0)
                 return;
 
+            var loadId = ++loadVersion;
+
             try
             {
                 // After the awaited loader call, the code may resume off the UI thread. Lessons
@@ -106,7 +111,7 @@ namespace QuadeLia.ViewModels
 
                     // Lessons are added one at a time, so the list fills in progressively while
                     // loading.
-                    await RunOnUiThreadAsync(() => Lessons.Add(lessonViewModel));
+                    await RunOnUiThreadAsync(() => { if (loadId == loadVersion) Lessons.Add(lessonViewModel); });
                 }
             }
             catch (Exception)
@@ -115,7 +120,7 @@ namespace QuadeLia.ViewModels
             finally
             {
                 // Runs even when loading fails, so the loading indicator never sticks on.
-                await RunOnUiThreadAsync(() => IsLoading = false);
+                await RunOnUiThreadAsync(() => { if (loadId == loadVersion) IsLoading = false; });
             }
         }
 
