@@ -827,6 +827,9 @@ namespace QuadeLia.ViewModels
                     {
                         try
                         {
+                            HasDataLoadErrors = true;
+                            DataLoadErrorMessage = "Unable to connect to database. Loading sample data for demonstration.";
+                            FailedSimulators = "Database Connection";
                             LoadFallbackData(fallbackACTCards);
                         }
                         catch (Exception)
@@ -910,6 +913,11 @@ namespace QuadeLia.ViewModels
             MechanicalTests = new ObservableCollection<CompletedTestData>(DummyDataGenerator.AllUserProgressData.MechanicalTests);
             AviationTests = new ObservableCollection<CompletedTestData>(DummyDataGenerator.AllUserProgressData.AviationTests);
             FullASTBTests = new ObservableCollection<CompletedTestData>();
+            OnPropertyChanged(nameof(MathTests));
+            OnPropertyChanged(nameof(ReadingTests));
+            OnPropertyChanged(nameof(MechanicalTests));
+            OnPropertyChanged(nameof(AviationTests));
+            OnPropertyChanged(nameof(FullASTBTests));
             UnfinishedFullRuns = new ObservableCollection<FullRunSessionSummary>();
             _fullTestProgressList.ApplyFallback();
             HasUnfinishedFullRuns = false;
@@ -921,11 +929,17 @@ namespace QuadeLia.ViewModels
             UAVTests = new ObservableCollection<UAVTestData>(DummyDataGenerator.AllUserProgressData.UAVTests);
             TITests = new ObservableCollection<TerrainIdentificationTestData>(DummyDataGenerator.AllUserProgressData.TITests);
             RCTests = new ObservableCollection<RearCockpitGameData>(DummyDataGenerator.AllUserProgressData.RCTests);
+            OnPropertyChanged(nameof(DLTTests));
+            OnPropertyChanged(nameof(UAVTests));
+            OnPropertyChanged(nameof(TITests));
+            OnPropertyChanged(nameof(RCTests));
             _actList.ApplyFallback(actCards);
             OnPropertyChanged(nameof(ACTRows));
             UpdateSimulatorEmptyStates();
 
             SyllabusProgress = new ObservableCollection<SyllabusProgressData>(DummyDataGenerator.AllUserProgressData.SyllabusProgress);
+            OnPropertyChanged(nameof(SyllabusProgress));
+            UpdateCurrentContent();
         }
 
         private List<CompletedTestData> GenerateHardcodedFullASTBData()
