@@ -810,8 +810,10 @@ namespace QuadeLia.Views
                     }
 
                     // Fire-and-forget: the submit handler returns as soon as this task is queued.
-                    // _isSubmitting stays true on this path, so the same view instance ignores
-                    // further Submit clicks until a paused or failed path clears it.
+                    // The button is restored so the same view instance can submit again after a reset.
+                    _isSubmitting = false;
+                    if (sender is Button sentButton)
+                    { sentButton.IsEnabled = true; sentButton.Content = originalSubmitContent; }
                     _ = Task.Run(async () =>
                     {
                         try
@@ -1543,13 +1545,16 @@ namespace QuadeLia.Views
                 
                 if (completedTask == timeoutTask)
                 {
+                    await ShowPostNavigationFeedback(false, "Your booking request is taking longer than expected to send. Please contact support if you do not receive a confirmation.");
                     return;
                 }
 
-                // Awaited again only to surface an exception if the task faulted.
-                // SubmitConsultationEmailAsync catches internally and returns false, so a failed
-                // send is not reported to the customer either.
-                await emailTask;
+                // SubmitConsultationEmailAsync catches internally and returns false, so a false
+                // result is reported to the customer here.
+                if (!await emailTask)
+                {
+                    await ShowPostNavigationFeedback(false, "Your booking request could not be sent. Please try again or contact support.");
+                }
             }
             catch (Exception ex)
             {
