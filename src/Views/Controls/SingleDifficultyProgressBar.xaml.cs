@@ -64,10 +64,9 @@ namespace QuadeLia.Views.Controls
         // Methods
         public void SetFromCompletedTestData(CompletedTestData testData)
         {
-            // Only the Easy counts are read from the test data, while the title still says "All
-            // Questions".
-            CorrectQuestions = testData.EasyQuestionsCorrect;
-            IncorrectQuestions = testData.EasyQuestionsIncorrect;
+            // The counts of every difficulty are summed to match the "All Questions" title.
+            CorrectQuestions = testData.EasyQuestionsCorrect + testData.ModerateQuestionsCorrect + testData.HardQuestionsCorrect + testData.VeryHardQuestionsCorrect;
+            IncorrectQuestions = testData.EasyQuestionsIncorrect + testData.ModerateQuestionsIncorrect + testData.HardQuestionsIncorrect + testData.VeryHardQuestionsIncorrect;
             // The total is fixed at 20 whatever the test held, so the bar's scale does not follow
             // the data passed in.
             TotalQuestions = 20.0; // Assuming 20 questions
