@@ -309,6 +309,7 @@ public sealed partial class TestCompletionAnimationView : UserControl
             var storyboard = new Storyboard();
             var flashAnimation = new DoubleAnimation
             {
+                From = 0.9,
                 To = 0,
                 Duration = new Duration(TimeSpan.FromSeconds(LightningFlashDuration))
             };
