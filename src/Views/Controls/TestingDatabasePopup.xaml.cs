@@ -46,9 +46,14 @@ namespace QuadeLia.Views.Controls
             // Setup Dual Progress architecture
             _progressTracker = DownloadProgressTracker.Instance;
             // The tracker is a shared instance, so it holds a reference to this popup through this
-            // handler; the handler is never removed in the code shown, and session changes keep
-            // reaching this control after it is dismissed.
+            // handler; the handler is removed on Unloaded and added again on a later Loaded.
             _progressTracker.PropertyChanged += OnProgressTrackerPropertyChanged;
+            Loaded += (s, args) =>
+            {
+                _progressTracker.PropertyChanged -= OnProgressTrackerPropertyChanged;
+                _progressTracker.PropertyChanged += OnProgressTrackerPropertyChanged;
+            };
+            Unloaded += (s, args) => _progressTracker.PropertyChanged -= OnProgressTrackerPropertyChanged;
 
             // Subscribe to size changes to dynamically adjust popup dimensions
             SizeChanged += OnSizeChanged;
@@ -250,6 +255,9 @@ namespace QuadeLia.Views.Controls
             ActionButtonsContainer.Visibility = Visibility.Visible;
             DownloadProgressContainer.Visibility = Visibility.Collapsed;
             DownloadSuccessContainer.Visibility = Visibility.Collapsed;
+            DownloadErrorContainer.Visibility = Visibility.Collapsed;
+            DownloadButton.IsEnabled = true;
+            SkipButton.IsEnabled = true;
 
             // Get readable version
             string readableVersion = _metadata.ReadableVersion;
@@ -327,8 +335,7 @@ namespace QuadeLia.Views.Controls
             // Disable buttons during setup
             DownloadButton.IsEnabled = false;
             // Both buttons stay disabled afterwards. Retry re-enters through this handler, so
-            // nothing needs to turn them back on; a second Initialize does not turn them back on
-            // either.
+            // nothing needs to turn them back on; a second Initialize turns them back on.
             SkipButton.IsEnabled = false;
 
             // Transition to download progress view
