@@ -190,7 +190,10 @@ public sealed partial class DLTBreakView : UserControl
         // the stopwatch and pulse stay stopped for good.
         if (this.hasStartedFinalCountdown)
         {
-            this.finalCountdownTimer.Start();
+            if (this.finalCountdownValue > 0)
+            {
+                this.finalCountdownTimer.Start();
+            }
         }
         else
         {
