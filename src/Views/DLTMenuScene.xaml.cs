@@ -47,6 +47,8 @@ public sealed partial class DLTMenuScene : UserControl
     private List<Button> rightLSKButtonsList = new List<Button>();
     private const double RIGHT_CONTENT_OFFSET_DISTANCE = 60;
     private DLTReportErrorsSuggestionsView? reportPopup;
+    private Storyboard? profilePanelFadeStoryboard;
+    private Storyboard? profilePanelPulseStoryboard;
     private ControllerMappingWindow? controllerMappingWindow;
 
     // Controller integration
@@ -534,6 +536,7 @@ public sealed partial class DLTMenuScene : UserControl
     {
         if (controllerManager == null || controllerManager.Controllers.Count == 0)
         {
+            StopProfilePanelAnimations();
             ProfileStatusPanel.Visibility = Visibility.Collapsed;
             return;
         }
@@ -546,6 +549,7 @@ public sealed partial class DLTMenuScene : UserControl
             ProfileNameLabel.Text = controllerManager.ActiveProfile.Name;
             ProfileActionLabel.Text = "Modify in Mapping Settings";
             // Clears any pulse transform left by an earlier state.
+            StopProfilePanelAnimations();
             ProfileStatusPanel.RenderTransform = null;
             ProfileStatusPanel.Opacity = 1.0;
         }
@@ -580,8 +584,8 @@ public sealed partial class DLTMenuScene : UserControl
     }
 
     /// <summary>
-    /// Runs every second, and each run that has no active profile starts a new repeating storyboard
-    /// on the panel.
+    /// Runs every second; a run that has no active profile starts a repeating storyboard on the
+    /// panel only when that storyboard is not already running.
     /// </summary>
     private void OnProfileUpdateTick(object? sender, object e)
     {
@@ -733,6 +737,9 @@ public sealed partial class DLTMenuScene : UserControl
 
     private void StartProfilePanelFadeAnimation()
     {
+        if (profilePanelFadeStoryboard != null) return;
+        StopProfilePanelAnimations();
+
         var fadeAnimation = new DoubleAnimation
         {
             From = 1.0,
@@ -747,11 +754,15 @@ public sealed partial class DLTMenuScene : UserControl
         Storyboard.SetTarget(fadeAnimation, ProfileStatusPanel);
         Storyboard.SetTargetProperty(fadeAnimation, "Opacity");
 
+        profilePanelFadeStoryboard = storyboard;
         storyboard.Begin();
     }
 
     private void StartProfilePanelPulseAnimation()
     {
+        if (profilePanelPulseStoryboard != null) return;
+        StopProfilePanelAnimations();
+
         var scaleTransform = new ScaleTransform
         {
             CenterX = ProfileStatusPanel.ActualWidth / 2,
@@ -790,7 +801,16 @@ public sealed partial class DLTMenuScene : UserControl
         Storyboard.SetTarget(scaleAnimationY, scaleTransform);
         Storyboard.SetTargetProperty(scaleAnimationY, "ScaleY");
 
+        profilePanelPulseStoryboard = storyboard;
         storyboard.Begin();
+    }
+
+    private void StopProfilePanelAnimations()
+    {
+        profilePanelFadeStoryboard?.Stop();
+        profilePanelFadeStoryboard = null;
+        profilePanelPulseStoryboard?.Stop();
+        profilePanelPulseStoryboard = null;
     }
 
     #region Event Handlers
