@@ -402,9 +402,10 @@ namespace QuadeLia.Views
                 // Get the button template and find elements by name
                 if (DoneButton.ApplyTemplate())
                 {
-                    var mainBorder = DoneButton.FindName("MainBorder") as Border;
-                    var shadowBorder = DoneButton.FindName("ShadowBorder") as Border;
-                    var contentPresenter = DoneButton.FindName("ContentPresenter") as ContentPresenter;
+                    var templateRoot = VisualTreeHelper.GetChild(DoneButton, 0) as FrameworkElement;
+                    var mainBorder = templateRoot?.FindName("MainBorder") as Border;
+                    var shadowBorder = templateRoot?.FindName("ShadowBorder") as Border;
+                    var contentPresenter = templateRoot?.FindName("ContentPresenter") as ContentPresenter;
 
                     if (mainBorder != null && shadowBorder != null && contentPresenter != null)
                     {
