@@ -93,6 +93,7 @@ namespace QuadeLia.Views
         private bool isLeaveRunDialogOpen;
         private bool pauseGameplayForLeaveDialog;
         private DateTime? leaveDialogGameplayPausedAt;
+        private bool leaveDialogPausedGameActive;
         private DateTime lastUpdateTime = DateTime.Now;
         
         // DLT Integration
@@ -302,6 +303,14 @@ namespace QuadeLia.Views
 
                     // Initialize DLT integration if controllers are connected and DLT mappings exist
                     InitializeDLT();
+
+                    // If the run started before initialization finished, DLT is started now.
+                    if (isGameActive)
+                    {
+                        ConfigureDLTVisibility();
+                        UpdateTargetEarDisplay();
+                        StartDLT();
+                    }
                 }
                 else
                 {
@@ -620,11 +629,13 @@ namespace QuadeLia.Views
 
             pauseGameplayForLeaveDialog = true;
             leaveDialogGameplayPausedAt = DateTime.Now;
+            leaveDialogPausedGameActive = isGameActive;
             // Clearing isGameActive also stops target movement, lock-on and time tracking in the
             // update loop. Gameplay time during the dialog is therefore not scored.
             isGameActive = false;
 
             gameTimer?.Stop();
+            emergencyTimer?.Stop();
             controllerIntegration?.StopRCInput();
             PauseDLT();
         }
@@ -641,14 +652,23 @@ namespace QuadeLia.Views
                 // The dialog's open duration is added to startTime, so the countdown resumes where
                 // it stopped. For example, a run at 40 s remaining, paused for 12 s, still shows
                 // 40 s.
-                startTime += DateTime.Now - leaveDialogGameplayPausedAt.Value;
+                var pausedFor = DateTime.Now - leaveDialogGameplayPausedAt.Value;
+                startTime += pausedFor;
+                emergencyStartTime += pausedFor;
                 leaveDialogGameplayPausedAt = null;
             }
 
             pauseGameplayForLeaveDialog = false;
-            isGameActive = true;
+            isGameActive = leaveDialogPausedGameActive;
 
-            gameTimer?.Start();
+            if (isGameActive)
+            {
+                gameTimer?.Start();
+            }
+            if (isEmergencyActive)
+            {
+                emergencyTimer?.Start();
+            }
             controllerIntegration?.StartRCInput();
 
             // DLT stays paused if an emergency was active when the dialog opened, matching the
@@ -1261,7 +1281,7 @@ namespace QuadeLia.Views
             if (GameTargetEarText == null)
                 return;
 
-            var earToDisplay = (injectedTargetEar ?? ResolveEarFromSettings());
+            var earToDisplay = (injectedTargetEar ??= ResolveEarFromSettings());
 
             string earLabel = earToDisplay switch
             {
