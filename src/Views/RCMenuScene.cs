@@ -89,6 +89,10 @@ namespace QuadeLia.Views
         /// </summary>
         private bool hudDialogOpen;
 
+        // Running profile panel animations, kept so each starts only once.
+        private Storyboard? profilePanelFadeStoryboard;
+        private Storyboard? profilePanelPulseStoryboard;
+
         public RCMenuScene(Action onBackPressed, Action<RCTrainingMode, RCPreferredTargetEar> onStartGame)
         {
             // InitializeComponent has to run first. Every later step uses named XAML elements.
@@ -668,6 +672,10 @@ namespace QuadeLia.Views
                 ProfileActionLabel.Text = "Modify in Mapping Settings";
                 
                 // Reset styling for normal state
+                profilePanelFadeStoryboard?.Stop();
+                profilePanelFadeStoryboard = null;
+                profilePanelPulseStoryboard?.Stop();
+                profilePanelPulseStoryboard = null;
                 ProfileStatusPanel.RenderTransform = null;
                 ProfileStatusPanel.Opacity = 1;
             }
@@ -1784,6 +1792,11 @@ namespace QuadeLia.Views
 
         private void StartProfilePanelFadeAnimation()
         {
+            if (profilePanelFadeStoryboard != null)
+                return;
+            profilePanelPulseStoryboard?.Stop();
+            profilePanelPulseStoryboard = null;
+
             var storyboard = new Storyboard();
             var fadeAnimation = new DoubleAnimation
             {
@@ -1799,11 +1812,16 @@ namespace QuadeLia.Views
             Storyboard.SetTarget(fadeAnimation, ProfileStatusPanel);
             Storyboard.SetTargetProperty(fadeAnimation, "Opacity");
             storyboard.Children.Add(fadeAnimation);
+            profilePanelFadeStoryboard = storyboard;
             storyboard.Begin();
         }
 
         private void StartProfilePanelPulseAnimation()
         {
+            if (profilePanelPulseStoryboard != null)
+                return;
+            profilePanelFadeStoryboard?.Stop();
+            profilePanelFadeStoryboard = null;
             // The centre is half of the 315×80 panel, so it pulses from its middle. The transform
             // replaces any earlier one.
             var scaleTransform = new ScaleTransform { CenterX = 157.5, CenterY = 40 };
@@ -1833,6 +1851,7 @@ namespace QuadeLia.Views
             Storyboard.SetTargetProperty(scaleYAnimation, "ScaleY");
             storyboard.Children.Add(scaleXAnimation);
             storyboard.Children.Add(scaleYAnimation);
+            profilePanelPulseStoryboard = storyboard;
             storyboard.Begin();
         }
 
