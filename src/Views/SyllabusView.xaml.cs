@@ -42,8 +42,8 @@ public sealed partial class SyllabusView : UserControl
         InitializeComponent();
 
         _updateManager = UpdateManager.Instance;
-        // The subscription is to a shared singleton and is never removed in Unloaded, so each
-        // constructed view keeps receiving property changes and holds this view alive.
+        // The subscription is to a shared singleton; it is removed in Unloaded and restored in
+        // Loaded, so only views on screen receive property changes.
         _updateManager.PropertyChanged += OnUpdateManagerPropertyChanged;
         Loaded += OnSyllabusViewLoaded;
         Unloaded += OnSyllabusViewUnloaded;
@@ -66,6 +66,8 @@ public sealed partial class SyllabusView : UserControl
     private void OnSyllabusViewLoaded(object sender, RoutedEventArgs e)
     {
         _isLoaded = true;
+        _updateManager.PropertyChanged -= OnUpdateManagerPropertyChanged;
+        _updateManager.PropertyChanged += OnUpdateManagerPropertyChanged;
 
         // Testing hooks
         if (CloudSyncSettings.EnableTestingMode && CloudSyncSettings.ForceShowUpdatePrompt)
@@ -91,6 +93,7 @@ public sealed partial class SyllabusView : UserControl
         // CRITICAL: Exit syllabus context when navigating away
         // This ensures global update dialogs can be shown again on other pages
         _updateManager.ExitSyllabusContext();
+        _updateManager.PropertyChanged -= OnUpdateManagerPropertyChanged;
     }
 
     private void OnUpdateManagerPropertyChanged(object sender, PropertyChangedEventArgs e)
