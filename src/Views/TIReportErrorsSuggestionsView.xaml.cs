@@ -274,6 +274,7 @@ public sealed partial class TIReportErrorsSuggestionsView : UserControl
     {
         // Starts a new visit so results of submits from the previous opening are ignored.
         _visits.Opened();
+        SuccessNotification.Visibility = Visibility.Collapsed;
         IsVisible = true;
         _fadeInAnimation?.Begin();
     }
