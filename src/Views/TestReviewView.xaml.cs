@@ -395,7 +395,9 @@ namespace QuadeLia.Views
             try
             {
                 _currentTestData = testData;
+                _selectedOption = _preservedSelectedOption ?? ReviewOption.Synopsis;
                 ResetFullRunReviewState();
+                ReviewOption restoredOption = _selectedOption;
 
                 // Determine if this is a Full ASTB test (real Full ASTB or OAR counts as Full-ASTB UI)
                 _isFullOARTest = testData.IsFullOAR;
@@ -457,7 +459,7 @@ namespace QuadeLia.Views
                _reviewUiConfigured = true;
 
                // Simulators-only runs always land on the Synopsis.
-               ReviewOption targetOption = _ftv2HideAllTabChrome ? ReviewOption.Synopsis : _selectedOption;
+               ReviewOption targetOption = _ftv2HideAllTabChrome ? ReviewOption.Synopsis : restoredOption;
                await SwitchToTab(targetOption);
                CrashLog.Breadcrumb("review init end");
             }
