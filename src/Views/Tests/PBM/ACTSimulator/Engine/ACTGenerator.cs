@@ -209,8 +209,8 @@ public sealed class ACTItemGenerator
                     // flipped, so the top row always has one.
                     if (!HasInner(inner, flipped)) inner[mid] = flipped;
                     top = ACTStimulus.Arrows(inner);
-                    correct = ACTStimulus.Arrows(RandomRow(direction, direction));
-                    wrong = ACTStimulus.Arrows(RandomRow(flipped, direction));
+                    correct = ACTStimulus.Arrows(Row(direction, direction));
+                    wrong = ACTStimulus.Arrows(Row(flipped, flipped));
                     break;
                 }
         }
@@ -222,17 +222,6 @@ public sealed class ACTItemGenerator
         for (var i = 1; i < row.Length - 1; i++)
             if (row[i] == direction) return true;
         return false;
-    }
-
-    private ACTDirection[] RandomRow(ACTDirection middle, ACTDirection d)
-    {
-        var mid = ArrowCount / 2;
-        var row = new ACTDirection[ArrowCount];
-        // Every arrow except the middle is chosen at random between d and its flip, so the
-        // flankers are usually mixed.
-        for (var i = 0; i < ArrowCount; i++)
-            row[i] = i == mid ? middle : (Random.NextInt(2) == 0 ? d : ACTRawValues.Flipped(d));
-        return row;
     }
 
     private static ACTItem Place(ACTItemType type, int level, ACTStimulus top,
