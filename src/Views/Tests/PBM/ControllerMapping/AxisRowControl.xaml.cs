@@ -4,6 +4,7 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -69,6 +70,13 @@ public sealed partial class AxisRowControl : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_axis == null && Axis != null)
+        {
+            _axis = Axis;
+            _axis.PropertyChanged += OnAxisPropertyChanged;
+            UpdateSelectedAxisAction();
+        }
+
         UpdateAxisInfo();
         
         if (ActionDropdown != null)
@@ -92,8 +100,7 @@ public sealed partial class AxisRowControl : UserControl
     }
 
     /// <summary>
-    /// Unloading detaches every handler and clears _axis. After unloading, Axis must be set again
-    /// before the row shows data.
+    /// Unloading detaches every handler and clears _axis. Loading again restores _axis from Axis.
     /// </summary>
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
@@ -148,6 +155,7 @@ public sealed partial class AxisRowControl : UserControl
             }
 
             control.UpdateAxisInfo();
+            control.UpdateSelectedAxisAction();
         }
     }
 
@@ -555,7 +563,7 @@ public sealed partial class AxisRowControl : UserControl
     }
     
     /// <summary>
-    /// The Tag is parsed from a string using the current culture. Items whose Tag is not a string,
+    /// The Tag is parsed from a string using the invariant culture. Items whose Tag is not a string,
     /// or does not parse, are ignored.
     /// </summary>
     private void OnSensitivitySelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -571,7 +579,7 @@ public sealed partial class AxisRowControl : UserControl
         }
 
         // Parse sensitivity value from tag (e.g., "1.0", "0.875", "0.75")
-        if (_axis != null && double.TryParse(sensitivityStr, out double sensitivity))
+        if (_axis != null && double.TryParse(sensitivityStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double sensitivity))
         {
             // Sensitivity is stored on the axis only. This row's display does not use it.
             _axis.Sensitivity = sensitivity;
