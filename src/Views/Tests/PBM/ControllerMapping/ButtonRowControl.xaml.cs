@@ -67,6 +67,14 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
                 ActionDropdown.DropDownOpened -= OnDropdownOpened;
                 ActionDropdown.DropDownOpened += OnDropdownOpened;
             }
+
+            // Reattach to the current button after an unload released it
+            if (_button == null && Button != null)
+            {
+                _button = Button;
+                _button.PropertyChanged += OnButtonPropertyChanged;
+                UpdateButtonInfo();
+            }
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
@@ -77,8 +85,8 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
             }
 
             // Detaches from the button so a long-lived ControllerButton does not keep this row
-            // alive. After this, _button is null until the Button property changes again, so
-            // reloading with the same value leaves the row inert.
+            // alive. After this, _button is null until the row is loaded again or the Button
+            // property changes.
             Cleanup();
         }
 
@@ -127,9 +135,9 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
             if (e.PropertyName == nameof(ControllerButton.Pressed))
             {
                 // PropertyChanged can be raised off the UI thread, for example by controller
-                // polling. On a thread with a dispatcher queue the update is queued; with none, it
+                // polling. The update is queued on the control's dispatcher queue; with none, it
                 // runs inline.
-                var dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
+                var dispatcherQueue = this.DispatcherQueue;
                 if (dispatcherQueue != null)
                 {
                     dispatcherQueue.TryEnqueue(() =>
@@ -144,7 +152,7 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
             }
             else if (e.PropertyName == nameof(ControllerButton.MappedAction))
             {
-                var dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
+                var dispatcherQueue = this.DispatcherQueue;
                 if (dispatcherQueue != null)
                 {
                     dispatcherQueue.TryEnqueue(() =>
@@ -176,6 +184,7 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
             UpdateButtonIndicator();
             UpdateCombinedIndicator();
             UpdateRowStyling();
+            UpdateSelectedAction();
         }
 
         private void UpdateButtonIndicator()
