@@ -207,6 +207,8 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
             appWindow.Changed += OnAppWindowChanged;
 
             // Enforce the minimum window size by subclassing the WndProc
+            if (hWnd == subclassedHwnd) return;
+            subclassedHwnd = hWnd;
             newWndProc = new WndProc((hwnd, msg, wParam, lParam) =>
             {
                 // The message is handled by the window itself, so dragging below the minimum is
@@ -235,8 +237,8 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
             // The delegate is kept in a static field so the garbage collector does not collect it
             // while native code still calls through this pointer.
             IntPtr newWndProcPtr = Marshal.GetFunctionPointerForDelegate(newWndProc);
-            // Called on every configure; a second call would chain onto the procedure installed by
-            // the first.
+            // Installed once per window; configuring the same window again keeps the procedure
+            // installed by the first call.
             originalWndProc = SetWindowLongPtr(hWnd, GWLP_WNDPROC, newWndProcPtr);
         }
 
@@ -366,6 +368,7 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
 
         // Size tracking variables
         private static IntPtr originalWndProc = IntPtr.Zero;
+        private static IntPtr subclassedHwnd = IntPtr.Zero;
         private static WndProc? newWndProc;
 
         // Size properties backed by ControllerMappingWindowConfig
