@@ -629,16 +629,16 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
                 // eases in rather than jumping. From 0 toward π/2 it reaches about 0.157 after one
                 // call and about 0.298 after two.
                 FuelGaugeAngle += (targetFuelAngle - FuelGaugeAngle) * GaugeInterpolationFactor;
-                // This maps an angle in −π/2..π/2 onto 0..100. For example, π/4 gives (0.5 + 1) ×
-                // 50 = 75, and 0 gives 50.
-                FuelGaugeValue = ((FuelGaugeAngle / (Math.PI / 2)) + 1) * 50;
             }
+            // This maps an angle in −π/2..π/2 onto 0..100. For example, π/4 gives (0.5 + 1) × 50 =
+            // 75, and 0 gives 50.
+            FuelGaugeValue = ((FuelGaugeAngle / (Math.PI / 2)) + 1) * 50;
 
             if (axisPowerUpdated)
             {
                 PowerGaugeAngle += (targetPowerAngle - PowerGaugeAngle) * GaugeInterpolationFactor;
-                PowerGaugeValue = ((PowerGaugeAngle / (Math.PI / 2)) + 1) * 50;
             }
+            PowerGaugeValue = ((PowerGaugeAngle / (Math.PI / 2)) + 1) * 50;
         }
 
         /// <summary>
@@ -651,6 +651,7 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
             // flags before the mapping flags are set.
             ResetPositions();
             ResetButtonStates();
+            ResetAllMappingStatus();
 
             // A null profile leaves every mapping flag false.
             if (profile == null)
@@ -659,9 +660,9 @@ namespace QuadeLia.Views.Tests.PBM.ControllerMapping
                 return;
             }
 
-            // Flags are only ever set to true here and never cleared for non-null profiles, so any
-            // flag left over from an earlier call stays true. A single direction button is enough
-            // here, unlike UpdateMappingStatus, which needs both directions.
+            // Flags are only ever set to true here, after all of them were cleared above. A single
+            // direction button is enough here, unlike UpdateMappingStatus, which needs both
+            // directions.
             foreach (var controller in profile.ControllerSettings)
             {
                 foreach (var axis in controller.Axes)
