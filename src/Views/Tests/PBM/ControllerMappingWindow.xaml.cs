@@ -282,7 +282,7 @@ namespace QuadeLia.Views.Tests.PBM
                 // Only initialize if not already done
                 if (!controllerManager.IsInitialized)
                 {
-                    var initSuccess = await controllerManager.InitializeAsync();
+                    var initSuccess = await controllerManager.InitializeAsync().WaitAsync(cts.Token);
                     if (!initSuccess)
                     {
                         throw new InvalidOperationException(
@@ -304,7 +304,7 @@ namespace QuadeLia.Views.Tests.PBM
                 await Task.Run(async () =>
                 {
                     await controllerManager.LoadProfilesAsync();
-                }, cancellationToken);
+                }, cancellationToken).WaitAsync(cancellationToken);
 
                 // Update UI on UI thread
                 Profiles.Clear();
@@ -2153,7 +2153,7 @@ namespace QuadeLia.Views.Tests.PBM
                 }
 
                 // Check if required mappings are complete before allowing profile creation
-                if (!AreRequiredMappingsComplete())
+                if (simulatorType == QuadeLia.Views.Tests.PBM.ControllerMapping.Models.SimulatorType.DLT && !AreRequiredMappingsComplete())
                 {
                     var missingMappings = GetMissingRequiredMappings();
                     ShowEnhancedNotification("Missing Required Controls",
