@@ -253,6 +253,7 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
         /// </summary>
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
+            isDisposed = false;
             await InitializeGraphicsAsync();
             StartGameLoop();
             Focus(FocusState.Programmatic);
@@ -261,8 +262,8 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
             StopGameLoop();
-            // After cleanup isDisposed stays true and the graphics objects are null, so the
-            // control is not set up again.
+            // After cleanup the graphics objects are null until OnLoaded sets the control up
+            // again.
             Cleanup();
         }
         
@@ -755,12 +756,6 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
                 
                 // Order matters for safe disposal
                 StopGameLoop();
-                
-                // Clear callbacks to prevent reference issues during shutdown
-                OnBackPressed = null;
-                OnTestComplete = null;
-                OnUpdateScore = null;
-                OnAudioStarted = null;
                 
                 // Dispose internal components
                 gameScene?.Dispose();
