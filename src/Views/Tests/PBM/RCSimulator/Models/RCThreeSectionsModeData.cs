@@ -203,7 +203,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Models
             RCTrainingMode.Joystick => "joystick",
             RCTrainingMode.Combo => "combo",
             RCTrainingMode.ThreeSections => CanonicalCloudThreeSectionsValue,
-            RCTrainingMode.RcFullExam => CanonicalCloudThreeSectionsValue,
+            RCTrainingMode.RcFullExam => CanonicalCloudFullExamValue,
             _ => "combo"
         };
     }
