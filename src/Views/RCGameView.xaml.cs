@@ -3404,6 +3404,10 @@ namespace QuadeLia.Views
                 mainTargetVelocity = unifiedMainTargetSystem.GetVelocity();
             }
 
+            // A reversal that the azimuth target pairs below stays pending, so the main target
+            // applies it in the next frame.
+            bool reversalPendingBeforeAzimuth = reversalCoordinator?.IsCoordinatedReversalPending() == true;
+
             if (AzimuthTarget?.Visibility == Visibility.Visible && unifiedAzimuthTargetSystem != null)
             {
                 double lockQuality = GetAzimuthLockQuality();
@@ -3416,9 +3420,9 @@ namespace QuadeLia.Views
             }
 
             // Clear coordinated reversal flag after use
-            if (reversalCoordinator?.IsCoordinatedReversalPending() == true)
+            if (reversalPendingBeforeAzimuth)
             {
-                reversalCoordinator.ClearCoordinatedReversalPending();
+                reversalCoordinator?.ClearCoordinatedReversalPending();
             }
         }
 

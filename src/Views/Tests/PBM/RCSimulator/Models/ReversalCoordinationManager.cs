@@ -174,9 +174,10 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Models
 
         private void ExecuteSynchronizedReversal()
         {
-            // Clear both requests
+            // Clear both requests and raise the pending flag so the waiting target is released
             isMainReversalRequested = false;
             isAzimuthReversalRequested = false;
+            isCoordinatedReversalPending = true;
             
             // Reset timer
             timeSinceLastCoordinatedReversal = 0.0;
