@@ -81,6 +81,7 @@ public class TISettings
         }
         set
         {
+            EnsureSettingsLoaded();
             _isRapidLoadEnabled = value;
             SaveSettings();
         }
@@ -306,6 +307,7 @@ public class TISettings
             // Values outside 1–48 are dropped without a message and nothing is saved.
             if (value >= 1 && value <= 48)
             {
+                EnsureSettingsLoaded();
                 _totalTestQuestions = value;
                 SaveSettings();
             }
@@ -422,6 +424,7 @@ public class TISettings
     /// </summary>
     public void ForceRapidLoadDefault()
     {
+        EnsureSettingsLoaded();
         _isRapidLoadEnabled = false;
         SaveSettings();
         _settingsLoaded = true;
@@ -668,6 +671,7 @@ public class TISettings
     {
         // Enum.GetValues returns values in numeric order. The cycle wraps from the last member
         // back to the first.
+        EnsureSettingsLoaded();
         var directions = Enum.GetValues<TIDirection>();
         // If the current value is not a defined member, IndexOf returns -1 and the next index
         // becomes 0.
@@ -682,6 +686,7 @@ public class TISettings
     /// </summary>
     public void SetTestModeDirection(TIDirection direction)
     {
+        EnsureSettingsLoaded();
         _testModeDirection = direction;
         SaveSettings();
     }
