@@ -259,13 +259,11 @@ public class TIMonoGameHost : Grid
     /// </summary>
     private void RecreateRenderTarget()
     {
+        RenderTarget2D? newTarget = null;
         try
         {
-            // Dispose old render target
-            renderTarget?.Dispose();
-            
             // Create new render target with updated size
-            renderTarget = new RenderTarget2D(
+            newTarget = new RenderTarget2D(
                 graphicsDevice,
                 renderWidth,
                 renderHeight,
@@ -275,12 +273,27 @@ public class TIMonoGameHost : Grid
             );
             
             // Create new bitmap with updated size
-            renderBitmap = new WriteableBitmap(renderWidth, renderHeight);
+            var newBitmap = new WriteableBitmap(renderWidth, renderHeight);
+
+            // Dispose old render target
+            renderTarget?.Dispose();
+            renderTarget = newTarget;
+            renderBitmap = newBitmap;
             renderImage.Source = renderBitmap;
             
         }
         catch (Exception)
         {
+            if (newTarget != null && newTarget != renderTarget)
+            {
+                newTarget.Dispose();
+            }
+            // Keep the previous target and bitmap, and the size that matches them
+            if (renderTarget != null)
+            {
+                renderWidth = renderTarget.Width;
+                renderHeight = renderTarget.Height;
+            }
         }
     }
 
@@ -438,11 +451,12 @@ public class TIMonoGameHost : Grid
         
         // CRITICAL FIX: Scale mouse coordinates from control space to render space
         // The control is stretched (Uniform), so we need to account for scaling
-        double scaleX = (double)renderWidth / ActualWidth;
-        double scaleY = (double)renderHeight / ActualHeight;
+        double scale = Math.Min(ActualWidth / renderWidth, ActualHeight / renderHeight);
+        double offsetX = (ActualWidth - renderWidth * scale) / 2;
+        double offsetY = (ActualHeight - renderHeight * scale) / 2;
         
-        float scaledX = (float)(point.Position.X * scaleX);
-        float scaledY = (float)(point.Position.Y * scaleY);
+        float scaledX = (float)((point.Position.X - offsetX) / scale);
+        float scaledY = (float)((point.Position.Y - offsetY) / scale);
         
         // Forward to game scene
         gameScene.HandleExternalMouseDown(scaledX, scaledY);
@@ -458,11 +472,12 @@ public class TIMonoGameHost : Grid
         var point = e.GetCurrentPoint(this);
         
         // CRITICAL FIX: Scale mouse coordinates from control space to render space
-        double scaleX = (double)renderWidth / ActualWidth;
-        double scaleY = (double)renderHeight / ActualHeight;
+        double scale = Math.Min(ActualWidth / renderWidth, ActualHeight / renderHeight);
+        double offsetX = (ActualWidth - renderWidth * scale) / 2;
+        double offsetY = (ActualHeight - renderHeight * scale) / 2;
         
-        float scaledX = (float)(point.Position.X * scaleX);
-        float scaledY = (float)(point.Position.Y * scaleY);
+        float scaledX = (float)((point.Position.X - offsetX) / scale);
+        float scaledY = (float)((point.Position.Y - offsetY) / scale);
         
         // Forward to game scene for hover tracking
         gameScene.HandleExternalMouseMove(scaledX, scaledY);
@@ -478,11 +493,12 @@ public class TIMonoGameHost : Grid
         
         // CRITICAL FIX: Scale mouse coordinates from control space to render space
         // The control is stretched (Uniform), so we need to account for scaling
-        double scaleX = (double)renderWidth / ActualWidth;
-        double scaleY = (double)renderHeight / ActualHeight;
+        double scale = Math.Min(ActualWidth / renderWidth, ActualHeight / renderHeight);
+        double offsetX = (ActualWidth - renderWidth * scale) / 2;
+        double offsetY = (ActualHeight - renderHeight * scale) / 2;
         
-        float scaledX = (float)(point.Position.X * scaleX);
-        float scaledY = (float)(point.Position.Y * scaleY);
+        float scaledX = (float)((point.Position.X - offsetX) / scale);
+        float scaledY = (float)((point.Position.Y - offsetY) / scale);
         
         // Forward to game scene
         gameScene.HandleExternalMouseUp(scaledX, scaledY);
