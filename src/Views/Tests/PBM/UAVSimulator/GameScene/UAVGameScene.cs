@@ -190,6 +190,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.GameScene
         /// dialog button is clicked cannot reopen the dialog.
         /// </summary>
         private DateTime suppressBackRequestsUntilUtc = DateTime.MinValue;
+        private DateTime quitDialogShownAtUtc = DateTime.MinValue;
 
         public UAVGameScene(GraphicsDevice device, SpriteBatch batch)
         {
@@ -2525,15 +2526,25 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.GameScene
             if (FullTestV2RunLeg.IsLockedFullTestLegActive())
                 ApplyFullTestLeaveQuitDialogTextures();
 
+            // A second request while the dialog is open keeps the time it first opened.
+            if (!isQuitDialogShown)
+            {
+                quitDialogShownAtUtc = DateTime.UtcNow;
+            }
             isQuitDialogShown = true;
             isPaused = true;
         }
 
         /// <summary>
-        /// Closing the dialog unpauses the run and blocks back requests for 180 ms.
+        /// Closing the dialog unpauses the run and blocks back requests for 180 ms. The time the
+        /// dialog was open is left out of the current reaction time.
         /// </summary>
         private void HideQuitDialog()
         {
+            if (isQuitDialogShown)
+            {
+                reactionStartTime += DateTime.UtcNow - quitDialogShownAtUtc;
+            }
             isQuitDialogShown = false;
             isPaused = false;
             suppressBackRequestsUntilUtc = DateTime.UtcNow.AddMilliseconds(180);
