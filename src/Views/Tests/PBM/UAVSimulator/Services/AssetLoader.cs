@@ -18,6 +18,7 @@ public static class AssetLoader
 {
     private static GraphicsDevice? graphicsDevice;
     private static Dictionary<string, Texture2D?> textureCache = new Dictionary<string, Texture2D?>();
+    private static readonly object cacheLock = new object();
 
     /// <summary>
     /// Initializes the AssetLoader with the graphics device.
@@ -29,7 +30,10 @@ public static class AssetLoader
         // stay alive only through any references callers still hold.
         graphicsDevice = device;
         // Clear cache on initialization to avoid stale references
-        textureCache.Clear();
+        lock (cacheLock)
+        {
+            textureCache.Clear();
+        }
     }
 
     /// <summary>
@@ -47,11 +51,14 @@ public static class AssetLoader
         }
 
         // Check cache first
-        if (textureCache.ContainsKey(relativePath))
+        lock (cacheLock)
         {
-            // A cached entry is returned without touching the disk. Calling ClearCache or
-            // Initialize is the only way to reload a changed file.
-            return textureCache[relativePath];
+            if (textureCache.TryGetValue(relativePath, out var cachedEntry))
+            {
+                // A cached entry is returned without touching the disk. Calling ClearCache or
+                // Initialize is the only way to reload a changed file.
+                return cachedEntry;
+            }
         }
 
         // Run data loading on background thread
@@ -75,9 +82,12 @@ public static class AssetLoader
         }
 
         // Check cache first
-        if (textureCache.ContainsKey(relativePath))
+        lock (cacheLock)
         {
-            return textureCache[relativePath];
+            if (textureCache.TryGetValue(relativePath, out var cachedTexture))
+            {
+                return cachedTexture;
+            }
         }
 
         // Declared outside try so the outer catch can tell a decode failure
@@ -94,8 +104,7 @@ public static class AssetLoader
                 {
                     using var stream = new MemoryStream(externalBytes);
                     var externalTexture = Texture2D.FromStream(graphicsDevice, stream);
-                    textureCache[relativePath] = externalTexture;
-                    return externalTexture;
+                    return AddToCache(relativePath, externalTexture);
                 }
             }
 
@@ -169,8 +178,7 @@ public static class AssetLoader
             // Only successful loads are cached, under the caller's path string. A failed path is
             // probed and read again on every call, and the same file reached through a different
             // path string gets its own cache entry.
-            textureCache[relativePath] = texture;
-            return texture;
+            return AddToCache(relativePath, texture);
         }
         catch (Exception ex)
         {
@@ -186,6 +194,21 @@ public static class AssetLoader
                 Debug.WriteLine($"[AssetLoader]    Exception: {ex.Message}");
             }
             return null;
+        }
+    }
+
+    private static Texture2D AddToCache(string key, Texture2D texture)
+    {
+        lock (cacheLock)
+        {
+            if (textureCache.TryGetValue(key, out var existing) && existing != null)
+            {
+                texture.Dispose();
+                return existing;
+            }
+
+            textureCache[key] = texture;
+            return texture;
         }
     }
 
@@ -580,15 +603,18 @@ public static class AssetLoader
     /// </summary>
     public static void ClearCache()
     {
-        foreach (var texture in textureCache.Values)
+        lock (cacheLock)
         {
-            // This disposes every cached texture, including ones callers still hold, such as
-            // building, pointer and destruction-frame textures. Drop those references before
-            // calling this.
-            texture?.Dispose();
-        }
+            foreach (var texture in textureCache.Values)
+            {
+                // This disposes every cached texture, including ones callers still hold, such as
+                // building, pointer and destruction-frame textures. Drop those references before
+                // calling this.
+                texture?.Dispose();
+            }
 
-        textureCache.Clear();
+            textureCache.Clear();
+        }
     }
 
     /// <summary>
