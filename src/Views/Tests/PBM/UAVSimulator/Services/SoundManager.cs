@@ -25,6 +25,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
         private readonly System.Collections.Generic.Dictionary<string, MediaPlayer> soundPlayers;
         private bool isSoundEnabled = true;
         private TaskCompletionSource<bool> dltEarCueCompletion;
+        private Action dltRightEarFinish;
         private readonly object dltEarCueLock = new object();
         /// <summary>
         /// This is the upper bound on how long PlayDLTEarCueAsync waits for a cue to end. After
@@ -256,6 +257,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
             // The pending cue is cancelled before the players are paused, so its awaiter sees
             // false rather than a timeout.
             CancelPendingDltEarCue();
+            var rightEarFinish = TakeDltRightEarFinish();
 
             foreach (var player in soundPlayers.Values)
             {
@@ -269,6 +271,8 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
                     // Silently fail if player can't be stopped
                 }
             }
+
+            rightEarFinish?.Invoke();
         }
 
         public void SetVolume(double volume)
@@ -322,28 +326,50 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
 
             if (soundPlayers.TryGetValue("DLTRightEar", out var player))
             {
+                Action finish = onComplete;
                 try
                 {
                     player.AudioBalance = 1.0; // Full right channel
                     player.Position = TimeSpan.Zero;
 
                     if (onComplete != null) {
+                        var finished = 0;
                         void OnMediaEnded(MediaPlayer sender, object args)
                         {
-                            // The handler detaches itself before calling back, so the callback
-                            // runs once per play.
-                            player.MediaEnded -= OnMediaEnded;
-                            onComplete();
+                            finish();
                         }
 
+                        void OnMediaFailed(MediaPlayer sender, MediaPlayerFailedEventArgs args)
+                        {
+                            finish();
+                        }
+
+                        // The handlers detach themselves before calling back, so the callback
+                        // runs once per play.
+                        finish = () => {
+                            if (System.Threading.Interlocked.Exchange(ref finished, 1) != 0) return;
+                            player.MediaEnded -= OnMediaEnded;
+                            player.MediaFailed -= OnMediaFailed;
+                            lock (dltEarCueLock) {
+                                if (ReferenceEquals(dltRightEarFinish, finish)) {
+                                    dltRightEarFinish = null;
+                                }
+                            }
+                            onComplete();
+                        };
+
+                        lock (dltEarCueLock) {
+                            dltRightEarFinish = finish;
+                        }
                         player.MediaEnded += OnMediaEnded;
+                        player.MediaFailed += OnMediaFailed;
                     }
 
                     player.Play();
                 }
                 catch (Exception)
                 {
-                    onComplete?.Invoke();
+                    finish?.Invoke();
                 }
             }
             else {
@@ -421,6 +447,7 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
         public void StopDLTEarCues()
         {
             CancelPendingDltEarCue();
+            var rightEarFinish = TakeDltRightEarFinish();
 
             foreach (var soundName in new[] { "DLTLeftEar", "DLTRightEar" })
             {
@@ -435,6 +462,17 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
                         // Silently fail
                     }
                 }
+            }
+
+            rightEarFinish?.Invoke();
+        }
+
+        private Action TakeDltRightEarFinish()
+        {
+            lock (dltEarCueLock) {
+                var finish = dltRightEarFinish;
+                dltRightEarFinish = null;
+                return finish;
             }
         }
 
