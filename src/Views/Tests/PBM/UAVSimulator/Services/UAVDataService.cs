@@ -151,15 +151,8 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
                     SyncOrigin = "Windows"
                 };
 
-                // Before each retry the connection is rebuilt, which covers the transient
-                // "unopened database" errors as well as busy and locked ones.
-                await ExecuteWithSQLiteRetryAsync(
-                    async () => await database!.InsertAsync(resultEntity),
-                    "insert UAV test result",
-                    () => RecreateDatabaseConnection());
-
-                // Targets are inserted one at a time with no transaction. If one insert fails, the
-                // result row and the targets already inserted remain, and the method returns null.
+                // The target rows are built first and inserted together with the result row below.
+                var targetEntities = new List<UAVTargetDataEntity>();
                 foreach (var target in targetData)
                 {
                     var targetEntity = new UAVTargetDataEntity
@@ -182,11 +175,24 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.Services
                         DifficultyIsHard = target.DifficultyIsHard
                     };
 
-                    await ExecuteWithSQLiteRetryAsync(
-                        async () => await database!.InsertAsync(targetEntity),
-                        "insert UAV target data",
-                        () => RecreateDatabaseConnection());
+                    targetEntities.Add(targetEntity);
                 }
+
+                // Before each retry the connection is rebuilt, which covers the transient
+                // "unopened database" errors as well as busy and locked ones.
+                // The result row and all targets are inserted in one transaction. If one insert
+                // fails, no rows remain, and the method returns null.
+                await ExecuteWithSQLiteRetryAsync(
+                    async () => await database!.RunInTransactionAsync(conn =>
+                    {
+                        conn.Insert(resultEntity);
+                        foreach (var entity in targetEntities)
+                        {
+                            conn.Insert(entity);
+                        }
+                    }),
+                    "insert UAV test result",
+                    () => RecreateDatabaseConnection());
 
                 return resultEntity;
             }
