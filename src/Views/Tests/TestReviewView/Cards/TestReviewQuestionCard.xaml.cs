@@ -62,7 +62,8 @@ namespace QuadeLia.Views.Tests.TestReviewView.Cards
         /// </summary>
         private async void UpdateQuestionDisplay()
         {
-            if (_testQuestion == null)
+            var question = _testQuestion;
+            if (question == null)
                 return;
 
             try
@@ -72,8 +73,10 @@ namespace QuadeLia.Views.Tests.TestReviewView.Cards
 
                 // The question is loaded before the answer, one after the other, so the two loads
                 // never interleave on the two blocks.
-                await LoadQuestionTextWithMarkupAsync(_testQuestion.QuestionText);
-                await LoadAnswerTextWithMarkupAsync(_testQuestion.GetCorrectAnswerText());
+                await LoadQuestionTextWithMarkupAsync(question.QuestionText);
+                if (question != _testQuestion) return;
+                await LoadAnswerTextWithMarkupAsync(question.GetCorrectAnswerText());
+                if (question != _testQuestion) return;
 
                 // The explanation properties are raised only after the text has loaded. The catch
                 // path skips them, so bindings keep their previous values when a load fails.
@@ -83,8 +86,9 @@ namespace QuadeLia.Views.Tests.TestReviewView.Cards
             catch (Exception ex)
             {
                 // Fallback display without markup on error
-                await LoadQuestionTextFallbackAsync(_testQuestion.QuestionText);
-                await LoadAnswerTextFallbackAsync(_testQuestion.GetCorrectAnswerText());
+                if (question != _testQuestion) return;
+                await LoadQuestionTextFallbackAsync(question.QuestionText);
+                await LoadAnswerTextFallbackAsync(question.GetCorrectAnswerText());
             }
         }
 
@@ -119,6 +123,7 @@ namespace QuadeLia.Views.Tests.TestReviewView.Cards
                 var parsed = await QuadeLia.Services.MarkupParser.ParseToRichTextBlockAsync(
                     processedText, 20, "Times New Roman", 1.0, null);
 
+                if (questionText != _testQuestion?.QuestionText) return;
                 QuestionRichTextBlock.Blocks.Clear();
 
                 // Move blocks without re-creating elements
@@ -154,6 +159,7 @@ namespace QuadeLia.Views.Tests.TestReviewView.Cards
                 var parsed = await QuadeLia.Services.MarkupParser.ParseToRichTextBlockAsync(
                     processedText, 20, "Times New Roman", 1.0, null);
 
+                if (answerText != _testQuestion?.GetCorrectAnswerText()) return;
                 AnswerRichTextBlock.Blocks.Clear();
 
                 // Move blocks without re-creating elements
@@ -262,6 +268,7 @@ namespace QuadeLia.Views.Tests.TestReviewView.Cards
                 var parsed = await QuadeLia.Services.MarkupParser.ParseToRichTextBlockAsync(
                     processedText, 20, "Times New Roman", 1.0, null);
 
+                if (questionText != _testQuestion?.QuestionText) return;
                 QuestionRichTextBlock.Blocks.Clear();
 
                 // Move blocks without re-creating elements
