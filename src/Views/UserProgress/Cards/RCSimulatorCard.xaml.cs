@@ -512,6 +512,7 @@ namespace QuadeLia.Views.UserProgress.Cards
             // Bottom: summary
             ThreeSectionsOverallText = $"Overall\n{(overallPassed ? "PASSED" : "FAILED")}";
             ThreeSectionsOverallColorHex = overallPassed ? "#3FD000" : "#C91600";
+            ThreeSectionsTotalTimeText = $"Total Time\n{FormatTimeMMSS((int)Math.Round(RCTestData.SessionDuration))}";
             ThreeSectionsSummaryVisibility = Visibility.Visible;
 
             // Any expanded value other than the three section modes is reset, so the details panel
