@@ -177,11 +177,12 @@ namespace QuadeLia.Views.UserProgress.Panels
                 if (element == null)
                     continue;
 
-                var margin = (element as FrameworkElement)?.Margin ?? new Thickness(0);
+                // DesiredSize and Arrange already include the child's margin, so none is added here.
+                var margin = new Thickness(0);
 
-                // The margin is taken out of the slot before measuring, so the child's content
-                // fits inside the fixed width. For example, ItemWidth 200 with margins 8 and 8
-                // measures the child at 184.
+                // The framework takes the margin out of the slot when measuring, so the child's
+                // content fits inside the fixed width. For example, ItemWidth 200 with margins 8
+                // and 8 gives the content 184.
                 double itemWidth = useFixedItemWidth 
                     ? Math.Max(0, fixedItemWidth - margin.Left - margin.Right)
                     : Math.Max(0, availableWidth - margin.Left - margin.Right);
@@ -263,7 +264,8 @@ namespace QuadeLia.Views.UserProgress.Panels
                 if (element == null)
                     continue;
 
-                var margin = (element as FrameworkElement)?.Margin ?? new Thickness(0);
+                // DesiredSize and Arrange already include the child's margin, so none is added here.
+                var margin = new Thickness(0);
                 var desiredSize = element.DesiredSize;
 
                 // Calculate width needed for this element
@@ -281,7 +283,7 @@ namespace QuadeLia.Views.UserProgress.Panels
                     {
                         shouldWrap = true;
                     }
-                    else if (!useFixedItemWidth && currentRowWidth + elementWidth > availableWidth)
+                    else if (currentRowWidth + elementWidth > availableWidth)
                     {
                         shouldWrap = true;
                     }
@@ -325,9 +327,9 @@ namespace QuadeLia.Views.UserProgress.Panels
                     double elementHeight = desiredSize.Height + margin.Top + margin.Bottom;
                     double y_offset = 0.0;
 
-                    // The margin offsets the child inside its slot. For example, with ItemWidth
-                    // 200 and margins 8 and 8, the child is placed at x + 8 with width 184, and
-                    // the next slot starts at x + 200.
+                    // The framework offsets the child inside its slot by its margin. For example,
+                    // with ItemWidth 200 and margins 8 and 8, the child is placed at x + 8 with
+                    // width 184, and the next slot starts at x + 200.
                     double arrangeX = x + margin.Left;
                     double arrangeY = y + y_offset + margin.Top;
                     double arrangeWidth = useFixedItemWidth 
