@@ -72,7 +72,7 @@ public static partial class SDL3Native
     public static extern short SDL_GetJoystickAxis(IntPtr joystick, int axis);
 
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
-    [return: MarshalAs(UnmanagedType.Bool)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_GetJoystickButton(IntPtr joystick, int button);
 
     /// <summary>
@@ -103,7 +103,7 @@ public static partial class SDL3Native
     public static extern IntPtr SDL_GetGamepadName(IntPtr gamepad);
 
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
-    [return: MarshalAs(UnmanagedType.Bool)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_GamepadHasAxis(IntPtr gamepad, SDL_GamepadAxis axis);
 
     /// <summary>
@@ -114,11 +114,11 @@ public static partial class SDL3Native
     public static extern short SDL_GetGamepadAxis(IntPtr gamepad, SDL_GamepadAxis axis);
 
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
-    [return: MarshalAs(UnmanagedType.Bool)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_GamepadHasButton(IntPtr gamepad, SDL_GamepadButton button);
 
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
-    [return: MarshalAs(UnmanagedType.Bool)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_GetGamepadButton(IntPtr gamepad, SDL_GamepadButton button);
 
     /// <summary>
