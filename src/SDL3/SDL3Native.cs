@@ -53,6 +53,7 @@ public static partial class SDL3Native
     /// no events pile up.
     /// </summary>
     [DllImport(SDL_LIBRARY, CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool SDL_PollEvent(ref SDL_Event evt);
 
     // Joystick state
