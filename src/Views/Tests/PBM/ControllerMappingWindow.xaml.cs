@@ -1686,7 +1686,7 @@ namespace QuadeLia.Views.Tests.PBM
                                        controllerManager.HasUnsavedChanges;
 
                     // Check if profile is complete for DLT operation
-                    bool isComplete = IsProfileCompleteForDLT(profileData);
+                    bool isComplete = simulatorType != QuadeLia.Views.Tests.PBM.ControllerMapping.Models.SimulatorType.DLT || IsProfileCompleteForDLT(profileData);
 
                     // Flag the active profile when it is incomplete
                     profile.IsIncomplete = profile.IsActive && !isComplete;
@@ -2061,7 +2061,7 @@ namespace QuadeLia.Views.Tests.PBM
             {
                 // Check whether the active profile contains all required DLT mappings
                 var activeProfile = controllerManager?.ActiveProfile;
-                if (activeProfile != null && !IsProfileCompleteForDLT(activeProfile))
+                if (activeProfile != null && simulatorType == QuadeLia.Views.Tests.PBM.ControllerMapping.Models.SimulatorType.DLT && !IsProfileCompleteForDLT(activeProfile))
                 {
                     var shouldReturn = await ShowIncompleteProfileDialogAsync(activeProfile.Name);
                     if (shouldReturn)
@@ -2225,7 +2225,7 @@ namespace QuadeLia.Views.Tests.PBM
                         NotificationType.Success);
 
                     // Check for incomplete profile and prompt the user
-                    if (!IsProfileCompleteForDLT(profile))
+                    if (simulatorType == QuadeLia.Views.Tests.PBM.ControllerMapping.Models.SimulatorType.DLT && !IsProfileCompleteForDLT(profile))
                     {
                         // Queued, so the "Profile Loaded" banner and state refresh apply before
                         // the incomplete-profile dialog opens.
