@@ -462,17 +462,15 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
             if (graphicsDevice == null)
                 return;
                 
+            RenderTarget2D? newTarget = null;
             try
             {
-                // Dispose existing render target
-                renderTarget?.Dispose();
-                
                 // Ensure dimensions are positive
                 width = Math.Max(1, width);
                 height = Math.Max(1, height);
                 
                 // Create new render target with the simplest constructor possible
-                renderTarget = new RenderTarget2D(
+                newTarget = new RenderTarget2D(
                     graphicsDevice,
                     width,
                     height,
@@ -490,12 +488,18 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
                     renderImage.Source = renderBitmap;
                 }
                 
+                // Dispose existing render target
+                renderTarget?.Dispose();
+                renderTarget = newTarget;
+                
                 // Notify game scene of resize
                 gameScene?.OnResize(width, height);
             }
             catch (Exception ex)
             {
                 // Error handling for render target recreation
+                if (newTarget != renderTarget)
+                    newTarget?.Dispose();
             }
         }
         
