@@ -107,6 +107,7 @@ public class TISettings
         }
         set
         {
+            EnsureSettingsLoaded();
             _isTestModeEnabled = value;
             SaveSettings();
         }
@@ -129,6 +130,7 @@ public class TISettings
         }
         set
         {
+            EnsureSettingsLoaded();
             _testModeDirection = value;
             SaveSettings();
         }
@@ -326,6 +328,7 @@ public class TISettings
         }
         set
         {
+            EnsureSettingsLoaded();
             _isMapOrientationDisplayed = value;
             SaveSettings();
         }
@@ -343,6 +346,7 @@ public class TISettings
         }
         set
         {
+            EnsureSettingsLoaded();
             _isLearningModeEnabled = value;
             SaveSettings();
         }
@@ -360,6 +364,7 @@ public class TISettings
         }
         set
         {
+            EnsureSettingsLoaded();
             _isCompassRowDisplayed = value;
             SaveSettings();
         }
@@ -437,6 +442,7 @@ public class TISettings
     /// </summary>
     public void ForceTestModeDefault()
     {
+        EnsureSettingsLoaded();
         _isTestModeEnabled = false;
         SaveSettings();
         _settingsLoaded = true;
