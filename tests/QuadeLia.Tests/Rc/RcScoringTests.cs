@@ -45,6 +45,16 @@ public class RcScoringTests
         Assert.Equal(mode, parsed);
     }
 
+    [Theory]
+    [InlineData(RCTrainingMode.ThreeSections)]
+    [InlineData(RCTrainingMode.RcFullExam)]
+    [InlineData(RCTrainingMode.Combo)]
+    public void CloudTypeValueIsReadBackAsTheSameMode(RCTrainingMode mode)
+    {
+        Assert.True(RCTrainingModePersistence.TryParseStoredTrainingMode(RCTrainingModePersistence.ToCanonicalCloudValue(mode), out var parsed));
+        Assert.Equal(mode, parsed);
+    }
+
     [Fact]
     public void UnreadableStoredModeFallsBackToCombo()
     {
