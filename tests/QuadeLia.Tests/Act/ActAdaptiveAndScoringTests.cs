@@ -67,6 +67,18 @@ public class ActAdaptiveAndScoringTests
         }
     }
 
+    [Fact]
+    public void LevelFiveArrowItemsOfferTwoAllSameRows()
+    {
+        var generator = new ACTItemGenerator(new ACTRandom(3), ACTProfile.BuiltIn.Colors, 5);
+        for (var i = 0; i < 20; i++)
+        {
+            var item = generator.MakeItem(ACTItemType.Arrow, 5);
+            Assert.Single(item.Left.ArrowRow.Distinct());
+            Assert.Single(item.Right.ArrowRow.Distinct());
+        }
+    }
+
     [Theory]
     [InlineData(2, 1, 67, 1)]
     [InlineData(7, 1, 88, 6)]
