@@ -42,4 +42,25 @@ public class UavDataServiceTests : IDisposable
         Assert.Equal(new[] { 1, 2, 3 }, rows.Select(row => row.QuestionNumber));
         Assert.All(rows, row => Assert.Equal("NNE", row.AircraftDirection));
     }
+
+    [Fact]
+    public async Task ASaveWhoseTargetFailsLeavesNoResultRowBehind()
+    {
+        var session = Guid.NewGuid().ToString();
+        var targets = Enumerable.Range(1, 2).Select(n => new TargetData
+        {
+            QuestionNumber = n,
+            IsCorrect = true,
+            ReactionTime = n,
+            Timestamp = DateTime.UtcNow,
+        }).ToList();
+
+        using var service = new UAVDataService(_dbPath);
+        Assert.NotNull(await service.SaveLocalAsync(UAVTestResult.CreateFromTargetData(targets), targets, session));
+        // Saving the same session again repeats its target ids, so the second save fails whole.
+        Assert.Null(await service.SaveLocalAsync(UAVTestResult.CreateFromTargetData(targets), targets, session));
+
+        Assert.Single(await service.GetAllTestResultsAsync());
+        Assert.Equal(2, (await service.GetTargetDataForSessionAsync(session)).Count);
+    }
 }
