@@ -73,4 +73,15 @@ public class ConsultationBookingTests
         Assert.Contains("Service Status: Civilian", lines);
         Assert.Contains("Additional Notes: Prefers calls", lines);
     }
+
+    [Fact]
+    public void SantiagoOptionKeepsChileanSummerTime()
+    {
+        var santiago = TimeZoneDatabase.AllTimeZones.Single(tz => tz.Label.StartsWith("Santiago"));
+        var zone = TimeZoneInfo.FindSystemTimeZoneById(santiago.Identifier);
+
+        // Mid-January is summer in Chile: clocks run at GMT-3, not the standard GMT-4.
+        Assert.Equal(TimeSpan.FromHours(-3), zone.GetUtcOffset(new DateTime(2025, 1, 15, 12, 0, 0, DateTimeKind.Utc)));
+    }
+
 }
