@@ -1,6 +1,8 @@
 using QuadeLia.Models;
 using QuadeLia.Services;
+using QuadeLia.ViewModels;
 using QuadeLia.Views;
+using CommunityToolkit.Mvvm.Input;
 using Xunit;
 
 namespace QuadeLia.Tests.Coaching;
@@ -84,4 +86,16 @@ public class ConsultationBookingTests
         Assert.Equal(TimeSpan.FromHours(-3), zone.GetUtcOffset(new DateTime(2025, 1, 15, 12, 0, 0, DateTimeKind.Utc)));
     }
 
+    [Fact]
+    public async Task FailedStoreKeepsTheFormInsteadOfShowingTheSuccessScreen()
+    {
+        var coaching = new CoachingViewModel();
+        var booking = (ConsultationBookingViewModel)coaching.CurrentView;
+        booking.CurrentStep = 3;
+
+        // No host is reachable here, so the booking is never stored.
+        await ((IAsyncRelayCommand)booking.SubmitCommand).ExecuteAsync(null);
+
+        Assert.Same(booking, coaching.CurrentView);
+    }
 }
