@@ -694,8 +694,9 @@ public class StandardTestDataService : IDisposable
             // Subjects with no match are skipped.
             foreach (var subject in subjects)
             {
+                var subjectName = subject.ToString();
                 var recentTest = await database!.Table<StandardTestResultEntity>()
-                    .Where(t => t.Subject == subject.ToString() && 
+                    .Where(t => t.Subject == subjectName && 
                                t.DateTaken >= cutoffTime &&
                                !t.IsFullASTB) // Don't update if already marked as Full ASTB
                     .OrderByDescending(t => t.DateTaken)
