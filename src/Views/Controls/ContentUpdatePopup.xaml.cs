@@ -33,8 +33,14 @@ namespace QuadeLia.Views.Controls
             _progressTracker = DownloadProgressTracker.Instance;
             // The tracker is a shared singleton, so this handler fires for any session change it
             // reports; the _isDownloading check in the handler limits which ones act on this
-            // popup.
+            // popup. The handler is removed on Unloaded and added again on a later Loaded.
             _progressTracker.PropertyChanged += OnProgressTrackerPropertyChanged;
+            Loaded += (s, args) =>
+            {
+                _progressTracker.PropertyChanged -= OnProgressTrackerPropertyChanged;
+                _progressTracker.PropertyChanged += OnProgressTrackerPropertyChanged;
+            };
+            Unloaded += (s, args) => _progressTracker.PropertyChanged -= OnProgressTrackerPropertyChanged;
 
             // Handle window size changes to make popup responsive
             this.SizeChanged += OnSizeChanged;
