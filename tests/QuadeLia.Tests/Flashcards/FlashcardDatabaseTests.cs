@@ -36,6 +36,16 @@ public class FlashcardDatabaseTests : IDisposable
     }
 
     [Fact]
+    public async Task CallsTogetherOnFirstUseSeedTheDefaultsOnce()
+    {
+        var decks = await Task.WhenAll(Enumerable.Range(0, 4).Select(index => _db.GetFlashcardsBySubjectIndexAsync(index)));
+
+        var defaults = DefaultFlashcardData.GetDefaultFlashcards();
+        Assert.Equal(defaults.Count, (await _db.GetAllFlashcardsAsync()).Count);
+        Assert.Equal(defaults.Count(card => card.Subject == "Math Skills"), decks[0].Count);
+    }
+
+    [Fact]
     public async Task AddEditAndDeleteACard()
     {
         var before = await _db.GetFlashcardCountBySubjectAsync("Math Skills");
