@@ -51,7 +51,7 @@ namespace QuadeLia.Models
 
         public int ComponentIndex { get; }
 
-        /// <summary>Stable id for exactly one component attempt (INFRA-09: UUID-1).</summary>
+        /// <summary>Stable id for exactly one component attempt.</summary>
         public string AttemptId { get; }
 
         /// <summary>Optional launch token; v2 only. Null for active v1 runs.</summary>
