@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace QuadeLia.Models
 {
     /// <summary>
-    /// Measured-width pairing for Full Test Progress cards (P4-4-02).
+    /// Measured-width pairing for Full Test Progress cards.
     /// v2 targets two equal columns on typical windows.
     /// </summary>
     public static class FullTestProgressLayout
@@ -45,7 +45,7 @@ namespace QuadeLia.Models
     }
 
     /// <summary>
-    /// Measured full-width grid state for Full Test Progress (P4-4-02). The page owns Expander
+    /// Measured full-width grid state for Full Test Progress. The page owns Expander
     /// wiring and refresh; this type owns columns, rows, and -- critically -- the unfinished summary
     /// so a width-only re-pair never calls the cloud API.
     /// </summary>
@@ -66,7 +66,7 @@ namespace QuadeLia.Models
 
         /// <summary>
         /// Apply rows from a completed Load (cloud summary or legacy fallback). Returns <c>true</c> so
-        /// the caller can fire SHELL-11 presentation exactly once on the Load path.
+        /// the caller can fire the presentation exactly once on the Load path.
         /// </summary>
         public bool ApplyLoad(IReadOnlyList<FullTestProgressGridItem>? items)
         {
@@ -84,7 +84,7 @@ namespace QuadeLia.Models
         }
 
         /// <summary>
-        /// Re-pair the stored items (MF-4-02 degraded update). Returns <c>true</c> when the
+        /// Re-pair the stored items. Returns <c>true</c> when the
         /// two-vs-one column mode changed; an unchanged mode is a no-op and never touches the loader.
         /// </summary>
         public bool ApplyWidth(double containerWidth)
