@@ -5,7 +5,7 @@ using System.Linq;
 namespace QuadeLia.Models;
 
 /// <summary>
-/// User-facing Full Test v2 exit / continue wording (CLEAN-03). Pure projection of the frozen v1
+/// User-facing Full Test v2 exit / continue wording. Pure projection of the frozen v1
 /// content catalog; no WinUI, Android, SQLite, or session refresh.
 /// </summary>
 public static class FullTestV2ExitCopy
