@@ -3,9 +3,9 @@ using QuadeLia.Services;
 namespace QuadeLia.Models
 {
     /// <summary>
-    /// Immutable card model for Full Test Progress in v2 (P4-4-02). Exactly one payload is populated:
+    /// Immutable card model for Full Test Progress in v2. Exactly one payload is populated:
     /// <see cref="UnfinishedRun"/> for a resumable run, or <see cref="CompletedRun"/> for a saved completed run.
-    /// Legacy CH-01 rows are inert legacy data and do not build either payload when the flag is on.
+    /// Legacy rows are inert legacy data and do not build either payload when the flag is on.
     /// </summary>
     public sealed class FullTestProgressGridItem
     {
