@@ -3,12 +3,12 @@ using System;
 namespace QuadeLia.Models;
 
 /// <summary>
-/// Route decision for Full Test Cloud in v2 WinUI 3 (INFRA-06).
+/// Route decision for Full Test Cloud in v2 WinUI 3.
 /// Emulator is an explicit dev-mode request; unsigned gated v1.x keeps the public v1.5 start semantic.
 /// </summary>
 public static class FullTestCloudRoutePolicy
 {
-    /// <summary>Production Firebase project for the public join/start-write contract; INFRA-06 uses this base only inside v2 guards.</summary>
+    /// <summary>Production Firebase project for the public join/start-write contract; this base is used only inside v2 guards.</summary>
     public const string LiveProjectId = "YOUR_FIREBASE_PROJECT_ID";
 
     /// <summary>Production Gen2 route base without a trailing slash, kept bit-identical to the v1.5 sender.</summary>
@@ -19,7 +19,7 @@ public static class FullTestCloudRoutePolicy
 
     /// <summary>
     /// The only version shape allowed to use the public cloud start route in v2. The checked-in unsigned
-    /// file stays version 0, so CI smoke rows engage the INFRA-06 pure guard before any network handler.
+    /// file stays version 0, so CI smoke rows engage the pure guard before any network handler.
     /// </summary>
     /// <param name="appVersion">Opaque version-file text supplied by the caller.</param>
     public static bool IsRealAppVersion(string? appVersion)
@@ -45,7 +45,7 @@ public static class FullTestCloudRoutePolicy
             return FullTestCloudRoute.Disabled;
         }
 
-        // INFRA-06 keeps OFF mapped before Live. A public-version caller cannot use the v1.5 OFF behavior
+        // OFF is mapped before Live. A public-version caller cannot use the v1.5 OFF behavior
         // to fall back to default cloud sync, so OFF always resolves to the named Disabled outcome.
         if (!offSwitch)
         {
