@@ -44,13 +44,13 @@ namespace QuadeLia.Models
                 return null;
             }
 
-            int slines = data.FullAstbSimulatorLines?.Count ?? 0;
+            int simulatorLineCount = data.FullAstbSimulatorLines?.Count ?? 0;
             bool isAcademicRow = data.IsMathTest || data.IsReadingTest || data.IsMechanicalComp || data.IsAviationNautical;
             // A row with no academic flag counts as simulators-only, but only if it has simulator
             // lines. Otherwise there is no preset.
             if (!isAcademicRow)
             {
-                if (slines <= 0)
+                if (simulatorLineCount <= 0)
                 {
                     return null;
                 }
@@ -62,10 +62,10 @@ namespace QuadeLia.Models
             // from "acad". Both are then refined using the simulator line count.
             if (data.IsAviationNautical && !data.IsMathTest && !data.IsReadingTest && !data.IsMechanicalComp)
             {
-                return FullAstbUserProgressCardLayout.RefineInferredPresetKey("anit", data, slines);
+                return FullAstbUserProgressCardLayout.RefineInferredPresetKey("anit", data, simulatorLineCount);
             }
 
-            return FullAstbUserProgressCardLayout.RefineInferredPresetKey("acad", data, slines);
+            return FullAstbUserProgressCardLayout.RefineInferredPresetKey("acad", data, simulatorLineCount);
         }
 
         public static IReadOnlyList<string> PlanForReview(string sessionId, CompletedTestData? archivedRun = null)
