@@ -235,7 +235,7 @@ public static class FullTestSessionOutboxState
             // Bounds are checked after the request object is built. On failure the out parameter
             // is still set, even though the method returns false. The limits are 1 to 20 ops and a
             // body of at most 256 KiB (262144 bytes).
-            if (preparedOps.Count < 1 || preparedOps.Count > 20 || raw.Length > 262144)
+            if (preparedOps.Count < 1 || preparedOps.Count > FullTestSessionProtocol.MaxOpsPerRequest || raw.Length > FullTestSessionProtocol.MaxBodyBytes)
             {
                 error = "corrupt_batch_bounds";
                 return false;
