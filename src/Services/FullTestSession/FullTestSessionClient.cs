@@ -71,12 +71,12 @@ public sealed class FullTestSessionClient : IFullTestSessionTransport
         {
             return OwnerChanged("owner_missing");
         }
-        if (request.Ops.Count is < 1 or > 20)
+        if (request.Ops.Count is < 1 or > FullTestSessionProtocol.MaxOpsPerRequest)
         {
             throw new ArgumentException(
                 "A request carries 1 to 20 ops.", nameof(request));
         }
-        if (request.BodyBytes.Length > 262144)
+        if (request.BodyBytes.Length > FullTestSessionProtocol.MaxBodyBytes)
         {
             throw new ArgumentException(
                 "A request body is at most 262,144 bytes.", nameof(request));
