@@ -265,7 +265,7 @@ public sealed class FullTestSessionListCoordinator
             IReadOnlyList<FullTestSessionSessionDoc> item = reply.Sessions;
             // The declared count must match the rows actually received, and a page may hold at
             // most 50 rows.
-            if (result.Count != item.Count || item.Count > 50)
+            if (result.Count != item.Count || item.Count > FullTestSessionProtocol.ListPageSize)
                 return Failed("page_count_mismatch");
             string? nextCursorUpdatedAt = cursorUpdatedAt;
             string? nextCursorSessionId = cursorSessionId;
