@@ -262,14 +262,14 @@ public sealed class FullTestSessionListCoordinator
             sawEntryHidden = reply.EntryHidden;
             sawPausedReason = reply.PausedReason;
 
-            IReadOnlyList<FullTestSessionSessionDoc> item = reply.Sessions;
+            IReadOnlyList<FullTestSessionSessionDoc> pageSessions = reply.Sessions;
             // The declared count must match the rows actually received, and a page may hold at
             // most 50 rows.
-            if (result.Count != item.Count || item.Count > FullTestSessionProtocol.ListPageSize)
+            if (result.Count != pageSessions.Count || pageSessions.Count > FullTestSessionProtocol.ListPageSize)
                 return Failed("page_count_mismatch");
             string? nextCursorUpdatedAt = cursorUpdatedAt;
             string? nextCursorSessionId = cursorSessionId;
-            foreach (FullTestSessionSessionDoc doc in item)
+            foreach (FullTestSessionSessionDoc doc in pageSessions)
             {
                 string id = (doc.SessionId ?? string.Empty).ToUpperInvariant();
                 if (string.IsNullOrEmpty(id)) return Failed("page_session_id_missing");
@@ -297,7 +297,7 @@ public sealed class FullTestSessionListCoordinator
             }
             // Every row is held, duplicates included, because commit dispositions are indexed by
             // position in this list.
-            held.AddRange(item);
+            held.AddRange(pageSessions);
 
             if (result.More != true)
             {
@@ -320,7 +320,7 @@ public sealed class FullTestSessionListCoordinator
             if (!seenCursors.Add(cursor)) return Failed("cursor_loop");
             // Keyset: the cursor must be the last row of the page just consumed, and no page
             // may repeat the same cursor.
-            if (item.Count == 0 || result.NextCursorUpdatedAt != nextCursorUpdatedAt ||
+            if (pageSessions.Count == 0 || result.NextCursorUpdatedAt != nextCursorUpdatedAt ||
                 result.NextCursorSessionId != nextCursorSessionId)
                 return Failed("cursor_not_last_row");
             cursorUpdatedAt = result.NextCursorUpdatedAt;
