@@ -84,9 +84,9 @@ public static class FullAstbSimulatorLegSelection
         // "runs/abc_UAV.json" the id is "abc".
         int slash = resultRef.LastIndexOf('/');
         string tail = slash >= 0 ? resultRef[(slash + 1)..] : resultRef;
-        int u = tail.IndexOf('_');
+        int underscore = tail.IndexOf('_');
         // An underscore at position 0 is not treated as a separator, so "_x" stays whole.
-        string id = u > 0 ? tail[..u] : tail;
+        string id = underscore > 0 ? tail[..underscore] : tail;
         id = id.Trim();
         return id.Length > 0 ? id : null;
     }
