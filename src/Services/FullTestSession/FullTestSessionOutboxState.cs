@@ -32,7 +32,7 @@ public static class FullTestSessionOutboxState
         bool allowDebugEmulatorRecords = false)
     {
         if (record is null || token is null) return false;
-        if (record.SchemaVersion != 2 || record.MigratedFromV1) return false;
+        if (record.SchemaVersion != FullRunRecord.CurrentSchemaVersion || record.MigratedFromV1) return false;
         if (!string.Equals(record.OwnerUid, token.OwnerUid, StringComparison.Ordinal) || record.Generation != token.Generation) return false;
         if ((record.CloudResults?.Count ?? 0) > 0) return false;
         if ((record.Cloud?.Revision ?? 0) > 0) return false;
@@ -57,7 +57,7 @@ public static class FullTestSessionOutboxState
         bool allowDebugEmulatorRecords = false)
     {
         if (record is null || token is null) return false;
-        if (record.SchemaVersion != 2 || record.MigratedFromV1) return false;
+        if (record.SchemaVersion != FullRunRecord.CurrentSchemaVersion || record.MigratedFromV1) return false;
         if (!string.Equals(record.OwnerUid, token.OwnerUid, StringComparison.Ordinal) || record.Generation != token.Generation) return false;
         // Once a record has any cloud state or results it keeps syncing. The first-send rules in
         // IsEligible are not checked again.
