@@ -96,7 +96,7 @@ public sealed class FullTestSessionMirrorView
 /// </summary>
 internal sealed class FullTestSessionMirrorState
 {
-    [JsonPropertyName("schemaVersion")] public int SchemaVersion { get; set; } = 1;
+    [JsonPropertyName("schemaVersion")] public int SchemaVersion { get; set; } = FullTestSessionMirrorStore.SchemaVersion;
     [JsonPropertyName("ownerUid")] public string OwnerUid { get; set; } = string.Empty;
     [JsonPropertyName("config")] public StoredConfig? Config { get; set; }
     /// <summary>
