@@ -91,7 +91,7 @@ public static class FullTestSessionCardProjection
             // visible, or is abandoned while includeAbandoned is set.
             if (mirror is null
                 && (local is null
-                    || local.SchemaVersion != 2
+                    || local.SchemaVersion != FullRunRecord.CurrentSchemaVersion
                     || local.MigratedFromV1
                     || (!local.IsVisible && !(includeAbandoned && local.IsAbandoned))))
                 continue;
