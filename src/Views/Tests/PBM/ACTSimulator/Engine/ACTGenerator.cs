@@ -60,7 +60,7 @@ public sealed class ACTItemGenerator
             if (_recentSides.Count < 3) return null;
             var last = _recentSides.Skip(_recentSides.Count - 3).ToList();
             var s = last[0];
-            return last.All(v => v == s) ? ACTRawValues.Opposite(s) : (ACTSide?)null;
+            return last.All(v => v == s) ? ACTRawValues.Opposite(s) : null;
         }
     }
 
