@@ -41,6 +41,6 @@ public sealed class ACTRandom
     {
         if (upperBound <= 0)
             throw new ArgumentOutOfRangeException(nameof(upperBound), "the bound must be positive");
-        return (int)(((ulong)NextUInt() * (ulong)upperBound) >> 32);
+        return (int)((NextUInt() * (ulong)upperBound) >> 32);
     }
 }
