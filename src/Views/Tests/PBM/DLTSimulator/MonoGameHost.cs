@@ -655,8 +655,8 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
             // Pointer positions are in control units, while the scene works in render-target
             // pixels; with a 3200x2000 target shown in a 1600x1000 control, a click at (100, 50)
             // becomes (200, 100).
-            double scaleX = (double)renderWidth / ActualWidth;
-            double scaleY = (double)renderHeight / ActualHeight;
+            double scaleX = renderWidth / ActualWidth;
+            double scaleY = renderHeight / ActualHeight;
             
             int x = (int)(pointerPoint.Position.X * scaleX);
             int y = (int)(pointerPoint.Position.Y * scaleY);
@@ -675,8 +675,8 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
                 return;
                 
             var pointerPoint = e.GetCurrentPoint(this);
-            double scaleX = (double)renderWidth / ActualWidth;
-            double scaleY = (double)renderHeight / ActualHeight;
+            double scaleX = renderWidth / ActualWidth;
+            double scaleY = renderHeight / ActualHeight;
             
             int x = (int)(pointerPoint.Position.X * scaleX);
             int y = (int)(pointerPoint.Position.Y * scaleY);
@@ -692,8 +692,8 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
                 return;
                 
             var pointerPoint = e.GetCurrentPoint(this);
-            double scaleX = (double)renderWidth / ActualWidth;
-            double scaleY = (double)renderHeight / ActualHeight;
+            double scaleX = renderWidth / ActualWidth;
+            double scaleY = renderHeight / ActualHeight;
             
             int x = (int)(pointerPoint.Position.X * scaleX);
             int y = (int)(pointerPoint.Position.Y * scaleY);
