@@ -327,7 +327,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Models
                 // generator's vertical sign. Because this is drawn every frame, the target
                 // direction can jitter while the two disagree.
                 int finalDir = (random.NextDouble() < BOUNCE_DAMPING) ? azDesiredDirY : flipAxis;
-                direction = new Windows.Foundation.Point(0.0, (double)finalDir);
+                direction = new Windows.Foundation.Point(0.0, finalDir);
             }
             
             double speed = BASE_SPEED * difficultyMultiplier;
@@ -505,7 +505,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator.Models
             {
                 // At a corner both components are set, and normalizing gives a 45° exit at about
                 // 0.707 of escapeSpeed per axis.
-                var bounceDirection = new Windows.Foundation.Point((float)collisionX, (float)collisionY);
+                var bounceDirection = new Windows.Foundation.Point(collisionX, collisionY);
                 double bounceDirMag = Math.Sqrt(bounceDirection.X * bounceDirection.X + bounceDirection.Y * bounceDirection.Y);
                 
                 if (bounceDirMag < 0.000001)
