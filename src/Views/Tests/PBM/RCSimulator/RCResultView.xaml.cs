@@ -125,7 +125,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
             for (int i = 0; i < bottomLSKCount; i++)
             {
                 var isLast = (i == bottomLSKCount - 1);
-                var spacing = isLast ? 0.0 : (double)BUTTON_SPACING;
+                var spacing = isLast ? 0.0 : BUTTON_SPACING;
                 RightLSKButtons.Items.Add(CreateLSKButton(false, spacing));
             }
         }
