@@ -635,13 +635,13 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.GameScene
             float pointerHalfWidth = (pointerTexture?.Width ?? 0) * displayScale / 2f;
             float pointerHalfHeight = (pointerTexture?.Height ?? 0) * displayScale / 2f;
 
-            int minX = (int)MathF.Ceiling(trackerViewBounds.Left + Math.Max((float)TrackerPointerMarginX, pointerHalfWidth + 10));
-            int maxX = (int)MathF.Floor(trackerViewBounds.Right - Math.Max((float)TrackerPointerMarginX, pointerHalfWidth + 10));
+            int minX = (int)MathF.Ceiling(trackerViewBounds.Left + Math.Max(TrackerPointerMarginX, pointerHalfWidth + 10));
+            int maxX = (int)MathF.Floor(trackerViewBounds.Right - Math.Max(TrackerPointerMarginX, pointerHalfWidth + 10));
             const int topMargin = TrackerPointerMarginYTop;
             const int safeZone = BackButtonSafeZoneHeight;
             int effectiveTopMargin = Math.Max(topMargin, safeZone);
             int minY = (int)MathF.Ceiling(trackerViewBounds.Top + Math.Max(effectiveTopMargin, pointerHalfHeight + 10));
-            int maxY = (int)MathF.Floor(trackerViewBounds.Bottom - Math.Max((float)TrackerPointerMarginYBottom, pointerHalfHeight + 10));
+            int maxY = (int)MathF.Floor(trackerViewBounds.Bottom - Math.Max(TrackerPointerMarginYBottom, pointerHalfHeight + 10));
 
             // If the margins leave no room, the range collapses to the panel centre. The +1 keeps
             // Random.Next's upper bound above its lower bound, because Next throws when max is
@@ -2068,9 +2068,9 @@ namespace QuadeLia.Views.Tests.PBM.UAVSimulator.GameScene
 
                     using var brush = new System.Drawing.SolidBrush(
                         System.Drawing.Color.FromArgb(255,
-                            (int)box.TextColor.R,
-                            (int)box.TextColor.G,
-                            (int)box.TextColor.B));
+                            box.TextColor.R,
+                            box.TextColor.G,
+                            box.TextColor.B));
 
                     // Draw each line centered horizontally, stacked vertically
                     float currentY = 0;
