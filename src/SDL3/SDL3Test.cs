@@ -16,7 +16,7 @@ namespace QuadeLia.SDL3
             try
             {
                 // Test 1: Try to initialize SDL (joystick, gamepad and events subsystems)
-                var initSuccess = SDL3Native.SDL_Init(0x6200u);
+                var initSuccess = SDL3Native.SDL_Init(SDL3Native.SDL_INIT_JOYSTICK | SDL3Native.SDL_INIT_GAMEPAD | SDL3Native.SDL_INIT_EVENTS);
                 
                 if (!initSuccess)
                 {
