@@ -158,7 +158,7 @@ namespace QuadeLia.Views.Tests.PBM.TISimulator.ViewModels
             // Check for performance thresholds
             CheckPerformanceThresholds();
 
-            // Save results to SQLlite database (only for Basic Training)
+            // Save results to SQLite database (only for Basic Training)
             if (!IsFullTrainingRun)
             {
                 // This call is fire and forget, so DisplayResults returns before the write
@@ -361,7 +361,7 @@ namespace QuadeLia.Views.Tests.PBM.TISimulator.ViewModels
         }
 
         /// <summary>
-        /// Saves the test results to SQLlite database
+        /// Saves the test results to SQLite database
         /// </summary>
         private async System.Threading.Tasks.Task SaveResultsToDatabase()
         {
