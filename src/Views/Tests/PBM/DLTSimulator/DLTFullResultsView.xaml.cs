@@ -97,7 +97,7 @@ public sealed partial class DLTFullResultsView
         HeaderActionRow.Height = 100;
         // The divider spans from the left border to the right border at y = 150, directly under
         // the 100 px header row.
-        HeaderDivider.Margin = new Microsoft.UI.Xaml.Thickness(47, HeaderDividerTop, RightBorderWidth, 0);
+        HeaderDivider.Margin = new Microsoft.UI.Xaml.Thickness(LeftBorderWidth, HeaderDividerTop, RightBorderWidth, 0);
 
         // Populate the LSK button collections.
         PopulateLskButtons();
