@@ -98,7 +98,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
             LeftLSKButtons.Items.Clear();
             RightLSKButtons.Items.Clear();
 
-            double topAvailable = 1600 - LEFT_BORDER_WIDTH - 10 - RIGHT_BORDER_WIDTH - 10;
+            double topAvailable = FIXED_WIDTH - LEFT_BORDER_WIDTH - 10 - RIGHT_BORDER_WIDTH - 10;
             double topOcc = BASE_BUTTON_SIZE + BUTTON_SPACING;
             // Buttons fit while count*55 + (count-1)*65 <= available. Adding one spacing to the
             // available width cancels the missing trailing gap on the last button. Example:
@@ -112,7 +112,7 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
                 TopLSKButtons.Items.Add(CreateLSKButton(true, spacing, false));
             }
 
-            double sideAvailable = 1000 - TOP_BORDER_HEIGHT - 10 - 10;
+            double sideAvailable = FIXED_HEIGHT - TOP_BORDER_HEIGHT - 10 - 10;
             double sideOcc = BASE_BUTTON_SIZE + BUTTON_SPACING;
             // Same fit rule down the sides. Example: available is 1000-50-10-10 = 930, so
             // (930+65)/120 = 8.3, which gives 8 buttons per side. Left and right share this count
