@@ -162,12 +162,8 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
 
         private void SetupMfdFrameAndLskButtons()
         {
-            double topBorderHeight = 50.0;
-            double leftBorderWidth = 47.0;
-            double rightBorderWidth = 47.0;
             double cutoutRadius = 46.0;
             double headerBandHeight = 100.0;
-            double headerDividerTop = 150.0;
             double topHeaderMarginLeft = 57.0;
             double topHeaderMarginTop = -15.0;
             double rightHeaderMarginTop = 47.0;
@@ -175,13 +171,13 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
             double leftSideButtonMarginTop = 60.0;
             // The right-hand button column starts just inside the right border: 1600 - 47 + 10 =
             // 1563.
-            double rightSideButtonMarginLeft = FixedWidth - rightBorderWidth + BorderOffsetDistance;
+            double rightSideButtonMarginLeft = FixedWidth - RightBorderWidth + BorderOffsetDistance;
             double rightSideButtonMarginTop = 60.0;
 
-            TopBorder.Height = topBorderHeight;
+            TopBorder.Height = TopBorderHeight;
             TopBorder.Margin = new Thickness(0, 0, cutoutRadius, 0);
-            LeftBorder.Width = leftBorderWidth;
-            RightBorder.Width = rightBorderWidth;
+            LeftBorder.Width = LeftBorderWidth;
+            RightBorder.Width = RightBorderWidth;
             RightBorderInner.Margin = new Thickness(0, rightHeaderMarginTop, 0, 0);
 
             TopLSKButtons.Margin = new Thickness(topHeaderMarginLeft, topHeaderMarginTop, 0, 0);
@@ -190,9 +186,9 @@ namespace QuadeLia.Views.Tests.PBM.RCSimulator
 
             RightLSKButtons.Margin = new Thickness(rightSideButtonMarginLeft, rightSideButtonMarginTop, 0, 0);
 
-            HeaderActionRow.Margin = new Thickness(0, topBorderHeight, 0, 0);
+            HeaderActionRow.Margin = new Thickness(0, TopBorderHeight, 0, 0);
             HeaderActionRow.Height = headerBandHeight;
-            HeaderDivider.Margin = new Thickness(leftBorderWidth, headerDividerTop, rightBorderWidth, 0);
+            HeaderDivider.Margin = new Thickness(LeftBorderWidth, HeaderDividerTop, RightBorderWidth, 0);
 
             PopulateLskButtons();
         }
