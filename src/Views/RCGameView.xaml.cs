@@ -715,7 +715,7 @@ namespace QuadeLia.Views
             {
                 var fullManager = FullASTBManager.Instance;
                 content = fullManager.FullTestSimulatorInProgressLeaveMessageForPlanCode(
-                    FullTestV2ExitCopy.ResolveLegPlanCode(fullManager.CurrentPlanCode, (FullRunSimulatorContext?)null));
+                    FullTestV2ExitCopy.ResolveLegPlanCode(fullManager.CurrentPlanCode, null));
                 title = "Leave this run?";
             }
             else
