@@ -1513,7 +1513,7 @@ public class TIGameScene : IDisposable
 
         int itemsPresented = allQuestions.Count;
         // With nothing presented the percent is null rather than dividing by zero.
-        int? scorePercentInt = itemsPresented <= 0 ? (int?)null
+        int? scorePercentInt = itemsPresented <= 0 ? null
             : QuadeLia.Views.Tests.PBM.TISimulator.Models.TIFullSessionStats.WholePercent(correctAnswers * 100.0 / itemsPresented);
 
         return new QuadeLia.Views.Tests.PBM.TISimulator.Models.TIFullSessionStats
