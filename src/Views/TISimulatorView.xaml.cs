@@ -115,7 +115,7 @@ namespace QuadeLia.Views
             analyticsRun = run;
 
             gameView = new TIGameView(
-                onBackPressed: fullRun != null ? (Action?)HandleGameBackNavigation : () => ShowMenuScene(),
+                onBackPressed: fullRun != null ? HandleGameBackNavigation : () => ShowMenuScene(),
                 onTestComplete: (data) =>
                 {
                     // The full-session end event is sent only for full-training games, and before
