@@ -349,7 +349,7 @@ namespace QuadeLia.Views
             else
             {
                 // Fallback: distribute proportionally but deterministically
-                var adjustedCorrectCount = (int)(totalQuestionsOfDifficulty * correctCount / questionsAnsweredOfDifficulty);
+                var adjustedCorrectCount = totalQuestionsOfDifficulty * correctCount / questionsAnsweredOfDifficulty;
                 var adjustedIncorrectCount = totalQuestionsOfDifficulty - adjustedCorrectCount;
 
                 correctList.AddRange(questionsOfDifficulty.Take(adjustedCorrectCount));
@@ -2043,7 +2043,7 @@ namespace QuadeLia.Views
                         legs.FirstOrDefault(l =>
                             string.Equals(l.PlanCode, code, StringComparison.OrdinalIgnoreCase))
                         ?? new FullAstbSimulatorReviewLeg { PlanCode = code }).ToList()
-                    : (IReadOnlyList<FullAstbSimulatorReviewLeg>)legs;
+                    : legs;
 
                 _simulatorReviewCards = FullAstbSimulatorReviewMetrics.CardsForLegs(synopsisLegs);
                 _simulatorSynopsisTiles = FullAstbSimulatorSynopsisMetrics.TilesForPlan(scopedCodes, legs);
