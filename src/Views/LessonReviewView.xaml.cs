@@ -335,8 +335,7 @@ namespace QuadeLia.Views
        {
            try
            {
-               var result = App.MainWindow;
-               return result;
+               return App.MainWindow;
            }
            catch (Exception)
            {
