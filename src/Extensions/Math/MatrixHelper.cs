@@ -35,8 +35,7 @@ public static class MatrixHelper
             // The scale factor is read from the app setting at construction time only; controls
             // made earlier keep their old size until UpdateMatrixTextSize or
             // UpdateMultipleMatricesTextSize is called on them.
-            var matrixControl = new MatrixControl(matrix, baseFontSize, GlobalTextScaleFactor);
-            return matrixControl;
+            return new MatrixControl(matrix, baseFontSize, GlobalTextScaleFactor);
         }
         catch (Exception ex)
         {
