@@ -125,18 +125,14 @@ namespace QuadeLia.Views
 
         private void SetupMFDFrameAndLSKButtons()
         {
-            const double topBorderHeight = 50;
-            const double rightBorderWidth = 47;
-            const double topBorderOffsetDistance = 10;
-
-            TopBorder.Height = topBorderHeight;
+            TopBorder.Height = TOP_BORDER_HEIGHT;
             // Stops one pixel short of the right border width so the two borders overlap by a
             // pixel and leave no seam.
-            TopBorder.Margin = new Thickness(0, 0, rightBorderWidth - 1, 0);
-            RightBorder.Width = rightBorderWidth;
-            RightBorderInner.Margin = new Thickness(0, rightBorderWidth, 0, 0);
+            TopBorder.Margin = new Thickness(0, 0, RIGHT_BORDER_WIDTH - 1, 0);
+            RightBorder.Width = RIGHT_BORDER_WIDTH;
+            RightBorderInner.Margin = new Thickness(0, RIGHT_BORDER_WIDTH, 0, 0);
 
-            double topLSKDistanceFromLeftBorder = topBorderOffsetDistance;
+            double topLSKDistanceFromLeftBorder = BORDER_OFFSET_DISTANCE;
             double topLSKDistanceFromTopBorder = -15;
             TopLSKButtons.Margin = new Thickness(topLSKDistanceFromLeftBorder, topLSKDistanceFromTopBorder, 0, 0);
 
@@ -155,10 +151,10 @@ namespace QuadeLia.Views
             RightLSKButtons.Items.Clear();
 
             const double topFrameWidth = 1533;
-            const double topButtonStride = 55 + 65;
+            const double topButtonStride = BASE_BUTTON_SIZE + BUTTON_SPACING;
             // (1533 + 65) / 120 = 13.3, giving 13 buttons; adding one spacing accounts for the
             // last button having no trailing gap.
-            int topButtonCount = Math.Max(1, (int)((topFrameWidth + 65) / topButtonStride));
+            int topButtonCount = Math.Max(1, (int)((topFrameWidth + BUTTON_SPACING) / topButtonStride));
 
             for (int i = 0; i < topButtonCount; i++)
             {
@@ -166,9 +162,9 @@ namespace QuadeLia.Views
             }
 
             const double rightFrameHeight = 930;
-            const double rightButtonStride = 55 + 65;
+            const double rightButtonStride = BASE_BUTTON_SIZE + BUTTON_SPACING;
             // (930 + 65) / 120 = 8.29, giving 8 buttons down the right edge.
-            int rightButtonCount = Math.Max(1, (int)((rightFrameHeight + 65) / rightButtonStride));
+            int rightButtonCount = Math.Max(1, (int)((rightFrameHeight + BUTTON_SPACING) / rightButtonStride));
 
             for (int i = 0; i < rightButtonCount; i++)
             {
@@ -178,17 +174,14 @@ namespace QuadeLia.Views
 
         private Button CreateLSKButton(bool isTopRow)
         {
-            const double mfdButtonSize = 55;
-            const double buttonSpacing = 65;
-
             var button = new Button
             {
                 Style = (Style)Resources["MFDLSKButtonStyle"],
-                Width = mfdButtonSize,
-                Height = mfdButtonSize,
+                Width = BASE_BUTTON_SIZE,
+                Height = BASE_BUTTON_SIZE,
                 IsHitTestVisible = false,
                 IsTabStop = false,
-                Margin = isTopRow ? new Thickness(0, 0, buttonSpacing, 0) : new Thickness(0, 0, 0, buttonSpacing)
+                Margin = isTopRow ? new Thickness(0, 0, BUTTON_SPACING, 0) : new Thickness(0, 0, 0, BUTTON_SPACING)
             };
 
             if (isTopRow)
