@@ -28,7 +28,7 @@ namespace QuadeLia.Views
         private const double RIGHT_BORDER_WIDTH = 47;
         private const int PreAudioDelayAfterMenuCountdownMs = 400;
         private const int PreAudioDelayAfterBreakCountdownMs = 400;
-        private static readonly Thickness BreakHostContentInset = new Thickness(0, 50, 47, 0);
+        private static readonly Thickness BreakHostContentInset = new Thickness(0, TOP_BORDER_HEIGHT, RIGHT_BORDER_WIDTH, 0);
 
         private readonly Action onBackPressed;
         private readonly Action<List<DLTScoreData>, DLTFullModeData> onTestComplete;
@@ -125,13 +125,13 @@ namespace QuadeLia.Views
         private void SetupFixedLayout()
         {
             // Apply requested OUTER canvas margins
-            TopBorder.Height = 50;
+            TopBorder.Height = TOP_BORDER_HEIGHT;
             TopBorder.Margin = new Thickness(0, 0, 46, 0);
             
             // Right Border: 47 width
-            RightBorder.Width = 47;
+            RightBorder.Width = RIGHT_BORDER_WIDTH;
             // Inner fill: height minus top strip
-            RightBorderInner.Margin = new Thickness(0, 47, 0, 0);
+            RightBorderInner.Margin = new Thickness(0, RIGHT_BORDER_WIDTH, 0, 0);
             
             // Setup top border LSK buttons
             double topLSKRightMargin = -15;
@@ -177,7 +177,7 @@ namespace QuadeLia.Views
             double buttonSize = BASE_BUTTON_SIZE;
             double buttonSpacing = BUTTON_SPACING;
             double borderOffsetDistance = BORDER_OFFSET_DISTANCE; // Distance from top of screen
-            double availableHorizontalWidth = FIXED_WIDTH - (borderOffsetDistance * 2) - 47; // Subtract the right border width
+            double availableHorizontalWidth = FIXED_WIDTH - (borderOffsetDistance * 2) - RIGHT_BORDER_WIDTH; // Subtract the right border width
             double totalButtonWithSpacing = buttonSize + buttonSpacing;
 
             // Top LSK buttons (horizontal)
@@ -202,7 +202,7 @@ namespace QuadeLia.Views
             }
 
             // Right LSK buttons (vertical)
-            double availableVerticalHeight = (FIXED_HEIGHT - 50) - (borderOffsetDistance * 2); // Top border height is 50
+            double availableVerticalHeight = (FIXED_HEIGHT - TOP_BORDER_HEIGHT) - (borderOffsetDistance * 2); // Top border height is 50
             double totalButtonWithSpacingForVertical = buttonSize + buttonSpacing;
             
             // Same formula vertically. Example: (1000 - 50) - 20 = 930, then (930 + 65) / 120 =
