@@ -404,7 +404,7 @@ namespace QuadeLia.Views
             // Set top LSK buttons margin
 
             double topLSKButtonsMarginTop = -15.0;
-            TopLSKButtons.Margin = new Thickness(10, topLSKButtonsMarginTop, 0, 0);
+            TopLSKButtons.Margin = new Thickness(BORDER_OFFSET_DISTANCE, topLSKButtonsMarginTop, 0, 0);
 
             // Set right LSK buttons margin
 
@@ -450,7 +450,7 @@ namespace QuadeLia.Views
             double buttonSize = BASE_BUTTON_SIZE;
             double buttonSpacing = BUTTON_SPACING;
 
-            double availableTopWidth = 1553 - (10 * 2); // Usable width (1553) minus 10px margin on each side
+            double availableTopWidth = 1553 - (BORDER_OFFSET_DISTANCE * 2); // Usable width (1553) minus 10px margin on each side
             double topButtonWidthWithSpacing = buttonSize + buttonSpacing; // Width + spacing
             // The top row fits (1533 + 65) / 120 = 13 buttons. The trailing spacing is added back
             // because the last button has no gap after it.
@@ -478,7 +478,7 @@ namespace QuadeLia.Views
             }
 
             // Right border buttons
-            double availableRightHeight = 950 - (10 * 2 ); // Usable height (950) minus 10px margin on each side
+            double availableRightHeight = 950 - (BORDER_OFFSET_DISTANCE * 2 ); // Usable height (950) minus 10px margin on each side
             double rightButtonWidthWithSpacing = (buttonSize + buttonSpacing); // Height + spacing
             // The right column fits (930 + 65) / 120 = 8 buttons by the same rule as the top row.
             int right_lsk_count = Math.Max(1, (int)((availableRightHeight + buttonSpacing) / rightButtonWidthWithSpacing));
