@@ -87,7 +87,7 @@ public sealed partial class DLTBreakView : UserControl
 
         double topAdjustmentUp = -15;
         this.TopLSKButtons.Margin = new Thickness(
-            10,
+            BorderOffsetDistance,
             topAdjustmentUp,
             0,
             0);
