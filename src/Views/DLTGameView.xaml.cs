@@ -134,8 +134,8 @@ namespace QuadeLia.Views
             RightBorderInner.Margin = new Thickness(0, RIGHT_BORDER_WIDTH, 0, 0);
             
             // Setup top border LSK buttons
-            double topLSKRightMargin = -15;
-            TopLSKButtons.Margin = new Thickness(BORDER_OFFSET_DISTANCE, topLSKRightMargin, 0, 0);
+            double topLSKTopMargin = -15;
+            TopLSKButtons.Margin = new Thickness(BORDER_OFFSET_DISTANCE, topLSKTopMargin, 0, 0);
             
             // Setup right border LSK buttons
             double rightLSKTopMargin = 60 ;
