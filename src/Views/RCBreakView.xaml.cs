@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using System.Threading.Tasks;
-using MetaMenuModels = QuadeLia.Views.Tests.PBM.RCSimulator.Models;
 using Microsoft.UI.Xaml.Shapes;
 using QuadeLia.Views.Tests.PBM.UAVSimulator.Services;
 using QuadeLia.Views.Tests.PBM.RCSimulator.Models;
