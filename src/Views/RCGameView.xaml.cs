@@ -479,9 +479,9 @@ namespace QuadeLia.Views
 
             // Right border buttons
             double availableRightHeight = 950 - (BORDER_OFFSET_DISTANCE * 2 ); // Usable height (950) minus 10px margin on each side
-            double rightButtonWidthWithSpacing = (buttonSize + buttonSpacing); // Height + spacing
+            double rightButtonHeightWithSpacing = (buttonSize + buttonSpacing); // Height + spacing
             // The right column fits (930 + 65) / 120 = 8 buttons by the same rule as the top row.
-            int right_lsk_count = Math.Max(1, (int)((availableRightHeight + buttonSpacing) / rightButtonWidthWithSpacing));
+            int right_lsk_count = Math.Max(1, (int)((availableRightHeight + buttonSpacing) / rightButtonHeightWithSpacing));
 
             for (int i = 0; i < right_lsk_count; i++)
             {
