@@ -139,8 +139,8 @@ namespace QuadeLia.Views
             
             // Setup right border LSK buttons
             double rightLSKTopMargin = 60 ;
-            double rightLSKRightMargin = 1563;
-            RightLSKButtons.Margin = new Thickness(rightLSKRightMargin, rightLSKTopMargin, 0, 0);
+            double rightLSKLeftMargin = 1563;
+            RightLSKButtons.Margin = new Thickness(rightLSKLeftMargin, rightLSKTopMargin, 0, 0);
             
             // Create LSK buttons for both borders
             SetupBorderButtons();
