@@ -137,9 +137,9 @@ namespace QuadeLia.Views
 
             // Left margin that places the right column near the right edge of the fixed 1600 px
             // grid.
-            double rightLSKDistanceFromRightBorder = 1563;
+            double rightLSKDistanceFromLeftBorder = 1563;
             double rightLSKDistanceFromTopBorder = 60;
-            RightLSKButtons.Margin = new Thickness(rightLSKDistanceFromRightBorder, rightLSKDistanceFromTopBorder, 0, 0);
+            RightLSKButtons.Margin = new Thickness(rightLSKDistanceFromLeftBorder, rightLSKDistanceFromTopBorder, 0, 0);
 
             PopulateLSKButtons();
         }
