@@ -725,7 +725,7 @@ SUBMITTED:
         /// Generate HTML email body for simulator feedback submissions
         /// This method is preserved for potential future HTML email needs
         /// </summary>
-        [Obsolete("Use plain text templates in Etapa 2 - GenerateAdminSimulatorFeedbackBody and GenerateUserConfirmationBody")]
+        [Obsolete("Use plain text templates - GenerateAdminSimulatorFeedbackBody and GenerateUserConfirmationBody")]
         private string GenerateSimulatorFeedbackEmailBody(string simulatorType, string userEmail, string userName, string description, bool isEmailValid)
         {
             string emailStatus = isEmailValid ? "Valid" : "Invalid/Not Provided";
@@ -1033,7 +1033,7 @@ SUBMITTED:
             }
         }
 
-        // ENHANCED Etapa 2: Firebase integration test method (Windows version)
+        // Firebase integration test method (Windows version)
         public async Task<bool> TestFirebaseIntegration(bool enableFirebase = false)
         {
             var testId = GenerateId("FIREBASE_TEST");

@@ -9,9 +9,9 @@ namespace QuadeLia.Services
     /// Email feedback service.
     /// 
     /// ===== ROLLOUT STRATEGY =====
-    /// ETAPA 2: Simulator feedback with admin copy (gated by the rollout phase)
-    /// ETAPA 3: Test feedback and individual test question feedback
-    /// ETAPA 4: Syllabus feedback
+    /// Simulator feedback with admin copy (gated by the rollout phase)
+    /// Test feedback and individual test question feedback
+    /// Syllabus feedback
     /// 
     /// Every submission is sent to the admin team, a confirmation is sent to the user
     /// when a valid email address is given, and the outcome is tracked through telemetry.
@@ -21,7 +21,7 @@ namespace QuadeLia.Services
         #region ===== FEEDBACK SUBMISSION METHODS =====
 
         /// <summary>
-        /// Submit simulator feedback - ETAPA 2
+        /// Submit simulator feedback
         /// 
         /// • Blocked when simulator feedback is disabled in the current rollout phase
         /// • Simulator feedback email sent to both admin team AND user
@@ -165,7 +165,7 @@ namespace QuadeLia.Services
         }
 
         /// <summary>
-        /// Submit syllabus feedback - ETAPA 4
+        /// Submit syllabus feedback
         /// 
         /// • Syllabus feedback email sent to both admin team AND user
         /// • Feedback ID generation with syllabus-specific prefix ("SYL")
@@ -180,7 +180,7 @@ namespace QuadeLia.Services
             string description,
             bool isEmailValid)
         {
-            // ETAPA 4: Syllabus feedback - ACTIVE
+            // Syllabus feedback - ACTIVE
             var feedbackId = GenerateId("SYL");
             // A null subject becomes "Unknown", and spaces are removed. For example, "Math Skills"
             // gives "SyllabusFeedback_MathSkills".
@@ -278,7 +278,7 @@ namespace QuadeLia.Services
         }
 
         /// <summary>
-        /// Submit test feedback - ETAPA 3
+        /// Submit test feedback
         /// Test metadata is taken from the CompletedTestData parameter
         /// 
         /// • Email sent to both admin team AND user
@@ -293,7 +293,7 @@ namespace QuadeLia.Services
             string description,
             bool isEmailValid)
         {
-            // ETAPA 3: Test feedback - ACTIVE
+            // Test feedback - ACTIVE
             var feedbackId = GenerateId("TST");
             // This runs before the try block and before the null check on testData. Anything
             // thrown while deriving the test type reaches the caller uncaught.
@@ -396,7 +396,7 @@ namespace QuadeLia.Services
         }
 
         /// <summary>
-        /// Submit individual test question feedback - ETAPA 3
+        /// Submit individual test question feedback
         /// User-initiated feedback for specific test questions - always available
         /// 
         /// • Feedback for specific test questions with question context
@@ -418,7 +418,7 @@ namespace QuadeLia.Services
             string description,
             bool isEmailValid)
         {
-            // ETAPA 3: Test question feedback - no rollout checks
+            // Test question feedback - no rollout checks
             var feedbackId = GenerateId("TQS");
             // A null test type gives "TestQuestionFeedback_Unknown". For example, "Reading
             // Comprehension" gives "TestQuestionFeedback_ReadingComprehension".

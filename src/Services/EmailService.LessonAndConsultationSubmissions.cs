@@ -178,7 +178,7 @@ public partial class EmailService
 
         try
         {
-            // ETAPA 4: Validate inputs
+            // Validate inputs
             if (string.IsNullOrEmpty(lessonName?.Trim()))
             {
                 _telemetry?.TrackEmailEvent(emailType, false, "Lesson name is empty", new Dictionary<string, string>
@@ -200,11 +200,11 @@ public partial class EmailService
                 return false;
             }
 
-            // ETAPA 4: Send admin feedback report
+            // Send admin feedback report
             var adminSuccess = await SendAdminLessonFeedbackReport(
                 feedbackId, lessonName, userEmail, userName, description, isEmailValid);
 
-            // ETAPA 4: Send user confirmation if email is valid
+            // Send user confirmation if email is valid
             var userSuccess = true;
             // Both conditions are required. A non-blank address is not enough if the caller marked
             // it invalid, and isEmailValid alone is not enough when the address is blank. When the
@@ -221,7 +221,7 @@ public partial class EmailService
             var overallSuccess = adminSuccess;
             var duration = DateTime.UtcNow - startTime;
 
-            // ETAPA 4: Comprehensive telemetry tracking
+            // Comprehensive telemetry tracking
             _telemetry?.TrackEvent("EmailService_LessonFeedback_Etapa4", new Dictionary<string, string>
             {
                 { "FeedbackId", feedbackId },
@@ -270,7 +270,7 @@ public partial class EmailService
 
         try
         {
-            // ETAPA 4: Validate inputs
+            // Validate inputs
             if (string.IsNullOrEmpty(lessonName?.Trim()))
             {
                 _telemetry?.TrackEmailEvent(emailType, false, "Lesson name is empty", new Dictionary<string, string>
@@ -304,12 +304,12 @@ public partial class EmailService
                 return false;
             }
 
-            // ETAPA 4: Send admin feedback report
+            // Send admin feedback report
             var adminSuccess = await SendAdminReviewQuestionFeedbackReport(
                 feedbackId, lessonName, questionText, answers, correctAnswer, explanation, 
                 userEmail, userName, description, isEmailValid);
 
-            // ETAPA 4: Send user confirmation if email is valid
+            // Send user confirmation if email is valid
             var userSuccess = true;
             // This uses the same gate as lesson feedback. The confirmation is sent only for a
             // non-blank address that the caller flagged valid, and its result never changes the
@@ -323,7 +323,7 @@ public partial class EmailService
             var overallSuccess = adminSuccess;
             var duration = DateTime.UtcNow - startTime;
 
-            // ETAPA 4: Comprehensive telemetry tracking
+            // Comprehensive telemetry tracking
             _telemetry?.TrackEvent("EmailService_ReviewQuestionFeedback_Etapa4", new Dictionary<string, string>
             {
                 { "FeedbackId", feedbackId },
@@ -364,7 +364,7 @@ public partial class EmailService
     }
 
     /// <summary>
-    /// ETAPA 5: Submit consultation request through Firestore and, optionally, the legacy email system
+    /// Submit consultation request through Firestore and, optionally, the legacy email system
     /// </summary>
     internal async Task<bool> SubmitConsultationRequest(
         string clientName, 
@@ -423,7 +423,7 @@ public partial class EmailService
             // Calculate pricing information
             var agreedPrice = (decimal)pricing.EffectivePrice;
 
-            // ETAPA 5: Create Firestore consultation document first (primary storage)
+            // Create Firestore consultation document first (primary storage)
             var firestoreSuccess = await CreateFirestoreConsultationDocument(
                 consultationId, clientName, clientEmail, clientPhone, timeZone,
                 availabilityInfo, studyInfo, programInfo, pricing, bookingAccount);
@@ -459,7 +459,7 @@ public partial class EmailService
             var overallSuccess = firestoreSuccess || (legacyEmailAttempted && clientEmailSuccess && consultantEmailSuccess); // Success if storage works or both legacy emails were sent
             var duration = DateTime.UtcNow - startTime;
 
-            // ETAPA 5: Comprehensive telemetry tracking
+            // Comprehensive telemetry tracking
             _telemetry?.TrackEvent("EmailService_Consultation_Etapa5", new Dictionary<string, string>
             {
                 { "ConsultationId", consultationId },

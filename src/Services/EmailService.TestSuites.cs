@@ -14,11 +14,11 @@ namespace QuadeLia.Services
     public partial class EmailService
     {
         // ======================================================
-        // LORE: ETAPA 5 - CONSULTATION EMAIL TEST SUITE
+        // CONSULTATION EMAIL TEST SUITE
         // ======================================================
 
         /// <summary>
-        /// ETAPA 5: Comprehensive test suite that sends test consultation booking emails using existing method
+        /// Comprehensive test suite that sends test consultation booking emails using existing method
         /// </summary>
         public async Task<bool> SendConsultationTestSuiteAsync(string? testClientEmail = null, string? testConsultantEmail = null)
         {
@@ -127,11 +127,11 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 6 - TELEMETRY EMAIL TEST SUITE
+        // TELEMETRY EMAIL TEST SUITE
         // ======================================================
 
         /// <summary>
-        /// ETAPA 6: Comprehensive test suite that sends emails to test telemetry tracking on Windows
+        /// Comprehensive test suite that sends emails to test telemetry tracking on Windows
         /// </summary>
         public async Task<bool> SendTelemetryTestSuiteAsync(string? testEmail = null)
         {
@@ -258,7 +258,7 @@ namespace QuadeLia.Services
         }
 
         /// <summary>
-        /// ETAPA 6: Validate telemetry configuration and connectivity
+        /// Validate telemetry configuration and connectivity
         /// </summary>
         public Dictionary<string, string> ValidateTelemetryConfiguration()
         {
@@ -387,11 +387,11 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 2 SIMULATOR FEEDBACK TEST SUITE
+        // SIMULATOR FEEDBACK TEST SUITE
         // ======================================================
         
         /// <summary>
-        /// ETAPA 2: Comprehensive test suite that sends test simulator feedback emails
+        /// Comprehensive test suite that sends test simulator feedback emails
         /// Tests all simulator types and validates dual-email system (Admin + User)
         /// </summary>
         public async Task<bool> SendSimulatorFeedbackTestSuiteAsync(string? adminTestEmail = null, string? userTestEmail = null)
@@ -465,11 +465,11 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 3 TEST FEEDBACK TEST SUITE
+        // TEST FEEDBACK TEST SUITE
         // ======================================================
         
         /// <summary>
-        /// ETAPA 3: Comprehensive test suite that sends test test-feedback emails
+        /// Comprehensive test suite that sends test test-feedback emails
         /// Tests various test feedback scenarios with dual-email system (Developer + User)
         /// </summary>
         public async Task<bool> SendTestFeedbackTestSuiteAsync(string? adminTestEmail = null, string? userTestEmail = null)
@@ -548,11 +548,11 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 3 QUESTION FEEDBACK TEST SUITE
+        // QUESTION FEEDBACK TEST SUITE
         // ======================================================
         
         /// <summary>
-        /// ETAPA 3: Comprehensive test suite that sends test question-feedback emails
+        /// Comprehensive test suite that sends test question-feedback emails
         /// Tests various question-related feedback scenarios with dual-email system
         /// </summary>
         public async Task<bool> SendQuestionFeedbackTestSuiteAsync(string? adminTestEmail = null, string? userTestEmail = null)
@@ -586,7 +586,7 @@ namespace QuadeLia.Services
                             userEmail,
                             test.UserName,
                             $"ETAPA 3 TEST - {test.Category}\n\nGenerated: {FormatDate()} {FormatTime()}",
-                            true  // Enable full dual-email for Etapa 3
+                            true  // Enable full dual-email
                         );
                         // Keyed by Category, so each category must be unique for every send to be
                         // counted.
@@ -630,11 +630,11 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 4 SYLLABUS FEEDBACK TEST SUITE
+        // SYLLABUS FEEDBACK TEST SUITE
         // ======================================================
         
         /// <summary>
-        /// ETAPA 4: Comprehensive test suite that sends test syllabus, lesson, and question feedback emails
+        /// Comprehensive test suite that sends test syllabus, lesson, and question feedback emails
         /// Tests all syllabus-related feedback types with dual-email system (Admin + User)
         /// </summary>
         public async Task<bool> SendSyllabusFeedbackTestSuiteAsync(string? adminTestEmail = null, string? userTestEmail = null)
@@ -791,12 +791,12 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 2 CONSULTATION & PAYMENT EMAIL METHODS
+        // CONSULTATION & PAYMENT EMAIL METHODS
         // ======================================================
         
         /// <summary>
-        /// ETAPA 2: Consultation booking email with Gmail SMTP + Firebase simulation fallback
-        /// Replicates Android ETAPA 2 email implementation as closely as possible
+        /// Consultation booking email with Gmail SMTP + Firebase simulation fallback
+        /// Replicates Android email implementation as closely as possible
         /// </summary>
         public async Task<bool> SendConsultationBookingEmail(string userEmail, string userName, string consultationDetails)
         {
@@ -868,7 +868,7 @@ namespace QuadeLia.Services
         }
 
         /// <summary>
-        /// Send email message using MailKit SMTP client with comprehensive error logging (ETAPA 5)
+        /// Send email message using MailKit SMTP client with comprehensive error logging
         /// </summary>
         private async Task<bool> SendEmailMessage(MimeMessage message, string emailType, string? emailId = null)
         {
@@ -899,7 +899,7 @@ namespace QuadeLia.Services
             }
             catch (Exception ex)
             {
-                // ETAPA 5: Enhanced error handling with Firestore SMTP error logging
+                // Enhanced error handling with Firestore SMTP error logging
                 var smtpErrorMessage = $"SMTP Error: {ex.Message}";
                 // The category is worked out before logging because LogSmtpErrorToFirestore
                 // records it as its own field. Failures from connect, authenticate, send and
@@ -922,7 +922,7 @@ namespace QuadeLia.Services
         }
         
         /// <summary>
-        /// ETAPA 5: Determine SMTP error type for detailed Firestore error logging
+        /// Determine SMTP error type for detailed Firestore error logging
         /// Categorizes Gmail SMTP errors for better monitoring and debugging
         /// </summary>
         private string DetermineSmtpErrorType(Exception ex)
@@ -1057,7 +1057,7 @@ namespace QuadeLia.Services
         }
         
         /// <summary>
-        /// ETAPA 5: Log SMTP errors to Firestore using existing SMTPErrors collection
+        /// Log SMTP errors to Firestore using existing SMTPErrors collection
         /// Provides proper cleanup and detailed error tracking for Gmail SMTP failures
         /// </summary>
         private async Task LogSmtpErrorToFirestore(string? emailId, string emailType, string errorMessage, string errorCategory, Exception exception, string recipient, string subject)
@@ -1136,7 +1136,7 @@ namespace QuadeLia.Services
         }
 
         // ======================================================
-        // LORE: ETAPA 2 SIMULATOR FEEDBACK DUAL-EMAIL SYSTEM
+        // SIMULATOR FEEDBACK DUAL-EMAIL SYSTEM
         // ======================================================
         
         /// <summary>
