@@ -162,7 +162,7 @@ namespace QuadeLia.Services
                 string adminTest = adminTestEmail ?? _config.AdminEmail ?? "admin-test@example.com";
                 string userTest = userTestEmail ?? "user-test@example.com";
 
-                // Phase 3 Test Data: Question feedback for different test types
+                // Test Data: Question feedback for different test types
                 var testQuestions = new[]
                 {
                     new {
@@ -332,7 +332,7 @@ namespace QuadeLia.Services
                 string adminTest = adminTestEmail ?? _config.AdminEmail ?? "admin-test@example.com";
                 string userTest = userTestEmail ?? "user-test@example.com";
 
-                // Phase 2 Test Data with different simulator types
+                // Test Data with different simulator types
                 var simulatorTypes = new[] { "DLT", "UAV", "TI", "RC" };
                 var testResults = new Dictionary<string, bool>();
                 bool overallSuccess = true;
