@@ -239,7 +239,7 @@ namespace QuadeLia.Services
                     // Full mode needs both the mode "full" (in any case) and a stored payload that
                     // decodes to a non-null value. A "full" row with a payload that won't decode
                     // is loaded as not full.
-                    var tiExamSubstance = string.Equals(testEntity.TrainingMode, "full", StringComparison.OrdinalIgnoreCase)
+                    var isFullTrainingMode = string.Equals(testEntity.TrainingMode, "full", StringComparison.OrdinalIgnoreCase)
                                           && TIFullModePayload.DecodeStoredJson(testEntity.FullModeJson, out _) is not null;
 
                     // Question UUIDs are generated on each load, so they are not stable across
@@ -252,8 +252,8 @@ namespace QuadeLia.Services
                         // Lossless: Preserve stored AverageReactionTime and LearningModeUsed - do not re-calculate
                         AverageReactionTime = testEntity.AverageReactionTime,
                         LearningModeUsed = testEntity.WasLearningModeEnabled,
-                        IsFullTrainingMode = tiExamSubstance,
-                        PassThresholdPercent = tiExamSubstance ? 80 : 80,
+                        IsFullTrainingMode = isFullTrainingMode,
+                        PassThresholdPercent = isFullTrainingMode ? 80 : 80,
                         TotalQuestions = testEntity.QuestionsAsked,
                         CorrectIdentifications = testEntity.QuestionsAnsweredCorrectly,
                         Questions = questionEntities.Select(question => new QuadeLia.Models.TerrainIdentificationQuestion
