@@ -324,12 +324,12 @@ namespace QuadeLia.Services
                 }
 
                 // Feature recommendations
-                if (!(bool)status.FeatureStatus.GetValueOrDefault("firebase_integration", false))
+                if (!status.FeatureStatus.GetValueOrDefault("firebase_integration", false))
                 {
                     status.Recommendations.Add("Consider enabling Firebase integration for dual-strategy email delivery");
                 }
 
-                if (!(bool)status.FeatureStatus.GetValueOrDefault("auto_rollback", false))
+                if (!status.FeatureStatus.GetValueOrDefault("auto_rollback", false))
                 {
                     status.Recommendations.Add("Enable automatic rollback for safer deployment management");
                 }
@@ -443,7 +443,7 @@ namespace QuadeLia.Services
                 }
 
                 // Feature alerts
-                if (!(bool)status.FeatureStatus.GetValueOrDefault("telemetry_tracking", false))
+                if (!status.FeatureStatus.GetValueOrDefault("telemetry_tracking", false))
                 {
                     alerts.Add("WARNING: Telemetry tracking disabled - limited monitoring capabilities");
                 }
