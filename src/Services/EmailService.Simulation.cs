@@ -268,7 +268,7 @@ namespace QuadeLia.Services
                     availability,
                     studySection,
                     programSection,
-                    (decimal)lockedPricing.EffectivePrice,
+                    lockedPricing.EffectivePrice,
                     lockedPricing.HasActiveSale,
                     lockedPricing.HasActiveSale ? (decimal?)lockedPricing.BasePrice : null);
 

@@ -866,7 +866,7 @@ namespace QuadeLia.Services
                 // price is passed only when a sale is active; otherwise null tells the body
                 // builder there is no struck-through original.
                 string clientBody = GenerateClientConsultationConfirmationBody(consultationId, clientName, 
-                    (decimal)lockedPricing.EffectivePrice, lockedPricing.HasActiveSale, 
+                    lockedPricing.EffectivePrice, lockedPricing.HasActiveSale, 
                     lockedPricing.HasActiveSale ? (decimal?)lockedPricing.BasePrice : null);
                 
                 // This string is the telemetry context, not the e-mail id; spaces are stripped so
@@ -918,7 +918,7 @@ namespace QuadeLia.Services
             {
                 string subject = $"Your ASTB Coaching Session Request Confirmed (#{consultationId})";
                 string body = GenerateClientConsultationConfirmationBody(consultationId, clientName, 
-                    (decimal)lockedPricing.EffectivePrice, lockedPricing.HasActiveSale, 
+                    lockedPricing.EffectivePrice, lockedPricing.HasActiveSale, 
                     lockedPricing.HasActiveSale ? (decimal?)lockedPricing.BasePrice : null);
                 
                 return await SendEmailAsync(clientEmail, subject, body, 
@@ -956,7 +956,7 @@ namespace QuadeLia.Services
                 string subject = $"New ASTB Coaching Session Request Received (#{consultationId})";
                 string body = GenerateConsultantNotificationBody(consultationId, clientName, clientEmail, 
                     clientPhone, timeZone, availabilityInfo, studyInfo, programInfo,
-                    (decimal)lockedPricing.EffectivePrice, lockedPricing.HasActiveSale,
+                    lockedPricing.EffectivePrice, lockedPricing.HasActiveSale,
                     lockedPricing.HasActiveSale ? (decimal?)lockedPricing.BasePrice : null);
                 
                 // Send notification to primary recipient
