@@ -165,8 +165,7 @@ public class DatabaseService
         try
         {
             await InitializeAsync();
-            var result = await _database.DeleteAsync(flashcard);
-            return result;
+            return await _database.DeleteAsync(flashcard);
         }
         catch (Exception ex)
         {
