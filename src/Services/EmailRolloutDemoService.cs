@@ -90,8 +90,7 @@ namespace QuadeLia.Services
                         LogCurrentPhase();
                         
                         // Test simulator functionality
-                        var result = await TestSimulatorFunctionality(targetEmail);
-                        return result;
+                        return await TestSimulatorFunctionality(targetEmail);
                     }
                     return false;
                 });
@@ -118,8 +117,7 @@ namespace QuadeLia.Services
                         LogCurrentPhase();
                         
                         // Test expanded functionality
-                        var result = await TestExpandedFunctionality(targetEmail);
-                        return result;
+                        return await TestExpandedFunctionality(targetEmail);
                     }
                     return false;
                 });
@@ -135,8 +133,7 @@ namespace QuadeLia.Services
                     await DemoStep("⚠️  Simulate Health Issues", async () =>
                     {
                         // This will trigger the health monitoring to detect issues
-                        var result = await SimulateHealthProblems();
-                        return result;
+                        return await SimulateHealthProblems();
                     });
 
                     // The delay gives health monitoring time to act on the failures before the
@@ -164,8 +161,7 @@ namespace QuadeLia.Services
                             LogCurrentPhase();
                             
                             // Test full functionality
-                            var result = await TestConsultationFunctionality(targetEmail);
-                            return result;
+                            return await TestConsultationFunctionality(targetEmail);
                         }
                         return false;
                     });
@@ -300,8 +296,7 @@ namespace QuadeLia.Services
         {
             try
             {
-                var success = await stepAction();
-                return success;
+                return await stepAction();
             }
             catch (Exception)
             {
