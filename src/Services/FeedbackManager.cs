@@ -349,8 +349,7 @@ public sealed class FeedbackManager
 
     private string GetUserDatabaseVersion()
     {
-        var local = CloudContentManager.Instance.GetCurrentLocalVersion();
-        return local;
+        return CloudContentManager.Instance.GetCurrentLocalVersion();
     }
 
     private DeviceInfo CreateDeviceInfo()
