@@ -137,7 +137,7 @@ public sealed partial class ProgressSyncManager
                 // A pending pull is reported at most three times per request; the counter resets
                 // only when a new pull is requested, so a stuck request stops re-triggering after
                 // three checks.
-                pending = _remotePullRequested && _pendingPullTicks < 3;
+                pending = _remotePullRequested && _pendingPullTicks < MaxPendingPullTicks;
                 if (pending)
                     _pendingPullTicks++;
             }
