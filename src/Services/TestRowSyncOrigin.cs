@@ -1,7 +1,7 @@
 namespace QuadeLia.Services;
 
 /// <summary>
-/// Origin classification for rows in the local TestResult table (v9 plan).
+/// Origin classification for rows in the local TestResult table.
 /// The origin determines whether a local insert must be uploaded.
 ///
 /// Invariants (graded):
