@@ -4,8 +4,8 @@ using Windows.Networking.Connectivity;
 namespace QuadeLia.Services;
 
 /// <summary>
-/// Shared retry + diagnostic policy for client→cloud REST paths (v9 plan,
-/// Workstream B3). Transient failures — timeout / DNS / network / 5xx — get
+/// Shared retry + diagnostic policy for client→cloud REST paths.
+/// Transient failures — timeout / DNS / network / 5xx — get
 /// two short retries (0.5 s, 1.5 s) behind a class diagnostic; auth (401) and
 /// permission (403) stay terminal and non-retrying, so a verdict-surface 403
 /// still shuts the verdict down immediately.
