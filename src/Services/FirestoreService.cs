@@ -36,8 +36,8 @@ namespace QuadeLia.Services
         public const string CANONICAL_USER_DATA_COLLECTION = "User Data";
         public const string CANONICAL_USER_PROGRESS_COLLECTION = "User Progress";
         
-        // Stage 0 baseline check: run from Windows client on canonical collection
-        private const string STAGE0_CONNECTIVITY_DOCUMENT_ID = "test-doc";
+        // Baseline check: run from Windows client on canonical collection
+        private const string CONNECTIVITY_PROBE_DOCUMENT_ID = "test-doc";
 
         
         /// <summary>
@@ -603,7 +603,7 @@ namespace QuadeLia.Services
 
         /// <summary>
         /// Verify canonical user-data write/read without legacy state machinery.
-        /// Intended for Stage 0 baseline testing only.
+        /// Intended for baseline testing only.
         /// </summary>
         public async Task<bool> VerifyCanonicalUserDataWriteReadAsync()
         {
@@ -624,7 +624,7 @@ namespace QuadeLia.Services
 
                 var probeDocRef = firestore
                     .Collection(CANONICAL_USER_DATA_COLLECTION)
-                    .Document(STAGE0_CONNECTIVITY_DOCUMENT_ID);
+                    .Document(CONNECTIVITY_PROBE_DOCUMENT_ID);
 
                 var probePayload = new Dictionary<string, object?>
                 {
