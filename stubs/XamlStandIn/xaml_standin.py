@@ -2,7 +2,7 @@
 """Stand-in for WinUI's XAML compiler, used only off Windows (XamlCompiler.exe is a Windows program).
 
 It writes, for each .xaml with an x:Class, the half of the class that the real compiler generates, in the
-shape of src/Views/Tests/PBM/DLTSimulator/PBM.Part1.psd1.g.cs: a field for each x:Name outside templates,
+shape of the generated half that the first commit held for DLTResultView: a field for each x:Name outside templates,
 InitializeComponent loading the page's ms-appx URI, Connect casting each target and hooking each event
 attribute to its handler with +=, and GetBindingConnector. It leaves out what the real compiler also does:
 x:Bind is not compiled (Bindings is a member that does nothing), no .xbf is written and the markup itself is not checked. On Windows the real
