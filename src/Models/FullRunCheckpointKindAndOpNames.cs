@@ -1,12 +1,12 @@
 namespace QuadeLia.Models;
 
 /// <summary>
-/// Moment where the run becomes tappable for the current component.
+/// Kinds of checkpoint reached during a full run.
 /// </summary>
 public enum FullRunCheckpointKind
 {
     /// <summary>
-    /// Kinds of checkpoint reached during a full run.
+    /// Moment where the run becomes tappable for the current component.
     /// </summary>
     AcademicTransition,
     Handoff,
