@@ -307,7 +307,7 @@ public sealed class FullRunRecordStore
                         "SELECT COUNT(*) FROM FullRunRecords WHERE OwnerUid IS NULL OR TRIM(OwnerUid) = '';") > 0;
                 // The limit of 2 matches the newest schema that DecodeOrQuarantine will load; rows
                 // above it are skipped there.
-                unknown = unknown || rows.Any(r => r.SchemaVersion > 2);
+                unknown = unknown || rows.Any(r => r.SchemaVersion > FullRunRecord.CurrentSchemaVersion);
                 if (!unknown)
                     unknown = await database.ExecuteScalarAsync<int>(
                         "SELECT COUNT(*) FROM FullRunRecordQuarantine WHERE OwnerUid = ? OR OwnerUid = '';",
@@ -524,7 +524,7 @@ public sealed class FullRunRecordStore
                 return true;
             // A row still at schema 1 came from migration. It is device-only when v1 shows
             // progress, or when its contents cannot be read or show play since the conversion.
-            if (entity.SchemaVersion == 1)
+            if (entity.SchemaVersion == FullRunRecord.MigratedV1SchemaVersion)
             {
                 if (Started(row.CompletedPlanCodes))
                     return true;
@@ -566,7 +566,7 @@ public sealed class FullRunRecordStore
                 StringComparer.Ordinal);
             var record = new FullRunRecord
             {
-                SchemaVersion = 1,
+                SchemaVersion = FullRunRecord.MigratedV1SchemaVersion,
                 MigratedFromV1 = true,
                 OwnerUid = ownerUid,
                 RunId = row.SessionId,
@@ -1312,7 +1312,7 @@ public sealed class FullRunRecordStore
 
         // Newer schema rows are skipped but not quarantined, so a newer app version can still read
         // them.
-        if (entity.SchemaVersion > 2)
+        if (entity.SchemaVersion > FullRunRecord.CurrentSchemaVersion)
         {
             SkippedNewerSchemaCount++;
             return null;
