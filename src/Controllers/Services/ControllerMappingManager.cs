@@ -36,19 +36,8 @@ namespace QuadeLia.Controllers.Services
         public bool CanAssignAction(ControllerAction action, object control)
         {
             // Normal validation for non-bypassed assignments
-            if (control is ControllerAxis)
-            {
-                if (!action.IsAxisAction() && action != ControllerAction.Unassigned) return false;
-            }
-            else if (control is ControllerButton button)
-            {
-                if (action.IsCombinedAction()) return true; // Combined actions always allowed
-                if (action.IsAxisAction()) return false;
-            }
-            else
-            {
-                return false;
-            }
+            if (!FitsControlType(action, control)) return false;
+            if (control is ControllerButton && action.IsCombinedAction()) return true; // Combined actions always allowed
 
             // Handle combined actions vs individual action conflicts
             if (action.IsCombinedAction())
@@ -74,6 +63,14 @@ namespace QuadeLia.Controllers.Services
             return true;
         }
 
+        // Axes take only axis actions or Unassigned; buttons take combined or non-axis actions.
+        private static bool FitsControlType(ControllerAction action, object control) => control switch
+        {
+            ControllerAxis => action.IsAxisAction() || action == ControllerAction.Unassigned,
+            ControllerButton => action.IsCombinedAction() || !action.IsAxisAction(),
+            _ => false
+        };
+
         // Function to assign an action to a control  
         public bool AssignAction(ControllerAction action, object control)
         {
@@ -81,9 +78,7 @@ namespace QuadeLia.Controllers.Services
             // state changes.
             string controlId = GetControlId(control);
             if (string.IsNullOrEmpty(controlId)) return false;
-            if (control is ControllerAxis
-                ? !action.IsAxisAction() && action != ControllerAction.Unassigned
-                : !action.IsCombinedAction() && action.IsAxisAction()) return false;
+            if (!FitsControlType(action, control)) return false;
 
             // Remove any existing assignment for this control first
             if (controlToActionMap.TryGetValue(controlId, out var existingAction))
