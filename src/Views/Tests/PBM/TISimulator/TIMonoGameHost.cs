@@ -451,12 +451,7 @@ public class TIMonoGameHost : Grid
         
         // CRITICAL FIX: Scale mouse coordinates from control space to render space
         // The control is stretched (Uniform), so we need to account for scaling
-        double scale = Math.Min(ActualWidth / renderWidth, ActualHeight / renderHeight);
-        double offsetX = (ActualWidth - renderWidth * scale) / 2;
-        double offsetY = (ActualHeight - renderHeight * scale) / 2;
-        
-        float scaledX = (float)((point.Position.X - offsetX) / scale);
-        float scaledY = (float)((point.Position.Y - offsetY) / scale);
+        var (scaledX, scaledY) = ToRenderSpace(point.Position);
         
         // Forward to game scene
         gameScene.HandleExternalMouseDown(scaledX, scaledY);
@@ -472,12 +467,7 @@ public class TIMonoGameHost : Grid
         var point = e.GetCurrentPoint(this);
         
         // CRITICAL FIX: Scale mouse coordinates from control space to render space
-        double scale = Math.Min(ActualWidth / renderWidth, ActualHeight / renderHeight);
-        double offsetX = (ActualWidth - renderWidth * scale) / 2;
-        double offsetY = (ActualHeight - renderHeight * scale) / 2;
-        
-        float scaledX = (float)((point.Position.X - offsetX) / scale);
-        float scaledY = (float)((point.Position.Y - offsetY) / scale);
+        var (scaledX, scaledY) = ToRenderSpace(point.Position);
         
         // Forward to game scene for hover tracking
         gameScene.HandleExternalMouseMove(scaledX, scaledY);
@@ -493,12 +483,7 @@ public class TIMonoGameHost : Grid
         
         // CRITICAL FIX: Scale mouse coordinates from control space to render space
         // The control is stretched (Uniform), so we need to account for scaling
-        double scale = Math.Min(ActualWidth / renderWidth, ActualHeight / renderHeight);
-        double offsetX = (ActualWidth - renderWidth * scale) / 2;
-        double offsetY = (ActualHeight - renderHeight * scale) / 2;
-        
-        float scaledX = (float)((point.Position.X - offsetX) / scale);
-        float scaledY = (float)((point.Position.Y - offsetY) / scale);
+        var (scaledX, scaledY) = ToRenderSpace(point.Position);
         
         // Forward to game scene
         gameScene.HandleExternalMouseUp(scaledX, scaledY);
@@ -508,6 +493,16 @@ public class TIMonoGameHost : Grid
         
         // Handled for the same reason as the press.
         e.Handled = true;
+    }
+
+    // The render is shown letterboxed (Uniform), so a point is moved by the bars and divided by
+    // the one scale that fits the render into the control.
+    private (float X, float Y) ToRenderSpace(Windows.Foundation.Point position)
+    {
+        double scale = Math.Min(ActualWidth / renderWidth, ActualHeight / renderHeight);
+        double offsetX = (ActualWidth - renderWidth * scale) / 2;
+        double offsetY = (ActualHeight - renderHeight * scale) / 2;
+        return ((float)((position.X - offsetX) / scale), (float)((position.Y - offsetY) / scale));
     }
 
     /// <summary>
