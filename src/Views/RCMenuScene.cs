@@ -672,10 +672,7 @@ namespace QuadeLia.Views
                 ProfileActionLabel.Text = "Modify in Mapping Settings";
                 
                 // Reset styling for normal state
-                profilePanelFadeStoryboard?.Stop();
-                profilePanelFadeStoryboard = null;
-                profilePanelPulseStoryboard?.Stop();
-                profilePanelPulseStoryboard = null;
+                StopProfilePanelAnimations();
                 ProfileStatusPanel.RenderTransform = null;
                 ProfileStatusPanel.Opacity = 1;
             }
@@ -1794,8 +1791,7 @@ namespace QuadeLia.Views
         {
             if (profilePanelFadeStoryboard != null)
                 return;
-            profilePanelPulseStoryboard?.Stop();
-            profilePanelPulseStoryboard = null;
+            StopProfilePanelAnimations();
 
             var storyboard = new Storyboard();
             var fadeAnimation = new DoubleAnimation
@@ -1820,8 +1816,7 @@ namespace QuadeLia.Views
         {
             if (profilePanelPulseStoryboard != null)
                 return;
-            profilePanelFadeStoryboard?.Stop();
-            profilePanelFadeStoryboard = null;
+            StopProfilePanelAnimations();
             // The centre is half of the 315×80 panel, so it pulses from its middle. The transform
             // replaces any earlier one.
             var scaleTransform = new ScaleTransform { CenterX = 157.5, CenterY = 40 };
@@ -1853,6 +1848,14 @@ namespace QuadeLia.Views
             storyboard.Children.Add(scaleYAnimation);
             profilePanelPulseStoryboard = storyboard;
             storyboard.Begin();
+        }
+
+        private void StopProfilePanelAnimations()
+        {
+            profilePanelFadeStoryboard?.Stop();
+            profilePanelFadeStoryboard = null;
+            profilePanelPulseStoryboard?.Stop();
+            profilePanelPulseStoryboard = null;
         }
 
         private void UpdateAllVisibilityStates()
