@@ -106,7 +106,11 @@ public class RCSettings
         _settingsFilePath = Path.Combine(appDataPath, "QuadeLia", "rc_settings.json");
 
         // Runs in the constructor, so any load failure silently leaves the defaults in place.
+        // Saving is held off while loading: the MenuSessionMode setter saves, and a save before
+        // the thresholds are read would write their defaults over the stored values.
+        SuppressSave = true;
         LoadSettings();
+        SuppressSave = false;
     }
 
     /// <summary>
