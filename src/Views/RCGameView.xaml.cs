@@ -304,6 +304,13 @@ namespace QuadeLia.Views
                     // Initialize DLT integration if controllers are connected and DLT mappings exist
                     InitializeDLT();
 
+                    // The arrows follow the connected controller, known only now; the layout set
+                    // them up before initialization finished.
+                    if (!isEmergencyActive)
+                    {
+                        SetupFlightDirector();
+                    }
+
                     // If the run started before initialization finished, DLT is started now.
                     if (isGameActive)
                     {
