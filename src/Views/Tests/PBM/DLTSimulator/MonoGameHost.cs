@@ -451,9 +451,11 @@ namespace QuadeLia.Views.Tests.PBM.DLTSimulator
                     };
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // Error handling for game scene initialization
+                // Passed on so that graphics setup leaves isInitialized false, and a rebuild for a
+                // newly assigned controller reports the failure to the page.
+                throw;
             }
         }
         
