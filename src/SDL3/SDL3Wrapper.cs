@@ -27,9 +27,8 @@ namespace QuadeLia.SDL3
             
             if (alreadyInitialized)
             {
-                // Marked as ours even though another component may have started SDL, so a later
-                // Quit here shuts it down for that component too.
-                isInitialized = true;
+                // The flag is left as it stands: true only if this wrapper started SDL, so Quit
+                // never shuts SDL down for a host that started it.
                 return true;
             }
 
