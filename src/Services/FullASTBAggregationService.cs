@@ -214,10 +214,9 @@ public class FullASTBAggregationService
                 var existingSubtest = subtests.FirstOrDefault(t => t.Subject == subject);
                 if (existingSubtest != null)
                 {
-                    // Clears IsFullASTB on the shared row object itself, not a copy, so the cached
-                    // record reads as a standalone subtest afterwards. A second call can then no
-                    // longer match it, because the run filter above requires IsFullASTB or
-                    // IsFullOAR.
+                    // Clears IsFullASTB on this call's own copy of the row (each load reads the rows
+                    // afresh), so the caller sees a single section; the synopsis card, for one,
+                    // then titles it by its subject.
                     existingSubtest.IsFullASTB = false;
                     completeSubtests.Add(existingSubtest);
                 }
